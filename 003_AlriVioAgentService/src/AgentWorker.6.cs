@@ -1,0 +1,278 @@
+using System.Text.Json;
+using AlriVio.Agent.Common.Managers;
+using Alrivio.Agent.V1;
+
+namespace AlriVio.Agent.Service;
+
+public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallbacks
+{
+    // ── IAgentCommandCallbacks ────────────────────────────────────────────────
+
+    /// <summary>Restore command — merges the restore fields into the job config
+    /// and hands it to the backup handler's restore pipeline.</summary>
+    public async Task<bool> OnBackupRestore(Alrivio.Agent.V1.BackupRestoreCommand cmd, CancellationToken ct)
+    {
+        try
+        {
+            // An empty or malformed config, or one whose root is not an object, throws here and
+            // ends in the catch below, returning false.
+            using var configDoc = JsonDocument.Parse(cmd.ConfigJson);
+            // Inject restore-specific fields expected by HandleRestoreAsync
+            var merged = new System.Collections.Generic.Dictionary<string, JsonElement>();
+            // Values are cloned because the source document is disposed at the end of the try
+            // block, which would invalidate the original elements.
+            foreach (var prop in configDoc.RootElement.EnumerateObject())
+                merged[prop.Name] = prop.Value.Clone();
+            // Restore and source ids are each written under two keys, and these assignments run
+            // after the config copy, so they overwrite any same-named keys the config already had.
+            merged["jobId"]           = JsonSerializer.SerializeToElement(cmd.RestoreId);
+            merged["restoreJobId"]    = JsonSerializer.SerializeToElement(cmd.RestoreId);
+            merged["planId"]          = JsonSerializer.SerializeToElement(cmd.SourceJobId);
+            merged["sourceJobId"]     = JsonSerializer.SerializeToElement(cmd.SourceJobId);
+            merged["manifestJobId"]   = JsonSerializer.SerializeToElement(cmd.SourceJobId);
+            merged["jobType"]         = JsonSerializer.SerializeToElement("restore");
+            merged["triggerType"]     = JsonSerializer.SerializeToElement("manual");
+            merged["restorePath"]     = JsonSerializer.SerializeToElement(cmd.TargetPath);
+            merged["targetPath"]      = JsonSerializer.SerializeToElement(cmd.TargetPath);
+            // The handler expects the merged fields nested under a "command" property, so the
+            // dictionary is wrapped and reparsed to give it a JsonElement of that shape.
+            var rootJson = JsonSerializer.Serialize(new { command = merged });
+            using var doc = JsonDocument.Parse(rootJson);
+            await _backup.HandleRestoreAsync(doc.RootElement, ct).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[NATS] OnBackupRestore error: {ex.Message}");
+            return false;
+        }
+    }
+
+    /// <summary>Backup start — hands the job config to the backup handler.
+    /// The cmd carries JobId + PlanId + ConfigJson.</summary>
+    public async Task<bool> OnBackupStart(Alrivio.Agent.V1.BackupStartCommand cmd, CancellationToken ct)
+    {
+        try
+        {
+            using var configDoc = JsonDocument.Parse(cmd.ConfigJson);
+            var merged = new System.Collections.Generic.Dictionary<string, JsonElement>();
+            foreach (var prop in configDoc.RootElement.EnumerateObject())
+                merged[prop.Name] = prop.Value.Clone();
+            // Command fields are written after the config copy, so they win over any same-named
+            // keys in the config.
+            merged["jobId"]       = JsonSerializer.SerializeToElement(cmd.JobId);
+            merged["planId"]      = JsonSerializer.SerializeToElement(cmd.PlanId);
+            merged["triggerType"] = JsonSerializer.SerializeToElement(cmd.Trigger);
+            var rootJson = JsonSerializer.Serialize(new { command = merged });
+            using var doc = JsonDocument.Parse(rootJson);
+            await _backup.HandleStartAsync(doc.RootElement, ct).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[NATS] OnBackupStart error: {ex.Message}");
+            return false;
+        }
+    }
+    /// <summary>Backup verify — runs the restore pipeline in verify-only mode.</summary>
+    public async Task<bool> OnBackupVerify(Alrivio.Agent.V1.BackupVerifyCommand cmd, CancellationToken ct)
+    {
+        try
+        {
+            // This check runs before parsing, so an empty config is reported by its own log line
+            // rather than as a generic parse error.
+            if (string.IsNullOrEmpty(cmd.ConfigJson))
+            {
+                // config_json missing — there is no way to reach the source
+                // pool, so refuse loudly.
+                _log.Error($"[NATS] OnBackupVerify {cmd.VerifyId}: empty config_json — cannot reach source pool");
+                return false;
+            }
+            using var configDoc = JsonDocument.Parse(cmd.ConfigJson);
+            var merged = new System.Collections.Generic.Dictionary<string, JsonElement>();
+            foreach (var prop in configDoc.RootElement.EnumerateObject())
+                merged[prop.Name] = prop.Value.Clone();
+            // jobId here is the VERIFY run id; the sourceJobId / manifestJobId /
+            // planId are the actual backup being verified.
+            // The "restore" command type is reused with verifyOnly set.
+            merged["jobId"]            = JsonSerializer.SerializeToElement(cmd.VerifyId);
+            merged["restoreJobId"]     = JsonSerializer.SerializeToElement(cmd.VerifyId);
+            // Here cmd.JobId is the backup being verified, so it fills the plan, source and
+            // manifest keys, while VerifyId identifies this run.
+            merged["planId"]           = JsonSerializer.SerializeToElement(cmd.JobId);
+            merged["sourceJobId"]      = JsonSerializer.SerializeToElement(cmd.JobId);
+            merged["manifestJobId"]    = JsonSerializer.SerializeToElement(cmd.JobId);
+            merged["jobType"]          = JsonSerializer.SerializeToElement("restore");
+            merged["triggerType"]      = JsonSerializer.SerializeToElement("manual");
+            merged["verifyOnly"]       = JsonSerializer.SerializeToElement(true);
+            var rootJson = JsonSerializer.Serialize(new { command = merged });
+            using var doc = JsonDocument.Parse(rootJson);
+            await _backup.HandleRestoreAsync(doc.RootElement, ct).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[NATS] OnBackupVerify error: {ex.Message}");
+            return false;
+        }
+    }
+
+    /// <summary>Launch the BackupEngine with `--list-files-stdin` and pipe a
+    /// JSON payload (source_id + provider config) on stdin, then publish the
+    /// resulting file list over NATS.
+    ///
+    /// A result is published on every path (missing engine, launch failure,
+    /// timeout, non-zero exit, exception) so the requester, which matches
+    /// replies by correlation id, always gets an answer.</summary>
+    public async Task OnBackupListFiles(Alrivio.Agent.V1.BackupListFilesCommand cmd, CancellationToken ct)
+    {
+        // Null ids fall back to empty strings so every published result carries non-null
+        // correlation and source values.
+        var correlation = cmd.CorrelationId ?? "";
+        var sourceId    = cmd.SourceJobId ?? "";
+        System.Diagnostics.Process? process = null;
+        Task<string>? stdoutTask = null;
+        Task<string>? stderrTask = null;
+        try
+        {
+            var engine = Path.Combine(AppContext.BaseDirectory, "AlriVio.BackupEngine.exe");
+            // The engine is looked up next to the running service's binaries, and its absence is
+            // reported rather than thrown.
+            if (!File.Exists(engine))
+            {
+                await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                    correlation, sourceId, false,
+                    error: "ENGINE_NOT_FOUND",
+                    errorMessage: engine,
+                    entries: null, ct: ct).ConfigureAwait(false);
+                return;
+            }
+
+            var startInfo = new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = engine,
+                Arguments = "--list-files-stdin",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardInput  = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError  = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+                StandardErrorEncoding  = System.Text.Encoding.UTF8,
+            };
+
+            process = new System.Diagnostics.Process { StartInfo = startInfo };
+            if (!process.Start())
+            {
+                await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                    correlation, sourceId, false,
+                    error: "ENGINE_LAUNCH_FAILED",
+                    errorMessage: "Process.Start returned false",
+                    entries: null, ct: ct).ConfigureAwait(false);
+                return;
+            }
+
+            // Write the request blob and close stdin so the engine can proceed.
+            var stdinPayload = JsonSerializer.Serialize(new
+            {
+                source_id           = sourceId,
+                encryption_key_b64  = cmd.EncryptionKeyB64 ?? "",
+                encrypted           = cmd.Encrypted,
+                storage             = JsonSerializer.Deserialize<JsonElement>(
+                    string.IsNullOrEmpty(cmd.StorageCredentialsJson)
+                        ? "{}"
+                        : cmd.StorageCredentialsJson),
+            });
+            // Closing stdin signals end of input; the engine reads the request to end-of-stream,
+            // so without the close it would wait forever and the call would only end at the
+            // deadline.
+            await process.StandardInput.WriteAsync(stdinPayload.AsMemory(), ct).ConfigureAwait(false);
+            process.StandardInput.Close();
+
+            // Both streams are drained concurrently before waiting for exit; if either pipe buffer
+            // filled unread, the engine would block on write and never exit.
+            stdoutTask = process.StandardOutput.ReadToEndAsync(ct);
+            stderrTask = process.StandardError.ReadToEndAsync(ct);
+
+            // Linked to the caller's token, so either caller cancellation or the 20-second
+            // deadline ends the wait, and both are reported as ENGINE_TIMEOUT.
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(TimeSpan.FromSeconds(20));
+            try
+            {
+                await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                // The tree is killed so any child processes holding the pipes are also stopped;
+                // the read tasks are then awaited so their faults are observed and their outcome
+                // is ignored.
+                try { process.Kill(entireProcessTree: true); } catch { }
+                try { await Task.WhenAll(stdoutTask, stderrTask).ConfigureAwait(false); } catch { }
+                await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                    correlation, sourceId, false,
+                    error: "ENGINE_TIMEOUT",
+                    errorMessage: "list-files engine exceeded 20s deadline",
+                    entries: null, ct: ct).ConfigureAwait(false);
+                return;
+            }
+
+            var stdout   = await stdoutTask.ConfigureAwait(false);
+            var stderrTx = await stderrTask.ConfigureAwait(false);
+
+            // On failure the code defaults to ENGINE_NON_ZERO with trimmed stderr, then is
+            // overridden by the engine's stdout error object when one parses; a missing or null
+            // "message" keeps the stderr text.
+            if (process.ExitCode != 0)
+            {
+                var errCode = "ENGINE_NON_ZERO";
+                var errMsg  = stderrTx.Trim();
+                // Engine emits a clean `{error, message}` on stdout when its own
+                // validation rejects input — prefer that over raw stderr.
+                try
+                {
+                    using var errDoc = JsonDocument.Parse(stdout);
+                    if (errDoc.RootElement.ValueKind == JsonValueKind.Object &&
+                        errDoc.RootElement.TryGetProperty("error", out var e))
+                    {
+                        errCode = e.GetString() ?? errCode;
+                        if (errDoc.RootElement.TryGetProperty("message", out var m))
+                            errMsg = m.GetString() ?? errMsg;
+                    }
+                }
+                catch { }
+                _log.Error($"[NATS] list-files engine exit={process.ExitCode} code={errCode} msg={errMsg}");
+                await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                    correlation, sourceId, false, errCode, errMsg, entries: null, ct: ct).ConfigureAwait(false);
+                return;
+            }
+
+            var entriesList = ParseListFilesEntries(stdout);
+            // Success sends empty strings, not nulls, for the error code and message.
+            await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                correlation, sourceId, true, "", "", entriesList, ct: ct).ConfigureAwait(false);
+            _log.Agent($"[NATS] list-files ok correlation={correlation} entries={entriesList.Count}");
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[NATS] OnBackupListFiles exception: {ex.Message}");
+            // Publishing can fail too, for example if ct is already cancelled; that failure is
+            // swallowed so the method never throws to its caller.
+            try
+            {
+                await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
+                    correlation, sourceId, false,
+                    error: "LIST_FILES_EXCEPTION",
+                    errorMessage: ex.Message,
+                    entries: null, ct: ct).ConfigureAwait(false);
+            }
+            catch { }
+        }
+        finally
+        {
+            // Disposal runs on every path, including the early returns after the process was
+            // created.
+            try { process?.Dispose(); } catch { }
+        }
+    }
+}
