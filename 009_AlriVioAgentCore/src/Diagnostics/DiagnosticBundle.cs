@@ -58,7 +58,7 @@ public sealed class DiagnosticBundle
 
         _platform.Logger.Info("diagnostics", "section: services");
         await TryWriteJsonAsync(zip, "services.json", innerCt =>
-            _platform.ServicesCollector.ListAsync(ServiceStateFilter.Both, innerCt),
+            _platform.ServicesCollector.ListAsync(ServiceStateFilter.RunningOrFailed, innerCt),
             perSection, ct).ConfigureAwait(false);
 
         _platform.Logger.Info("diagnostics", "section: patches (may take up to 45s on first run)");

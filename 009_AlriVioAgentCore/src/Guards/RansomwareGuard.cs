@@ -63,8 +63,8 @@ public sealed class RansomwareGuard : IAsyncDisposable
         _logger.Info("guard", $"deployed {_canaries.Paths.Count} canaries across {_settings.MonitoredRoots.Count} roots");
 
         var options = new FimOptions(
-            ReadContentHashes: true,
-            ContentHashExtensions: null,
+            IncludeSubdirectories: true,
+            ExtensionFilter: [],
             CoalesceWindow: _settings.FimCoalesceWindow);
 
         _fim = _platform.FileIntegrityMonitorFactory.Create(_settings.MonitoredRoots, options);

@@ -441,8 +441,8 @@ public sealed class HeartbeatManager : IAsyncDisposable
         var pending = new List<PatchEntry>(scan.Available.Count);
         foreach (var p in scan.Available)
         {
-            // The critical count includes High as well as Critical severity.
-            if (p.Severity is PatchSeverity.High or PatchSeverity.Critical) critical++;
+            // The critical count includes Important as well as Critical severity.
+            if (p.Severity is PatchSeverity.Important or PatchSeverity.Critical) critical++;
             pending.Add(new PatchEntry
             {
                 Id = p.Id,
