@@ -9,6 +9,9 @@ public static class ManifestUrl
     /// <summary>Path the cloud serves the per-OS manifest on for Windows.</summary>
     public const string WindowsManifestPath = "/remote/agent/manifest/windows";
 
+    /// <summary>File under <c>%ProgramData%\AlriVio\state\</c> holding the control-plane base URL.</summary>
+    public const string StateFileName = "control-plane-url.txt";
+
     /// <summary>
     /// Structural validation for an update-manifest URL: must parse as an
     /// absolute http(s) URI with a non-empty host.

@@ -47,13 +47,13 @@ public sealed class UpdateOrchestrator
         var startedAt = DateTime.UtcNow;
         _state.InsertRun(new UpdateRun(
             Id: runId,
-            ToVersion: manifest.Version,
+            TargetVersion: manifest.Version,
             FromVersion: fromVersion,
-            AssetSha256: manifest.InstallerSha256,
-            StartedAt: startedAt,
-            FinishedAt: null,
+            SourceManifestSha256: manifest.InstallerSha256,
+            StartedAtUtc: startedAt,
+            FinishedAtUtc: null,
             Outcome: UpdateOutcome.Pending,
-            Reason: null));
+            RollbackReason: null));
 
         string? installerPath = null;
         var versionsDir = Path.Combine(_installRoot, "versions");
@@ -70,11 +70,11 @@ public sealed class UpdateOrchestrator
             installerPath = Path.Combine(versionsDir, $"installer-{manifest.Version}.exe");
             await _cdn.DownloadAsync(
                 url: manifest.InstallerUrl,
-                toPath: installerPath,
-                expectSize: manifest.InstallerSize,
-                expectSha256: manifest.InstallerSha256,
-                onProgress: null,
-                ct: ct);
+                destinationPath: installerPath,
+                expectedSize: manifest.InstallerSize,
+                expectedSha256: manifest.InstallerSha256,
+                progressPercent: null,
+                cancellationToken: ct);
 
             // ── 1b. Authenticode verification (Decision #12) ───────────────────
             var cert = CdnClient.VerifyAuthenticode(installerPath);
@@ -106,7 +106,7 @@ public sealed class UpdateOrchestrator
                 if (!installer.WaitForExit(120_000))
                 {
                     try { installer.Kill(entireProcessTree: true); } catch { /* */ }
-                    throw new TimeoutException("Installer did not finish within 120s");
+                    throw new System.TimeoutException("Installer did not finish within 120s");
                 }
                 if (installer.ExitCode != 0)
                     throw new InvalidOperationException($"Installer exited non-zero: {installer.ExitCode}");
@@ -147,7 +147,7 @@ public sealed class UpdateOrchestrator
                     DurationSeconds: manifest.Probation.DurationSeconds,
                     MaxCrashes:      manifest.Probation.MaxCrashes,
                     MaxCrashWindowSeconds: manifest.Probation.MaxCrashWindowSeconds,
-                    ServiceName: "AlriVioAgent");
+                    MainServiceName: "AlriVioAgent");
 
             // Cancellation during probation propagates to the outer catch. The run is then
             // recorded as Failed, not RolledBack, and no rollback is attempted.
@@ -159,7 +159,7 @@ public sealed class UpdateOrchestrator
 
             if (probOutcome == HealthMonitor.ProbationOutcome.Healthy)
             {
-                _state.UpdateOutcome(runId, UpdateOutcome.Succeeded, DateTime.UtcNow, reason: null);
+                _state.UpdateOutcome(runId, UpdateOutcome.Succeeded, DateTime.UtcNow, rollbackReason: null);
                 FileLogger.Info($"UpdateOrchestrator: SUCCESS — agent now on {manifest.Version}");
                 return new RunResult(UpdateOutcome.Succeeded, null);
             }

@@ -94,8 +94,8 @@ public sealed class UpdaterService : BackgroundService
             // when the exit was unexpected.
             try { await finished; } catch { /* surfaced below via stoppingToken */ }
 
-            var why = LoopSupervisor.ClassifyExit(stopRequested: stoppingToken.IsCancellationRequested);
-            if (why is LoopSupervisor.ExitReason.ShutdownRequested)
+            var why = LoopSupervisor.ClassifyExit(stoppingTokenCancelled: stoppingToken.IsCancellationRequested);
+            if (why is LoopExitKind.NormalShutdown)
             {
                 FileLogger.Info("Updater service stopping (service stop / host shutdown requested)");
                 return;
@@ -145,7 +145,7 @@ public sealed class UpdaterService : BackgroundService
                 "(state/trust-staging-keys present) — accepting staging-signed manifests. " +
                 "This must NOT be set on production hosts.");
         }
-        var poller = new ManifestPoller(trustStagingKeys: trustStaging);
+        var poller = new ManifestPoller(allowStagingKeys: trustStaging);
         var manifestUrl = ResolveManifestUrl();
         // With no usable URL the loop waits until stop instead of returning. Returning would trip
         // the unexpected-exit restart in ExecuteAsync.

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using AlriVio.Agent.Updater.Db;
 
 // Server-side dispatcher: takes a parsed IpcRequest from a desktop client and
 // produces an IpcResponse.

@@ -15,6 +15,9 @@ namespace AlriVio.Agent.Updater.Service.Ipc;
 /// </summary>
 public sealed class NamedPipeServer : IDisposable
 {
+    /// <summary>Name of the updater's IPC pipe, as clients connect to it.</summary>
+    public const string PipeName = Config.UpdaterConfig.PipeName;
+
     private readonly string _pipeName;
     private readonly IpcOpDispatcher _dispatcher;
     private bool _disposed;
