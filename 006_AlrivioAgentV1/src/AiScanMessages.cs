@@ -147,7 +147,7 @@ namespace Alrivio.Agent.V1 {
     [DebuggerNonUserCode]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void IBufferMessage.InternalWriteTo(ref WriteContext output) {
-      // Proto3 scalars are written only when they differ from their default, so Unknown severity,
+      // Proto3 scalars are written only when they differ from their default, so Unspecified severity,
       // empty strings and an empty list take no bytes and read back as the same defaults.
       if (Severity != 0) {
         output.WriteRawTag(8);
@@ -191,7 +191,7 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public void MergeFrom(ScanCard other) {
       if (other == null) return;
-      // Merging copies only non-default scalars, so a source with Unknown severity or an empty
+      // Merging copies only non-default scalars, so a source with Unspecified severity or an empty
       // string cannot clear a value already here.
       if (other.Severity != 0) Severity = other.Severity;
       if (other.RuleText.Length != 0) RuleText = other.RuleText;
@@ -279,12 +279,12 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static class Types {
       /// <summary>
-      /// Unknown = 0 is the proto3 default and is what a card reports when no severity was sent; an
+      /// Unspecified = 0 is the proto3 default and is what a card reports when no severity was sent; an
       /// unrecognised number read from the wire is cast through unchanged rather than mapped to
-      /// Unknown.
+      /// Unspecified.
       /// </summary>
       public enum Severity {
-        [global::Google.Protobuf.Reflection.OriginalNameAttribute("UNKNOWN")] Unknown = 0,
+        [global::Google.Protobuf.Reflection.OriginalNameAttribute("SEVERITY_UNSPECIFIED")] Unspecified = 0,
         [global::Google.Protobuf.Reflection.OriginalNameAttribute("GREEN")] Green = 1,
         [global::Google.Protobuf.Reflection.OriginalNameAttribute("YELLOW")] Yellow = 2,
         [global::Google.Protobuf.Reflection.OriginalNameAttribute("RED")] Red = 3,
