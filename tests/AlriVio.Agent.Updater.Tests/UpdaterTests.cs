@@ -40,7 +40,18 @@ public class UpdaterTests
         return key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
     }
 
+    // On Unix the pipe is a socket listener that the server drops and re-creates between
+    // connections, so a connection queued on the dropped one is reset before it is served: retry.
     private static async Task<JsonElement> AskAsync(string pipe, string line)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { return await AskOnceAsync(pipe, line); }
+            catch (IOException) when (attempt < 5) { await Task.Delay(50); }
+        }
+    }
+
+    private static async Task<JsonElement> AskOnceAsync(string pipe, string line)
     {
         using var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
         await client.ConnectAsync(5000);
