@@ -93,9 +93,11 @@ public sealed class AlertEvaluator
         {
             // The comparison is inverted to reuse the "value >= threshold" rule: with threshold
             // 20, charge 15 gives 85 >= 80 and counts as alerted, while charge 25 gives 75 and
-            // does not.
+            // does not. A fired alert then reports the real charge and threshold.
+            var count = alerts.Count;
             EvaluateThreshold("BATTERY_LOW", 100 - battery.ChargePct, 100 - _thresholds.BatteryHealthPercent, 0, now, alerts,
                 $"Battery at {battery.ChargePct:F0}% (threshold: {_thresholds.BatteryHealthPercent}%)");
+            if (alerts.Count > count) { alerts[^1].Value = battery.ChargePct; alerts[^1].Threshold = _thresholds.BatteryHealthPercent; }
         }
 
         // --- Security state (evaluated at lower frequency via full payload) ---
@@ -277,27 +279,27 @@ public sealed class AlertEvaluator
 public sealed class AlertThresholds
 {
     [System.Text.Json.Serialization.JsonPropertyName("cpu_percent")]
-    public int CpuPercent { get; set; }
+    public int CpuPercent { get; set; } = 90;
 
     [System.Text.Json.Serialization.JsonPropertyName("ram_percent")]
-    public int RamPercent { get; set; }
+    public int RamPercent { get; set; } = 85;
 
     [System.Text.Json.Serialization.JsonPropertyName("disk_percent")]
-    public int DiskPercent { get; set; }
+    public int DiskPercent { get; set; } = 90;
 
     [System.Text.Json.Serialization.JsonPropertyName("temp_celsius")]
-    public int TempCelsius { get; set; }
+    public int TempCelsius { get; set; } = 85;
 
     /// <summary>Alert when battery charge falls BELOW this value.</summary>
     [System.Text.Json.Serialization.JsonPropertyName("battery_health_percent")]
-    public int BatteryHealthPercent { get; set; }
+    public int BatteryHealthPercent { get; set; } = 20;
 
     /// <summary>
     /// For CPU/RAM: metric must be sustained above threshold for this many seconds
     /// before the alert fires. Prevents alert flaps on temporary spikes.
     /// </summary>
     [System.Text.Json.Serialization.JsonPropertyName("sustained_seconds")]
-    public int SustainedSeconds { get; set; }
+    public int SustainedSeconds { get; set; } = 900;
 
     /// <summary>Default thresholds.</summary>
     public static AlertThresholds Defaults => new()

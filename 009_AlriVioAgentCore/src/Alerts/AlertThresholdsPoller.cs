@@ -118,8 +118,8 @@ public sealed class AlertThresholdsPoller : IAsyncDisposable
             }
 
             var thresholds = await res.Content.ReadFromJsonAsync<AlertThresholds>(ct).ConfigureAwait(false);
-            // A parsed body replaces all six values at once; fields missing from the JSON become
-            // 0, which turns those checks off in the evaluator.
+            // A parsed body replaces all six values at once; fields missing from the JSON keep
+            // their defaults, and an explicit 0 turns that check off in the evaluator.
             if (thresholds is not null) _evaluator.SetThresholds(thresholds);
         }
         catch (OperationCanceledException) { throw; }

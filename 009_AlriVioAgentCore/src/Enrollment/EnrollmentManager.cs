@@ -87,9 +87,10 @@ public sealed class EnrollmentManager
         var response = await _api.ConsumeEnrollmentCodeAsync(request, ct).ConfigureAwait(false);
 
         AgentIdentity identity;
-        // APPROVED without both a token and an agent ID does not match here. It falls through and
-        // is thrown as a rejection.
-        if (string.Equals(response.Status, "APPROVED", StringComparison.OrdinalIgnoreCase) && response.AccessToken is not null && response.AgentId is not null)
+        // ENROLLED (or APPROVED) without both a token and an agent ID does not match here. It
+        // falls through and is thrown as a rejection.
+        if ((string.Equals(response.Status, "ENROLLED", StringComparison.OrdinalIgnoreCase) || string.Equals(response.Status, "APPROVED", StringComparison.OrdinalIgnoreCase))
+            && response.AccessToken is not null && response.AgentId is not null)
         {
             // A missing credential ID or expiry is stored as an empty string, not null.
             identity = BuildIdentity(response.AgentId, response.CredentialId ?? "", response.AccessToken, response.AccessTokenExpiresAt ?? "", controlPlaneUrl);
