@@ -1,6 +1,6 @@
 using AlriVio.Agent.Core.Models;
 using AlriVio.Agent.Common.Security;
-using Logger = AlriVio.Agent.Common.Logging.Logger;
+using Logger = AlriVio.Agent.Common.Logger;
 
 namespace AlriVio.Agent.Common;
 

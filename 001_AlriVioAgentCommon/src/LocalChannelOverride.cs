@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Logger = AlriVio.Agent.Common.Logging.Logger;
+using Logger = AlriVio.Agent.Common.Logger;
 
 namespace AlriVio.Agent.Common;
 

@@ -142,7 +142,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             {
                 await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
                     correlation, sourceId, false,
-                    error: "ENGINE_NOT_FOUND",
+                    errorCode: "ENGINE_NOT_FOUND",
                     errorMessage: engine,
                     entries: null, ct: ct).ConfigureAwait(false);
                 return;
@@ -166,7 +166,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             {
                 await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
                     correlation, sourceId, false,
-                    error: "ENGINE_LAUNCH_FAILED",
+                    errorCode: "ENGINE_LAUNCH_FAILED",
                     errorMessage: "Process.Start returned false",
                     entries: null, ct: ct).ConfigureAwait(false);
                 return;
@@ -211,7 +211,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 try { await Task.WhenAll(stdoutTask, stderrTask).ConfigureAwait(false); } catch { }
                 await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
                     correlation, sourceId, false,
-                    error: "ENGINE_TIMEOUT",
+                    errorCode: "ENGINE_TIMEOUT",
                     errorMessage: "list-files engine exceeded 20s deadline",
                     entries: null, ct: ct).ConfigureAwait(false);
                 return;
@@ -262,7 +262,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             {
                 await Common.Managers.NatsEventPublisher.PublishBackupFileListResultAsync(
                     correlation, sourceId, false,
-                    error: "LIST_FILES_EXCEPTION",
+                    errorCode: "LIST_FILES_EXCEPTION",
                     errorMessage: ex.Message,
                     entries: null, ct: ct).ConfigureAwait(false);
             }

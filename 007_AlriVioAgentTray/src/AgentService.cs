@@ -95,28 +95,28 @@ public class AgentService
         if (_identity == null) return;
 
         // Initial heartbeat
-        await _heartbeat.SendHeartbeat(_identity, _agentVersion, HeartbeatLevel.L0);
+        await _heartbeat.SendHeartbeat(_identity, _agentVersion, HeartbeatLevel.Light);
 
-        // The full L3 report runs without being awaited, so the main loop starts without waiting
+        // The full Inventory report runs without being awaited, so the main loop starts without waiting
         // for it.
-        _ = Task.Run(() => _heartbeat.SendHeartbeat(_identity, _agentVersion, HeartbeatLevel.L3), ct);
+        _ = Task.Run(() => _heartbeat.SendHeartbeat(_identity, _agentVersion, HeartbeatLevel.Inventory), ct);
 
         // Main loop
         await Task.Delay(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);
-        // beatCount counts from 1, so the first L1 is sent on beat 10, not immediately.
+        // beatCount counts from 1, so the first Full is sent on beat 10, not immediately.
         int beatCount = 0;
         while (!ct.IsCancellationRequested)
         {
             beatCount++;
             HeartbeatLevel level;
-            // Beats are 30 s apart, so L3 comes every 120th beat (60 min), L1 every 10th (5 min)
-            // and L0 otherwise. 120 is tested first because it is also a multiple of 10. L2 lands
-            // on beats 57, 117, 177…, which are never multiples of 10, so L2 never displaces L1 or
-            // L3.
-            if (beatCount % 120 == 0) level = HeartbeatLevel.L3;
-            else if (beatCount % 60 == 57) level = HeartbeatLevel.L2;
-            else if (beatCount % 10 == 0) level = HeartbeatLevel.L1;
-            else level = HeartbeatLevel.L0;
+            // Beats are 30 s apart, so Inventory comes every 120th beat (60 min), Full every 10th
+            // (5 min) and Light otherwise. 120 is tested first because it is also a multiple of 10.
+            // Extended lands on beats 57, 117, 177…, which are never multiples of 10, so Extended
+            // never displaces Full or Inventory.
+            if (beatCount % 120 == 0) level = HeartbeatLevel.Inventory;
+            else if (beatCount % 60 == 57) level = HeartbeatLevel.Extended;
+            else if (beatCount % 10 == 0) level = HeartbeatLevel.Full;
+            else level = HeartbeatLevel.Light;
 
             await _heartbeat.SendHeartbeat(_identity, _agentVersion, level);
             await Task.Delay(TimeSpan.FromSeconds(30), ct).ConfigureAwait(false);

@@ -28,7 +28,8 @@ public sealed class PipeServer : IDisposable
         _ = AcceptLoop(_cts.Token);
     }
 
-    public void Dispose()
+    /// <summary>Ends the accept loop and drops every connected client.</summary>
+    public void Stop()
     {
         _cts.Cancel();
         lock (_clientsLock)
@@ -36,6 +37,11 @@ public sealed class PipeServer : IDisposable
             foreach (var c in _clients) c.Dispose();
             _clients.Clear();
         }
+    }
+
+    public void Dispose()
+    {
+        Stop();
         _cts.Dispose();
     }
 
@@ -181,6 +187,10 @@ public sealed class PipeServer : IDisposable
     /// </summary>
     private static NamedPipeServerStream CreatePipeStream()
     {
+        // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket without one.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("AlriVioAgent", PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var sec = new PipeSecurity();
         sec.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),

@@ -204,7 +204,7 @@ public sealed class BackupListFilesHandler : ICommandHandler
                 cmd.CorrelationId, cmd.SourceJobId, ok: false,
                 errorCode: "AGENT_NOT_BOUND",
                 errorMessage: "Agent has no backup callback registered",
-                files: null, ct);
+                entries: null, ct);
             // Ok is returned even though the listing failed, because the failure travels to the
             // panel in the published result rather than in the outcome.
             return HandlerOutcome.Ok();
@@ -225,7 +225,7 @@ public sealed class BackupListFilesHandler : ICommandHandler
             {
                 await NatsEventPublisher.PublishBackupFileListResultAsync(
                     cmd.CorrelationId, cmd.SourceJobId, ok: false,
-                    errorCode: "LIST_FILES_EXCEPTION", errorMessage: ex.Message, files: null, ct);
+                    errorCode: "LIST_FILES_EXCEPTION", errorMessage: ex.Message, entries: null, ct);
             }
             catch { /* best effort */ }
             // Ok here as well, for the same reason: the error was already reported by the

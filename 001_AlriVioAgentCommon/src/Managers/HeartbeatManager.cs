@@ -1,5 +1,6 @@
 using System.Text.Json;
 using AlriVio.Agent.Common.Collectors;
+using AlriVio.Agent.Core.Models;
 
 namespace AlriVio.Agent.Common.Managers;
 

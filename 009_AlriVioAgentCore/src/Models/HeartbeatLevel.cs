@@ -18,10 +18,19 @@ public enum HeartbeatLevel
     Light,
 
     /// <summary>
+    /// The lowest level above Light: a <c>level &gt;= Normal</c> check selects every level that
+    /// carries more than the light tick.
+    /// </summary>
+    Normal,
+
+    /// <summary>
     /// Baseline operational payload: light + security snapshot +
     /// battery + disk SMART + fingerprint.
     /// </summary>
     Full,
+
+    /// <summary>The 30-minute tier: system info and disk health.</summary>
+    Extended,
 
     /// <summary>
     /// Full plus the OS version/patch/boot-time/uptime and
@@ -29,4 +38,10 @@ public enum HeartbeatLevel
     /// change, or the 24 h schedule.
     /// </summary>
     Inventory,
+
+    /// <summary>The once-a-day tier: software, security and system info.</summary>
+    Daily,
+
+    /// <summary>The daily beat that also runs the patch scan: the same level as Daily.</summary>
+    PatchScan = Daily,
 }
