@@ -106,7 +106,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 _pipe.Send(client, IpcMessage.Create("SUPPORT_TICKETS_SYNC", new
                 {
                     tickets = cachedSupport.Tickets,
-                    total_active = cachedSupport.TotalActive
+                    totalActive = cachedSupport.TotalActive
                 }));
             }
 
@@ -226,7 +226,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
             case "REQUEST_SUPPORT":
                 var supportData = msg.GetPayload<Dictionary<string, string>>();
-                var problemMessage = supportData?.GetValueOrDefault("message") ?? "";
+                var problemMessage = supportData?.GetValueOrDefault("description") ?? "";
                 var impact = supportData?.GetValueOrDefault("impact") ?? "medium";
                 var urgency = supportData?.GetValueOrDefault("urgency") ?? "medium";
                 HandleSupportRequest(problemMessage, impact, urgency);
