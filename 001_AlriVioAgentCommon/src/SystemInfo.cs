@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using NetworkInfo = AlriVio.Agent.Core.Models.NetworkAdapterPayload;
 
 namespace AlriVio.Agent.Common;
 

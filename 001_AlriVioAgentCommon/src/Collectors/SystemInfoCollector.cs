@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using NetworkInfo = AlriVio.Agent.Core.Models.NetworkAdapterPayload;
 
 namespace AlriVio.Agent.Common.Collectors;
 

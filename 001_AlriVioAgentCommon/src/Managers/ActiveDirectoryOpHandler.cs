@@ -248,8 +248,8 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
 
             return HandlerOutcome.OkWithResult(
                 JsonSerializer.Serialize(new AdObjectDetailDto(
-                    DistinguishedName: GetStringProp(entry, "distinguishedName"),
-                    SamAccountName: GetStringProp(entry, "sAMAccountName"),
+                    Dn: GetStringProp(entry, "distinguishedName"),
+                    Sam: GetStringProp(entry, "sAMAccountName"),
                     Name: GetStringProp(entry, "name") ?? GetStringProp(entry, "cn"),
                     DisplayName: GetStringProp(entry, "displayName"),
                     Type: type,
@@ -259,10 +259,10 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
                     MustChangePassword: flags.MustChangePassword,
                     LastLogon: lastLogon,
                     Email: GetStringProp(entry, "mail"),
-                    ParentOu: GetParentOu(GetStringProp(entry, "distinguishedName")),
+                    Ou: GetParentOu(GetStringProp(entry, "distinguishedName")),
                     Description: GetStringProp(entry, "description"),
-                    Created: whenCreated,
-                    BadPasswordCount: badCount,
+                    WhenCreated: whenCreated,
+                    BadPwdCount: badCount,
                     MemberOf: memberOf.Length > 0 ? memberOf : null),
                 JsonOpts));
         }
@@ -806,8 +806,8 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
         string dn = S("distinguishedName");
 
         return new AdObjectDto(
-            DistinguishedName: dn,
-            SamAccountName: S("sAMAccountName"),
+            Dn: dn,
+            Sam: S("sAMAccountName"),
             Name: S("name").Length > 0 ? S("name") : S("cn"),
             DisplayName: S("displayName"),
             Type: type,
@@ -815,7 +815,7 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
             Locked: lockout > 0 ? true : null,
             LastLogon: lastLogon,
             Email: S("mail").Length > 0 ? S("mail") : null,
-            ParentOu: GetParentOu(dn),
+            Ou: GetParentOu(dn),
             Description: S("description").Length > 0 ? S("description") : null);
     }
 
@@ -833,8 +833,8 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
 
         return new AdGroupMemberDto(
             Dn: dn,
-            SamAccountName: null,
-            DisplayName: displayName.Length > 0 ? displayName : null,
+            Sam: null,
+            Name: displayName.Length > 0 ? displayName : null,
             Type: null);
     }
 

@@ -238,11 +238,11 @@ public sealed class LocalUsersOpHandler : ICommandHandler
             var flags = (int)(entry.Properties["UserFlags"].Value ?? 0);
             if (enable)
             {
-                flags &= ~LocalUsersOps.UF_ACCOUNTDISABLE;
+                flags &= ~LocalUsersOps.ADS_UF_ACCOUNTDISABLE;
             }
             else
             {
-                flags |= LocalUsersOps.UF_ACCOUNTDISABLE;
+                flags |= LocalUsersOps.ADS_UF_ACCOUNTDISABLE;
             }
             entry.Properties["UserFlags"].Value = flags;
             entry.CommitChanges();

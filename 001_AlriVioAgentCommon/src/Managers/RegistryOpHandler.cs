@@ -130,7 +130,7 @@ public sealed class RegistryOpHandler : ICommandHandler
         // A key with no default value still yields an empty REG_SZ row, so the first entry is
         // always the default row.
         if (defaultVal is null)
-            values.Add(new RegistryValueDto(string.Empty, "REG_SZ", string.Empty, IsDefault: true)); // key has no default value set
+            values.Add(new RegistryValueDto(string.Empty, "REG_SZ", string.Empty, notSet: true)); // key has no default value set
         else
         {
             var defaultKind = key.GetValueKind(string.Empty);
