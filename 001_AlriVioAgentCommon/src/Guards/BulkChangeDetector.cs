@@ -321,7 +321,7 @@ public sealed class BulkChangeDetector : IDisposable
         if (IsHighEntropyExtension(path)) return;
 
         // 4KB sample keeps entropy measurement cheap on the watcher callback path.
-        var entropy = ShannonEntropy.CalculateFromFile(path, maxBytesToRead: 4096);
+        var entropy = ShannonEntropy.CalculateFromFile(path, sampleSize: 4096);
 
         // The threshold is in bits per byte, with 8 as the maximum, so only content close to
         // random passes; at exactly 7.5 nothing is recorded.

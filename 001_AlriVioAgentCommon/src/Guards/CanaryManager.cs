@@ -471,7 +471,7 @@ public sealed class CanaryManager : IDisposable
         var w = EtwMonitor?.TryGetRecentWriter(filePath, TimeSpan.FromSeconds(10));
         if (w.HasValue)
         {
-            var procName = w.Value.Path != null ? Path.GetFileName(w.Value.Path) : null;
+            var procName = w.Value.ProcPath != null ? Path.GetFileName(w.Value.ProcPath) : null;
             EmitEventWithPid(eventType, filePath, baseScore, w.Value.Pid, procName, w.Value.Signed, metadata);
             return;
         }
@@ -607,14 +607,14 @@ public sealed class CanaryManager : IDisposable
 
         if (w.HasValue)
         {
-            var procName = w.Value.Path != null ? Path.GetFileName(w.Value.Path) : null;
+            var procName = w.Value.ProcPath != null ? Path.GetFileName(w.Value.ProcPath) : null;
             // A positive fourth element of the writer record is passed to the classifier as
             // wasCreator.
             var wasCreator = w.Value.Item4 > 0;
-            var cls = Guards.CanaryDiscriminator.Classify(procName, w.Value.Path, w.Value.Signed, wasCreator, null);
+            var cls = Guards.CanaryDiscriminator.Classify(procName, w.Value.ProcPath, w.Value.Signed, wasCreator, null);
             // Only the UserOwned class is reported without a PID and at score 0. Every other class
             // keeps the caller's event type and score.
-            if (cls == Guards.CanaryTag.UserOwned)
+            if (cls == CanaryVerdict.User)
             {
                 // Keep this PID-less and never remap the original event type.
                 EmitEvent("canary_user_touched", filePath, 0, new() { ["process"] = procName ?? "?" });

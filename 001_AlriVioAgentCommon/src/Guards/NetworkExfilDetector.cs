@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using AlriVio.Agent.Common.NetworkExfil;
 
 namespace AlriVio.Agent.Common.Guards;
 

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using AlriVio.Agent.Common.NetworkExfil;
 using AlriVio.Agent.Core.Models;
 
 namespace AlriVio.Agent.Common.Guards;
@@ -182,7 +183,7 @@ public sealed class RansomwareGuard : IDisposable
         // Agentless canaries are seeded from the ETW monitor rather than the filesystem.
         _canaryManager.EtwMonitor = _etwMonitor;
         // Corroboration probe: an absent canary is only confirmed when bulk/VSS telemetry is recent.
-        _canaryManager.CorroborationProbe = () => _scoringEngine.HasRecentBulkOrVss(withinSeconds: 15);
+        _canaryManager.CorroborationProbe = () => _scoringEngine.HasRecentBulkOrVss(seconds: 15);
         // A failed migration is logged but does not block Deploy.
         try { _canaryManager.MigrateLegacy(); } catch (Exception ex) { Log.Error($"RansomwareGuard: legacy migrate error: {ex.Message}"); }
         _canaryManager.Deploy();
