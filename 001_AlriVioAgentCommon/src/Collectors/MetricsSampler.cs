@@ -52,20 +52,30 @@ public sealed class MetricsSampler : IDisposable
         agg.MemoryUsedBytes = s[^1].MemUsed;
         agg.DiskWorstPct = s.Max(x => x.DiskWorst);
 
-        agg.DiskReadAvg = (long)s.Average(x => x.Disks.Values.Sum(d => d.Read));
-        agg.DiskReadMax = s.Max(x => x.Disks.Values.Sum(d => d.Read));
-        agg.DiskWriteAvg = (long)s.Average(x => x.Disks.Values.Sum(d => d.Write));
-        agg.DiskWriteMax = s.Max(x => x.Disks.Values.Sum(d => d.Write));
+        // Totals cover the samples that have readings: WMI may be missing, and the first NIC
+        // sample has no previous counters to take a rate from.
+        var ds = s.Where(x => x.Disks.Count > 0).ToList();
+        if (ds.Count > 0)
+        {
+            agg.DiskReadAvg = (long)ds.Average(x => x.Disks.Values.Sum(d => d.Read));
+            agg.DiskReadMax = ds.Max(x => x.Disks.Values.Sum(d => d.Read));
+            agg.DiskWriteAvg = (long)ds.Average(x => x.Disks.Values.Sum(d => d.Write));
+            agg.DiskWriteMax = ds.Max(x => x.Disks.Values.Sum(d => d.Write));
+        }
         agg.DiskNamesIo = s.SelectMany(x => x.Disks.Keys).Distinct().ToList();
         agg.DiskReadAvgPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Read, avg: true);
         agg.DiskReadMaxPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Read, avg: false);
         agg.DiskWriteAvgPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Write, avg: true);
         agg.DiskWriteMaxPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Write, avg: false);
 
-        agg.NetSentAvg = (long)s.Average(x => x.Nics.Values.Sum(n => n.Sent));
-        agg.NetSentMax = s.Max(x => x.Nics.Values.Sum(n => n.Sent));
-        agg.NetRecvAvg = (long)s.Average(x => x.Nics.Values.Sum(n => n.Recv));
-        agg.NetRecvMax = s.Max(x => x.Nics.Values.Sum(n => n.Recv));
+        var ns = s.Where(x => x.Nics.Count > 0).ToList();
+        if (ns.Count > 0)
+        {
+            agg.NetSentAvg = (long)ns.Average(x => x.Nics.Values.Sum(n => n.Sent));
+            agg.NetSentMax = ns.Max(x => x.Nics.Values.Sum(n => n.Sent));
+            agg.NetRecvAvg = (long)ns.Average(x => x.Nics.Values.Sum(n => n.Recv));
+            agg.NetRecvMax = ns.Max(x => x.Nics.Values.Sum(n => n.Recv));
+        }
         agg.NicNames = s.SelectMany(x => x.Nics.Keys).Distinct().ToList();
         agg.NetSentAvgPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Sent, avg: true);
         agg.NetSentMaxPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Sent, avg: false);

@@ -45,7 +45,7 @@ public static class WindowsUpdateCollector
         {
             dynamic session = CreateCom("Microsoft.Update.Session");
             dynamic updates = session.CreateUpdateSearcher().Search(criteria).Updates;
-            dynamic? match = null;
+            dynamic match = null!;
             for (int i = 0; i < (int)updates.Count && match == null; i++)
             {
                 dynamic u = updates.Item(i);
