@@ -52,46 +52,36 @@ public sealed class MetricsSampler : IDisposable
         agg.MemoryUsedBytes = s[^1].MemUsed;
         agg.DiskWorstPct = s.Max(x => x.DiskWorst);
 
-        // Totals cover the samples that have readings: WMI may be missing, and the first NIC
-        // sample has no previous counters to take a rate from.
-        var ds = s.Where(x => x.Disks.Count > 0).ToList();
-        if (ds.Count > 0)
-        {
-            agg.DiskReadAvg = (long)ds.Average(x => x.Disks.Values.Sum(d => d.Read));
-            agg.DiskReadMax = ds.Max(x => x.Disks.Values.Sum(d => d.Read));
-            agg.DiskWriteAvg = (long)ds.Average(x => x.Disks.Values.Sum(d => d.Write));
-            agg.DiskWriteMax = ds.Max(x => x.Disks.Values.Sum(d => d.Write));
-        }
+        (agg.DiskReadAvg, agg.DiskReadMax) = Totals(s, x => x.Disks.Count, x => x.Disks.Values.Sum(d => d.Read));
+        (agg.DiskWriteAvg, agg.DiskWriteMax) = Totals(s, x => x.Disks.Count, x => x.Disks.Values.Sum(d => d.Write));
+        (agg.NetSentAvg, agg.NetSentMax) = Totals(s, x => x.Nics.Count, x => x.Nics.Values.Sum(n => n.Sent));
+        (agg.NetRecvAvg, agg.NetRecvMax) = Totals(s, x => x.Nics.Count, x => x.Nics.Values.Sum(n => n.Recv));
         agg.DiskNamesIo = s.SelectMany(x => x.Disks.Keys).Distinct().ToList();
-        agg.DiskReadAvgPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Read, avg: true);
-        agg.DiskReadMaxPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Read, avg: false);
-        agg.DiskWriteAvgPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Write, avg: true);
-        agg.DiskWriteMaxPerDisk = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Write, avg: false);
-
-        var ns = s.Where(x => x.Nics.Count > 0).ToList();
-        if (ns.Count > 0)
-        {
-            agg.NetSentAvg = (long)ns.Average(x => x.Nics.Values.Sum(n => n.Sent));
-            agg.NetSentMax = ns.Max(x => x.Nics.Values.Sum(n => n.Sent));
-            agg.NetRecvAvg = (long)ns.Average(x => x.Nics.Values.Sum(n => n.Recv));
-            agg.NetRecvMax = ns.Max(x => x.Nics.Values.Sum(n => n.Recv));
-        }
+        (agg.DiskReadAvgPerDisk, agg.DiskReadMaxPerDisk) = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Read);
+        (agg.DiskWriteAvgPerDisk, agg.DiskWriteMaxPerDisk) = PerKey(s, agg.DiskNamesIo, x => x.Disks, v => v.Write);
         agg.NicNames = s.SelectMany(x => x.Nics.Keys).Distinct().ToList();
-        agg.NetSentAvgPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Sent, avg: true);
-        agg.NetSentMaxPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Sent, avg: false);
-        agg.NetRecvAvgPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Recv, avg: true);
-        agg.NetRecvMaxPerNic = PerKey(s, agg.NicNames, x => x.Nics, v => v.Recv, avg: false);
+        (agg.NetSentAvgPerNic, agg.NetSentMaxPerNic) = PerKey(s, agg.NicNames, x => x.Nics, v => v.Sent);
+        (agg.NetRecvAvgPerNic, agg.NetRecvMaxPerNic) = PerKey(s, agg.NicNames, x => x.Nics, v => v.Recv);
         return agg;
     }
 
-    /// <summary>Average or maximum of one value per name, over the samples that have that name.</summary>
-    private static List<long> PerKey<T>(List<Sample> s, List<string> names, Func<Sample, Dictionary<string, T>> map,
-        Func<T, long> value, bool avg) =>
-        names.Select(n =>
-        {
-            var vals = s.Where(x => map(x).ContainsKey(n)).Select(x => value(map(x)[n])).ToList();
-            return avg ? (long)vals.Average() : vals.Max();
-        }).ToList();
+    /// <summary>
+    /// Average and maximum of a per-sample total over the samples that have readings: WMI may be
+    /// missing, and the first NIC sample has no previous counters to take a rate from.
+    /// </summary>
+    private static (long, long) Totals(List<Sample> s, Func<Sample, int> count, Func<Sample, long> total)
+    {
+        var vals = s.Where(x => count(x) > 0).Select(total).ToList();
+        return vals.Count == 0 ? (0, 0) : ((long)vals.Average(), vals.Max());
+    }
+
+    /// <summary>Average and maximum of one value per name, over the samples that have that name.</summary>
+    private static (List<long>, List<long>) PerKey<T>(List<Sample> s, List<string> names,
+        Func<Sample, Dictionary<string, T>> map, Func<T, long> value)
+    {
+        var vals = names.Select(n => s.Where(x => map(x).ContainsKey(n)).Select(x => value(map(x)[n])).ToList()).ToList();
+        return (vals.Select(v => (long)v.Average()).ToList(), vals.Select(v => v.Max()).ToList());
+    }
 
     private void TakeSample()
     {
