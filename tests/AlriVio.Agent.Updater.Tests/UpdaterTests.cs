@@ -1,7 +1,9 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Text;
+using System.Net.Sockets;
 using System.Text.Json;
+using AlriVio.Agent.Updater.Config;
 using AlriVio.Agent.Updater.Crypto;
 using AlriVio.Agent.Updater.Models;
 using AlriVio.Agent.Updater.Service;
@@ -145,6 +147,58 @@ public class UpdaterTests
 
         status = HttpStatusCode.NotFound;
         Assert.True((await poller.FetchAsync("http://127.0.0.1/remote/agent/manifest/windows", default)).ManifestAbsent);
+    }
+
+    [Fact]
+    public async Task TriggerPollNowMakesTheRunningUpdaterFetchAndRefuseAnUnpinnedManifest()
+    {
+        using var key = Key.Create(SignatureAlgorithm.Ed25519);
+        var m = Manifest("test-key");
+        Sign(m, key);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/v2/remote/agent/manifest/windows";
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url[..(url.LastIndexOf('/') + 1)]);
+        listener.Start();
+
+        Directory.CreateDirectory(UpdaterConfig.LogsDir);
+        var logStart = File.Exists(UpdaterConfig.LogFilePath) ? new FileInfo(UpdaterConfig.LogFilePath).Length : 0;
+        async Task<string> LogLineAsync(string part)
+        {
+            for (var i = 0; i < 100; i++, await Task.Delay(100))
+            {
+                using var f = new FileStream(UpdaterConfig.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                f.Seek(logStart, SeekOrigin.Begin);
+                var line = new StreamReader(f).ReadToEnd().Split('\n').FirstOrDefault(l => l.Contains(part));
+                if (line is not null) return line;
+            }
+            throw new TimeoutException(part);
+        }
+
+        Environment.SetEnvironmentVariable("ALRIVIO_UPDATER_MANIFEST_URL", url);
+        var service = new UpdaterService();
+        try
+        {
+            await service.StartAsync(default);
+            await LogLineAsync($"starting, url={url}");
+            // The first poll waits 60 s to settle; the trigger cuts that short.
+            var request = listener.GetContextAsync();
+            var trigger = await AskAsync(NamedPipeServer.PipeName, """{"op":"trigger-poll-now"}""");
+            Assert.True(trigger.GetProperty("data").GetProperty("hadCallback").GetBoolean());
+            var ctx = await request.WaitAsync(TimeSpan.FromSeconds(10));
+            await ctx.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(m));
+            ctx.Response.Close();
+
+            Assert.Contains("[WARN] ManifestPollLoop: poll error - signature invalid: unknown signingKeyId 'test-key'",
+                await LogLineAsync("poll error"));
+        }
+        finally
+        {
+            await service.StopAsync(default);
+            Environment.SetEnvironmentVariable("ALRIVIO_UPDATER_MANIFEST_URL", null);
+        }
     }
 
     private sealed class Responder(Func<HttpResponseMessage> answer) : HttpMessageHandler

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using AlriVio.Agent.Updater.Models;
@@ -101,8 +102,8 @@ public static class Ed25519Verifier
             ["channel"] = m.Channel,
             ["rolloutPct"] = m.RolloutPct,
             ["maxJitterSeconds"] = m.MaxJitterSeconds,
-            ["publishedAt"] = m.PublishedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
-            ["validUntil"] = m.ValidUntil.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["publishedAt"] = m.PublishedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
+            ["validUntil"] = m.ValidUntil.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             ["minDowngradeVersion"] = m.MinDowngradeVersion,
             ["installerUrl"] = m.InstallerUrl,
             ["installerSha256"] = m.InstallerSha256,

@@ -121,6 +121,8 @@ public sealed class HealthMonitor
             await Task.WhenAny(Task.Delay(2_000, internalCts.Token)).ConfigureAwait(false);
         }
 
+        // A service stop is no verdict: it reaches the orchestrator as cancellation (Failed, no rollback).
+        externalCt.ThrowIfCancellationRequested();
         FileLogger.Warn("HealthMonitor: probation window elapsed without healthy signal");
         return ProbationOutcome.NoSignal;
     }

@@ -34,8 +34,8 @@ public sealed class UpdaterService : BackgroundService
     // AutoReset.Set() before WaitOne() was being lost (Set+Reset both ran while we were in
     // FetchAsync; reset on the next WaitOne, which then fell through to the 30-min Task.Delay).
     // Now: SignalPollWakeup swaps in a fresh TaskCompletionSource on each signal and completes the
-    // prior one; ManifestPollLoopAsync snapshots the current TCS BEFORE Task.WhenAny so the wait
-    // sees a signal fired during the wait.
+    // prior one; ManifestPollLoopAsync snapshots the current TCS before each fetch (and before the
+    // idle and settle waits) so the next wait sees a signal fired since then.
     private TaskCompletionSource _pollWakeSignal = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>
@@ -119,7 +119,8 @@ public sealed class UpdaterService : BackgroundService
         catch (Exception ex)
         {
             FileLogger.Error($"Updater service crashed: {ex}");
-            throw;
+            // Same non-zero exit as a loop failure, so that SCM recovery restarts the service.
+            Environment.Exit(1);
         }
     }
 
@@ -146,22 +147,26 @@ public sealed class UpdaterService : BackgroundService
                 "This must NOT be set on production hosts.");
         }
         var poller = new ManifestPoller(allowStagingKeys: trustStaging);
+        // Snapshot of the wake signal: a trigger-poll-now from here on completes it, so the next
+        // wait (idle, settle or cadence) returns at once.
+        var sig = _pollWakeSignal.Task;
         var manifestUrl = ResolveManifestUrl();
         // With no usable URL the loop waits until stop instead of returning. Returning would trip
-        // the unexpected-exit restart in ExecuteAsync.
-        if (string.IsNullOrEmpty(manifestUrl))
+        // the unexpected-exit restart in ExecuteAsync. A trigger-poll-now re-reads the settings.
+        while (string.IsNullOrEmpty(manifestUrl))
         {
             FileLogger.Info("ManifestPollLoop: no valid manifest URL configured - " +
-                             "poll loop idle until reconfigured");
-            // Cancellation is swallowed so that a stop finishes this task normally.
-            try { await Task.Delay(Timeout.Infinite, ct); } catch (OperationCanceledException) { }
-            return;
+                             "poll loop idle until reconfigured (re-read on trigger-poll-now)");
+            // Cancellation ends this task normally.
+            try { await sig.WaitAsync(ct); } catch (OperationCanceledException) { return; }
+            manifestUrl = ResolveManifestUrl();
+            if (string.IsNullOrEmpty(manifestUrl)) sig = _pollWakeSignal.Task;
         }
         FileLogger.Info($"ManifestPollLoop: starting, url={manifestUrl}");
 
-        // Short settle delay before the first poll.
-        try { await Task.Delay(TimeSpan.FromSeconds(60), ct); }
-        catch (OperationCanceledException) { return; }
+        // Short settle delay before the first poll, cut short by a trigger.
+        await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(60), ct), sig);
+        if (ct.IsCancellationRequested) return;
 
         // B0 §9.3 — Authenticode + Sha256 verification happens at apply time.
         // Constructed per-poll-loop instance; reused across iterations.
@@ -201,6 +206,9 @@ public sealed class UpdaterService : BackgroundService
 
         while (!ct.IsCancellationRequested)
         {
+            // This poll answers every trigger so far; one that arrives during the fetch, jitter or
+            // apply completes the fresh snapshot and so cuts the wait below short.
+            sig = _pollWakeSignal.Task;
             try
             {
                 var result = await poller.FetchAsync(manifestUrl, ct);
@@ -294,15 +302,11 @@ public sealed class UpdaterService : BackgroundService
             var jitterSeconds = rng.Next(-ManifestPollJitterSeconds, ManifestPollJitterSeconds + 1);
             var pollPeriod = TimeSpan.FromSeconds(ManifestPollIntervalSeconds + jitterSeconds);
             FileLogger.Info($"ManifestPollLoop: next poll in {pollPeriod.TotalMinutes:F1} min (interruptible by Force Update)");
-            // Phase 2.h-2: snapshot the CURRENT TCS before WhenAny. Any SignalPollWakeup() call
-            // that fires DURING the wait completes THIS TCS → instant wake. SignalPollWakeup itself
-            // installs a FRESH TCS for the next iteration (Interlocked.Exchange).
+            // Phase 2.h-2: the TCS snapshot taken at the top of this iteration is awaited here.
+            // Any SignalPollWakeup() call since then completes it → instant wake. SignalPollWakeup
+            // itself installs a FRESH TCS for the next iteration (Interlocked.Exchange).
             try
             {
-                // The snapshot is taken before the delay starts. A signal that arrived earlier,
-                // during fetch or apply, has already completed an older TCS and does not wake this
-                // wait.
-                var sig = _pollWakeSignal.Task;
                 // Task.Delay(pollPeriod, ct) honors the service-stop CT.
                 var pollDelay = Task.Delay(pollPeriod, ct);
                 // Cancellation completes pollDelay as canceled, so awaiting WhenAny does not
