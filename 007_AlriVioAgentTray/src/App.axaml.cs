@@ -137,7 +137,7 @@ public class App : Avalonia.Application
                         }
                         break;
                     case IpcMessageTypes.GuardSuspend:
-                        if (msg.GetPayload<GuardSuspendPayload>() is { } payload)
+                        if (msg.GetPayload<GuardSuspendPayload>() is { } suspend)
                         {
                             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             {
@@ -145,15 +145,15 @@ public class App : Avalonia.Application
                                 // flagged processes can each have their own prompt.
                                 var win = new GuardSuspendWindow
                                 {
-                                    Pid = payload.Pid
+                                    Pid = suspend.Pid
                                 };
-                                win.ProcessName = payload.ProcessName ?? "";
-                                win.ProcessPath = payload.ProcessPath ?? "";
-                                win.Score = payload.Score;
-                                win.TimeoutSec = payload.TimeoutSec;
-                                win.QueuePosition = payload.QueuePosition ?? "";
-                                win.Breakdown = payload.Breakdown ?? "";
-                                win.AffectedFiles = payload.AffectedFiles ?? "";
+                                win.ProcessName = suspend.ProcessName ?? "";
+                                win.ProcessPath = suspend.ProcessPath ?? "";
+                                win.Score = suspend.Score;
+                                win.TimeoutSec = suspend.TimeoutSec;
+                                win.QueuePosition = suspend.QueuePosition ?? "";
+                                win.Breakdown = suspend.Breakdown ?? "";
+                                win.AffectedFiles = suspend.AffectedFiles ?? "";
                                 // The pid passed back to the service comes from the window's
                                 // callback, and the reply type picks resume or kill.
                                 win.OnDecision = (pid, resume) =>
@@ -194,13 +194,14 @@ public class App : Avalonia.Application
                         }
                         break;
                     case IpcMessageTypes.ConsentDismiss:
-                        // Every open ConsentWindow is closed because the dismiss message doesn't
-                        // name a session.
+                        // The dismiss names its session; only that prompt closes, since closing a
+                        // prompt without an answer reports a denial for its session.
+                        var dismissed = msg.GetPayload<Dictionary<string, string>>()?.GetValueOrDefault("sessionId");
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
                             // Close whichever consent window is still up so the dialog doesn't linger.
                             if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
-                                foreach (var w in d.Windows.OfType<ConsentWindow>().ToList())
+                                foreach (var w in d.Windows.OfType<ConsentWindow>().Where(w => dismissed is null || w.SessionId == dismissed).ToList())
                                     try { w.Close(); } catch { }
                         });
                         break;
@@ -284,12 +285,17 @@ public class App : Avalonia.Application
     {
         try
         {
-            // Any notify closes an existing overlay. Nothing in this method opens one, and the
-            // payload isn't read.
+            // Any notify closes an existing overlay; an active one opens a new one for its
+            // technician.
             if (_recordingOverlay != null)
             {
                 _recordingOverlay.Close();
                 _recordingOverlay = null;
+            }
+            if (payload.Active)
+            {
+                _recordingOverlay = new RecordingOverlayWindow(payload.TechnicianName);
+                _recordingOverlay.Show();
             }
         }
         catch (Exception ex)

@@ -179,7 +179,7 @@ public partial class ConnectionBadgeWindow : Window
         // Records how far below the window's top edge the pointer grabbed, in screen pixels, so
         // the same spot stays under the cursor while dragging. For example, pointer at 900 with
         // the window top at 870 gives 30; moving the pointer to 800 puts the top at 770.
-        _grabScreenOffsetY = PointToScreen(e.GetPosition(this)).Y - Position.Y;
+        _grabScreenOffsetY = this.PointToScreen(e.GetPosition(this)).Y - Position.Y;
         // Capturing keeps move and release events coming even when the pointer leaves the panel
         // mid-drag.
         e.Pointer.Capture(ExpandedPanel);
@@ -196,7 +196,7 @@ public partial class ConnectionBadgeWindow : Window
         }
 
         // PointToScreen keeps the mapping stable even as the window is moved.
-        var screenY = PointToScreen(e.GetPosition(this)).Y;
+        var screenY = this.PointToScreen(e.GetPosition(this)).Y;
         var newY = ClampYToWorkingArea(screenY - _grabScreenOffsetY);
         Position = new Avalonia.PixelPoint(Position.X, newY);
         _userY = newY;

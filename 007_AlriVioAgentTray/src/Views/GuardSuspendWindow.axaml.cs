@@ -36,7 +36,7 @@ public partial class GuardSuspendWindow : Window
         // Populate UI fields
         ProcessNameText.Text = $"{ProcessName} (PID {Pid})";
         ProcessPathText.Text = ProcessPath;
-        ScoreText.Text = $"{Score} / 10";
+        ScoreText.Text = $"{Score} / 100";
         QueueText.Text = QueuePosition;
         BreakdownText.Text = Breakdown;
         FilesText.Text = AffectedFiles;

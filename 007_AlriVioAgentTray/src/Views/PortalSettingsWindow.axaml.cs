@@ -64,7 +64,7 @@ public partial class PortalSettingsWindow : Window
         if (string.IsNullOrEmpty(username))
         {
             StatusText.Text = "Email is required";
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("ErrorBrush")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("ErrorBrush")!;
             StatusText.IsVisible = true;
             return;
         }
@@ -73,7 +73,7 @@ public partial class PortalSettingsWindow : Window
         {
             CredentialStore.SavePortalCredentials(username, password);
             StatusText.Text = "Saved";
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("SuccessBrush")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("SuccessBrush")!;
             StatusText.IsVisible = true;
 
             // The continuation runs on a thread-pool thread, so Close is posted back to the UI
@@ -84,7 +84,7 @@ public partial class PortalSettingsWindow : Window
         {
             // The window stays open on failure so the user can correct the input and retry.
             StatusText.Text = $"Save failed: {ex.Message}";
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("ErrorBrush")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("ErrorBrush")!;
             StatusText.IsVisible = true;
         }
     }

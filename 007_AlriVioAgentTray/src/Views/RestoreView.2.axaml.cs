@@ -6,6 +6,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -24,11 +25,6 @@ public partial class RestoreView : UserControl
     /// colour and does not follow the theme resources.
     /// </summary>
     private static readonly IBrush DarkText = new ImmutableSolidColorBrush(Color.FromUInt32(0xFF111113));
-
-    public RestoreView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// A DynamicResourceExtension passed to Bind keeps tracking the resource key, so theme changes
@@ -317,7 +313,7 @@ public partial class RestoreView : UserControl
         // Each SnapshotVm gets a freshly built card from this template.
         var snapshots = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => BuildSnapshotCard())
+            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => BuildSnapshotTile())
         };
         snapshots.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snapshots"));
         scroller.Content = snapshots;
@@ -339,7 +335,7 @@ public partial class RestoreView : UserControl
         Grid.SetColumn(treeCard, 0);
         treeCard.Child = new ScrollViewer
         {
-            Content = BuildFolderTree(new FuncTreeDataTemplate<FolderNodeVm>((_, _) => BuildGuidedFolderNode(), node => node.Children))
+            Content = BuildFolderTree(new FuncTreeDataTemplate<FolderNodeVm>((_, _) => BuildFolderHeader(), node => node.Children))
         };
         grid.Children.Add(treeCard);
 
@@ -359,7 +355,7 @@ public partial class RestoreView : UserControl
         var filesCard = WithClass(new Border { Padding = new Thickness(0) }, "card");
         Grid.SetRow(filesCard, 1);
         filesCard.Child = BuildFilesList(nameScope, "GuidedFilesList",
-            new FuncDataTemplate<FileEntryVm>((_, _) => BuildGuidedFileItem()));
+            new FuncDataTemplate<FileEntryVm>((_, _) => BuildFileRow()));
         right.Children.Add(filesCard);
 
         grid.Children.Add(right);
@@ -541,7 +537,7 @@ public partial class RestoreView : UserControl
         var snapshotPicker = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => BuildSnapshotComboItem())
+            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => ItemTemplates.BuildSnapshotItem())
         };
         Grid.SetColumn(snapshotPicker, 2);
         snapshotPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snapshots"));
@@ -572,7 +568,7 @@ public partial class RestoreView : UserControl
         Grid.SetColumn(treeCard, 0);
         treeCard.Child = new ScrollViewer
         {
-            Content = BuildFolderTree(new FuncTreeDataTemplate<FolderNodeVm>((_, _) => BuildExpertFolderNode(), node => node.Children))
+            Content = BuildFolderTree(new FuncTreeDataTemplate<FolderNodeVm>((_, _) => BuildFolderHeader(), node => node.Children))
         };
         content.Children.Add(treeCard);
 
@@ -585,7 +581,7 @@ public partial class RestoreView : UserControl
         filesCard.Child = filesGrid;
 
         var files = BuildFilesList(nameScope, "ExpertFilesList",
-            new FuncDataTemplate<FileEntryVm>((_, _) => BuildExpertFileItem()));
+            new FuncDataTemplate<FileEntryVm>((_, _) => BuildFileRow()));
         Grid.SetRow(files, 0);
         filesGrid.Children.Add(files);
 

@@ -13,11 +13,6 @@ namespace AlriVio.Agent.Tray.Views;
 /// </summary>
 public partial class RestoreView : UserControl
 {
-    public RestoreView()
-    {
-        InitializeComponent();
-    }
-
     // ============================================================
     // Item templates
     // ============================================================

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Tray.ViewModels;

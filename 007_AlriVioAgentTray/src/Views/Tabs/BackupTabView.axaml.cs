@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -31,6 +32,11 @@ public partial class BackupTabView : UserControl
         InitializeComponent();
         DataContext = _vm;
         T.Apply(this);
+        HistoryGrid.ItemsPanel = CreateHistoryGridPanel();
+        HistoryGrid.ItemTemplate = CreateHistoryCellTemplate();
+        FolderList.ItemsPanel = CreateFolderListPanel();
+        FolderList.ItemTemplate = CreateFolderCardTemplate();
+        FolderFilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_4.Build_5(null!));
 
         // Ask backupmgrd for the latest status so the panel isn't stuck
         // on the BC-derived defaults. Sent before subscribing — we want
@@ -62,6 +68,7 @@ public partial class BackupTabView : UserControl
     {
         switch (msg.Type)
         {
+            case "STATUS_UPDATE":
             case "BACKUP_STARTED":
             case "BACKUP_RESUMED":
             case "BACKUP_PROGRESS":
@@ -70,11 +77,9 @@ public partial class BackupTabView : UserControl
             case "BACKUP_COMPLETED":
             case "BACKUP_PAUSED":
             case "BACKUP_FAILED":
-                // Each update is posted to the UI dispatcher because the view model feeds bound
-                // controls. The message is copied into a local so the lambda captures this
-                // particular message.
-                var captured = msg;
-                Dispatcher.UIThread.Post(() => _vm.ApplyMessage(captured));
+                // Posted to the UI dispatcher there, because the view model feeds bound controls;
+                // the status pill and the pause countdown follow.
+                OnBackupStatusReceived(msg);
                 break;
 
             case "BACKUP_BROWSE_RESP":
@@ -95,6 +100,8 @@ public partial class BackupTabView : UserControl
                         if (_restoreView?.DataContext is RestoreViewModel vm)
                             vm.LoadFolderBrowseResponse(folderResp);
                     });
+                    // The folder page asks for the newest backup's manifest next.
+                    OnDrillThroughSnapshotsReceived(msg);
                 }
                 break;
 
@@ -180,6 +187,8 @@ public partial class BackupTabView : UserControl
 
     private void OpenRestoreProgressDialog(string restoreJobId, string targetPath)
     {
+        // The restore's progress arrives as BACKUP_PROGRESS too; the panel leaves it to this dialog.
+        _vm.RestoreJobIds.Add(restoreJobId);
         // Close the restore wizard
         _browseWindow?.Close();
 

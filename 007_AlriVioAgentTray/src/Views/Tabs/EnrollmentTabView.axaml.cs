@@ -154,7 +154,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
             PrimaryButton.IsEnabled = false;
             StatusBorder.IsVisible = true;
             StatusText.Text = T.Get("enrollment.status_submitting");
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("TextMuted")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("TextMuted")!;
 
             PrimaryButton.Content = T.Get("enrollment.button_enroll");
 
@@ -230,7 +230,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
             {
                 case "REQUEST_SUBMITTED":
                     StatusText.Text = T.Get("enrollment.status_submitting");
-                    StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("TextMuted")!;
+                    StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("TextMuted")!;
                     break;
 
                 case "PENDING_REVIEW":
@@ -240,7 +240,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
                     _terminalStatusReceived = true;
                     StopBackstopTimer();
                     StatusText.Text = T.Get("enrollment.status_pending_review");
-                    StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("SuccessBrush")!;
+                    StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("SuccessBrush")!;
                     CodeBox.IsEnabled = false;
                     PrimaryButton.IsVisible = false;
                     break;
@@ -250,7 +250,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
                     StopBackstopTimer();
                     _submitting = false;
                     StatusText.Text = T.Get("enrollment.status_success");
-                    StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("SuccessBrush")!;
+                    StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("SuccessBrush")!;
                     // The success text stays visible for 700 ms before the entry controls are
                     // swapped for the portal credentials panel.
                     await Task.Delay(700);
@@ -301,7 +301,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
             _submitting = false;
             StatusBorder.IsVisible = true;
             StatusText.Text = message;
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("ErrorBrush")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("ErrorBrush")!;
             CodeBox.IsEnabled = true;
             var raw = (CodeBox.Text ?? "").Trim().Replace("-", "");
             // Retry is enabled only if the box still holds six characters, which it may not after
@@ -378,7 +378,7 @@ namespace AlriVio.Agent.Tray.Views.Tabs
             // only once.
             StatusBorder.IsVisible = true;
             StatusText.Text = T.Get("enrollment.uninstall_failed");
-            StatusText.Foreground = (Avalonia.Media.IBrush)FindResource("ErrorBrush")!;
+            StatusText.Foreground = (Avalonia.Media.IBrush)this.FindResource("ErrorBrush")!;
 
             // The flag keeps the button from gaining another Settings handler on each repeated
             // failure.

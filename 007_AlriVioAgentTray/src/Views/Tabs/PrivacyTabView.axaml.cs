@@ -472,9 +472,9 @@ public partial class PrivacyTabView : UserControl
     /// </summary>
     private IBrush ModeColor(string mode) => mode switch
     {
-        "ALLOW" or "ALWAYS_ALLOW" => (IBrush)FindResource("SuccessBrush")!,
-        "BLOCK_ALL" or "DENY"     => (IBrush)FindResource("ErrorBrush")!,
-        "EMERGENCY"               => (IBrush)FindResource("ErrorBrush")!,
-        _                         => (IBrush)FindResource("WarningBrush")!,
+        "ALLOW" or "ALWAYS_ALLOW" => (IBrush)this.FindResource("SuccessBrush")!,
+        "BLOCK_ALL" or "DENY"     => (IBrush)this.FindResource("ErrorBrush")!,
+        "EMERGENCY"               => (IBrush)this.FindResource("ErrorBrush")!,
+        _                         => (IBrush)this.FindResource("WarningBrush")!,
     };
 }
