@@ -86,6 +86,17 @@ public class ApiClient
         return await ReadAsync<SupportTicketsSnapshotPayload>(resp);
     }
 
+    /// <summary>GET remote/agents/{id}/scripts/pending: {"scripts": [...]}, the scripts queued for this agent.</summary>
+    public async Task<JsonElement?> GetPendingScripts(string agentId, string accessToken)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, AgentUrl(agentId, "scripts/pending"), accessToken, null);
+        return await ReadAsync<JsonElement?>(resp);
+    }
+
+    /// <summary>POST remote/agents/{id}/scripts/{executionId}/result with the outcome of one run.</summary>
+    public Task<bool> ReportScriptResult(string agentId, string accessToken, string executionId, object result)
+        => PostAsync(AgentUrl(agentId, $"scripts/{Uri.EscapeDataString(executionId)}/result"), accessToken, result);
+
     /// <summary>
     /// The custom URL normalized when one is given (null if it is malformed), else the stored
     /// control-plane URL.
