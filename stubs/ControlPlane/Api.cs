@@ -185,6 +185,17 @@ public static class Api
             });
         });
 
+        // Scripts a person queued for the agent in scripts.json ({"<agentId>": [{name, interpreter,
+        // content, timeoutSeconds}]}); each is handed out once, with an executionId. Results arrive
+        // at scripts/{executionId}/result and are kept under received/.
+        api.MapGet("/agents/{id}/scripts/pending", (string id) =>
+        {
+            if (store.Agent(id) is null) return Error(404, "AGENT_NOT_FOUND");
+            var scripts = store.Update("scripts", all => all.Remove(id, out var queued) ? queued!.AsArray() : []);
+            foreach (var script in scripts.OfType<JsonObject>()) script["executionId"] ??= Guid.NewGuid().ToString();
+            return Json(new JsonObject { ["scripts"] = scripts });
+        });
+
         // The updater's manifest: manifest.json from the data folder when there is one, else one
         // offering this build's version. The stand-in holds no pinned signing key, so it signs
         // nothing and the updater refuses what it serves.
