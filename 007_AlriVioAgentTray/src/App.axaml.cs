@@ -77,6 +77,32 @@ public class App : Avalonia.Application
                         // explicit-shutdown mode means closing windows would never end it.
                         Environment.Exit(0);
                         break;
+                    case "LAUNCH_REMOTE":
+                        // The service asks for the remote-session process to run in this user's
+                        // session and waits up to 10 s for the answer with the same request id.
+                        if (msg.GetPayload<LaunchRemotePayload>() is { } launch)
+                        {
+                            int launchedPid = 0;
+                            try { launchedPid = System.Diagnostics.Process.Start(launch.ExePath, launch.Args)?.Id ?? 0; }
+                            catch (Exception ex) { Logger.Instance.Error("[Tray] LAUNCH_REMOTE: " + ex.Message); }
+                            Program.Pipe.Send(IpcMessage.Create("REMOTE_LAUNCHED", new RemoteLaunchedPayload
+                            {
+                                RequestId = launch.RequestId, Success = launchedPid > 0, Pid = launchedPid
+                            }));
+                        }
+                        break;
+                    case "REMOTE_PROCESS_SPAWNED":
+                        // The chat bridge to the spawned process; its window shows on the first
+                        // technician message.
+                        if (msg.GetPayload<Dictionary<string, System.Text.Json.JsonElement>>()?.GetValueOrDefault("pid")
+                            is { ValueKind: System.Text.Json.JsonValueKind.Number } spawnedPid)
+                            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                            {
+                                var chat = new Chat.ChatPipeClient(spawnedPid.GetInt32());
+                                _ = new ChatWindow(chat);
+                                chat.Start();
+                            });
+                        break;
                     case "GUARD_TAMPER_DETECTED":
                         break;
                     case "GUARD_KILL_NOTIFICATION":

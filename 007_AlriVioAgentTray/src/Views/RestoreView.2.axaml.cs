@@ -32,6 +32,13 @@ public partial class RestoreView : UserControl
     /// </summary>
     private static IBinding ThemeResource(string key) => new DynamicResourceExtension(key);
 
+    /// <summary>Item templates are built after the view's own texts were set, so each item gets its texts here.</summary>
+    private static Control Localized(Control item)
+    {
+        I18n.T.Apply(item);
+        return item;
+    }
+
     private static T WithClass<T>(T element, string className) where T : StyledElement
     {
         element.Classes.Add(className);
@@ -313,7 +320,7 @@ public partial class RestoreView : UserControl
         // Each SnapshotVm gets a freshly built card from this template.
         var snapshots = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => BuildSnapshotTile())
+            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => Localized(BuildSnapshotTile()))
         };
         snapshots.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snapshots"));
         scroller.Content = snapshots;
@@ -537,7 +544,7 @@ public partial class RestoreView : UserControl
         var snapshotPicker = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => ItemTemplates.BuildSnapshotItem())
+            ItemTemplate = new FuncDataTemplate<SnapshotVm>((_, _) => Localized(ItemTemplates.BuildSnapshotItem()))
         };
         Grid.SetColumn(snapshotPicker, 2);
         snapshotPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snapshots"));
