@@ -215,13 +215,17 @@ public static class Api
         });
 
         // Reports and uploads (patch scan and install results, guard forensics, script results,
-        // files): any other POST or PUT is kept as sent under received/ and acknowledged.
+        // diagnostic bundles, recordings): any other POST or PUT is kept as sent under received/ and
+        // acknowledged; a ?sha256= that does not match the body is refused.
         api.MapMethods("/{**path}", ["POST", "PUT"], async (string path, HttpContext c) =>
         {
             var segments = path.Split('/');
             if (segments is ["agents", var id, ..] && store.Agent(id) is null) return Error(404, "AGENT_NOT_FOUND");
             using var buffer = new MemoryStream();
             await c.Request.Body.CopyToAsync(buffer);
+            var sha256 = Convert.ToHexStringLower(SHA256.HashData(buffer.ToArray()));
+            if (c.Request.Query["sha256"] is [{ } claimed] && !claimed.Equals(sha256, StringComparison.OrdinalIgnoreCase))
+                return Error(422, "SHA256_MISMATCH");
             var dir = Path.Combine(store.Dir, "received");
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}-{string.Join('_', segments)}");
@@ -229,7 +233,7 @@ public static class Api
             return Json(new JsonObject
             {
                 ["received"] = path, ["bytes"] = buffer.Length,
-                ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(buffer.ToArray())), ["storedAs"] = file,
+                ["sha256"] = sha256, ["storedAs"] = file,
             });
         });
 
