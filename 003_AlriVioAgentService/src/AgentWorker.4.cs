@@ -3,15 +3,12 @@ using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Collectors;
-using AlriVio.Agent.Common.DataProtection;
 using AlriVio.Agent.Common.Guards;
-using AlriVio.Agent.Common.HygieneAction;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Common.Managers;
 using AlriVio.Agent.Core;
 using AlriVio.Agent.Core.Models;
 using AlriVio.Agent.Core.Ipc;
-using AlriVio.Agent.Common.Screenshot;
 
 namespace AlriVio.Agent.Service;
 
@@ -334,7 +331,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 break;
 
             case "PATCH_INSTALL_NOW":
-                _ = Task.Run(() => _patchManager.TriggerInstall());
+                _ = Task.Run(() => _patchManager.TriggerInstall(null));
                 break;
 
             case "PATCH_SCAN_NOW":
@@ -467,5 +464,146 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 catch (Exception ex) { _log.Error($"Support request failed: {ex.Message}"); }
             });
         }
+    }
+
+    private void BroadcastEnrollPhase(string phase, string? message = null)
+        => _pipe.Broadcast(IpcMessage.Create("ENROLL_STATUS_UPDATE", new EnrollStatusUpdatePayload { Phase = phase, Message = message }));
+
+    /// <summary>
+    /// Enrolls with the code the tray sent and reports each phase back; a code waiting for review
+    /// is polled until the administrator decides. Once ENROLLED, WaitForEnrollment starts monitoring.
+    /// </summary>
+    private void HandleEnrollRequest(EnrollRequestPayload req)
+    {
+        if (_identity is not null)
+        {
+            BroadcastEnrollPhase("ALREADY_ENROLLED");
+            return;
+        }
+        lock (_enrollmentLock)
+        {
+            if (_enrollmentInFlight)
+            {
+                _log.Agent("[Enroll] Request ignored — an enrollment is already in flight");
+                return;
+            }
+            _enrollmentInFlight = true;
+        }
+        BroadcastEnrollPhase("REQUEST_SUBMITTED");
+        _ = Task.Run(async () =>
+        {
+            string phase = "ERROR";
+            string? message = null;
+            try
+            {
+                var url = string.IsNullOrWhiteSpace(req.CustomServerUrl) ? null : req.CustomServerUrl;
+                var manager = new EnrollmentManager(_api);
+                var response = await manager.Enroll(req.Code, string.IsNullOrEmpty(req.AgentVersion) ? _agentVersion : req.AgentVersion, url);
+                phase = response?.Status ?? "ERROR";
+                message = response is null ? null : response.Message ?? response.Status;
+                if (phase == "PENDING_REVIEW" && !string.IsNullOrEmpty(response!.EnrollmentId))
+                {
+                    BroadcastEnrollPhase(phase);
+                    phase = await manager.WaitForApproval(response.EnrollmentId, CancellationToken.None, url)
+                        ? "ENROLLED"
+                        : (await _api.PollEnrollmentStatus(response.EnrollmentId, url))?.Status ?? "ERROR";
+                }
+                if (phase == "ENROLLED") _identity = CredentialStore.Load();
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"[Enroll] enrollment failed: {ex.Message}");
+                phase = "ERROR";
+                message = ex.Message;
+            }
+            finally
+            {
+                lock (_enrollmentLock) _enrollmentInFlight = false;
+            }
+            if (phase is not ("ENROLLED" or "ALREADY_ENROLLED" or "REJECTED" or "EXPIRED")) phase = "ERROR";
+            BroadcastEnrollPhase(phase, phase == "ERROR" ? message : null);
+        });
+    }
+
+    /// <summary>
+    /// Forgets the agent's credentials and drops back to the unenrolled state: NATS and the token
+    /// managers stop, and heartbeats stay silent until the next enrollment sets an identity.
+    /// </summary>
+    private void HandleResetEnrollment()
+    {
+        _log.Agent("Enrollment reset requested from tray");
+        try
+        {
+            CredentialStore.Delete();
+            (_bootstrapStore ?? new BootstrapCredentialsStore(Constants.BootstrapPath)).Delete();
+        }
+        catch (Exception ex) { _log.Error($"[Enroll] credential delete failed: {ex.Message}"); }
+        _identity = null;
+        try { _accessTokenManager?.Stop(); _accessTokenManager?.Dispose(); } catch { /* ignore */ }
+        try { _bootstrapRotationManager?.Stop(); _bootstrapRotationManager?.Dispose(); } catch { /* ignore */ }
+        _accessTokenManager = null;
+        _bootstrapRotationManager = null;
+        _ = StopNatsTransport();
+        BroadcastStatus();
+    }
+
+    /// <summary>The guard re-reads its stored config; the keys decide how the change is applied.</summary>
+    private void HandleGuardConfigUpdate(IpcMessage msg)
+    {
+        var changes = msg.GetPayload<Dictionary<string, object>>();
+        if (changes is null || _guard is null) return;
+        try
+        {
+            _guard.ApplyConfigUpdate(changes);
+            _log.Agent($"[Guard] Config updated from tray: {string.Join(",", changes.Keys)}");
+            _pipe.Broadcast(IpcMessage.Create("GUARD_CONFIG_UPDATED", _guard.GetStatus()));
+        }
+        catch (Exception ex) { _log.Error($"[Guard] config update failed: {ex.Message}"); }
+    }
+
+    /// <summary>
+    /// Stores the server's remote access policy and its emergency override, carries out its
+    /// one-shot clear flags, and tells the tray the resulting policy status.
+    /// </summary>
+    private void ApplyRemoteAccessPolicy(RemoteAccessPolicyPayload policy, string source)
+    {
+        _currentRemoteAccessPolicy = policy;
+        if (policy.EmergencyOverride is { } emergency)
+            _currentEmergencyOverride = emergency.Active ? emergency : null;
+        _log.Agent($"[Policy] Remote access policy from {source}: desktop={policy.DesktopAccess} terminal={policy.TerminalAccess} emergency={_currentEmergencyOverride is not null}");
+        if (policy.ClearLocalOverride)
+        {
+            LocalPolicyOverride.Clear();
+            _pipe.Broadcast(IpcMessage.Create("POLICY_OVERRIDE_CLEARED", new PolicyOverrideClearedPayload { ForcedBy = "server" }));
+        }
+        if (policy.ClearConsentPreferences)
+        {
+            ConsentPreferences.Clear();
+            _pipe.Broadcast(IpcMessage.Create("CONSENT_PREFS_CLEARED", new { }));
+        }
+        _pipe.Broadcast(IpcMessage.Create("POLICY_STATUS", BuildPolicyStatus()));
+    }
+
+    /// <summary>
+    /// The server policy with the current emergency override, the local override and a summary of
+    /// the remembered consent choices; an active local override decides the effective mode.
+    /// </summary>
+    internal PolicyStatusPayload BuildPolicyStatus()
+    {
+        var local = LocalPolicyOverride.Load();
+        var prefs = ConsentPreferences.Load();
+        var server = _currentRemoteAccessPolicy ?? (_currentEmergencyOverride is null ? null : new RemoteAccessPolicyPayload());
+        if (server is not null) server.EmergencyOverride = _currentEmergencyOverride;
+        return new PolicyStatusPayload
+        {
+            EffectiveMode = local is { OverrideActive: true, Mode.Length: > 0 } ? local.Mode : server?.DesktopAccess ?? "ASK",
+            ServerPolicy = server,
+            LocalOverride = local,
+            ConsentPreferences = new ConsentPreferenceSummary
+            {
+                AllowedOperatorCount = prefs.AllowedOperators.Count,
+                RememberedSessionTypes = prefs.RememberSessionType.Keys.ToList(),
+            },
+        };
     }
 }

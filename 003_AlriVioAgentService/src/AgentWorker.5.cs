@@ -2,14 +2,11 @@ using System.Text;
 using Google.Protobuf;
 using AlriVio.Agent.Common;
 using Alrivio.Agent.V1;
-using AlriVio.Agent.Common.Backup;
-using AlriVio.Agent.Common.Interfaces;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Common.Managers;
 using AlriVio.Agent.Common.Migrations;
 using AlriVio.Agent.Core;
 using AlriVio.Agent.Core.Models;
-using AlriVio.Agent.Core.Services;
 using Microsoft.Win32;
 using NATS.Client.Core;
 using Timer = System.Threading.Timer;
@@ -144,6 +141,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             _log.Agent($"Agent ID: {_identity.AgentId}");
             _log.Agent($"Control Plane: {CredentialStore.GetControlPlaneUrl()}");
             await TryStartBootstrapManagersAsync(CredentialStore.GetControlPlaneUrl(), ct);
+            _ = FetchBrandingAsync();
             await RunMonitoringLoop(ct);
         }
         else
@@ -153,6 +151,10 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             await TryConsumePendingEnrollmentCodeAsync();
             if (_identity == null)
                 _log.Agent("Not enrolled — waiting for enrollment from tray app");
+            // The status is broadcast before enrollment so the tray can show the unenrolled state.
+            // The branding fetch returns early when there is no identity yet.
+            BroadcastStatus();
+            _ = FetchBrandingAsync();
             await WaitForEnrollment(ct);
         }
     }

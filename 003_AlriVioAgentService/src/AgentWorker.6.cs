@@ -1,4 +1,7 @@
 using System.Text.Json;
+using Google.Protobuf;
+using AlriVio.Agent.Common;
+using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Common.Managers;
 using Alrivio.Agent.V1;
 
@@ -7,10 +10,220 @@ namespace AlriVio.Agent.Service;
 public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallbacks
 {
     // ── IAgentCommandCallbacks ────────────────────────────────────────────────
+    // Each callback does what the legacy WebSocket path of the same command does; where that path
+    // reads a WS root, the command is handed over as {"payload": <command as protobuf JSON>}.
+
+    private static JsonElement WsRoot(IMessage cmd)
+    {
+        using var doc = JsonDocument.Parse($"{{\"payload\":{JsonFormatter.Default.Format(cmd)}}}");
+        return doc.RootElement.Clone();
+    }
+
+    /// <summary>Backup commands reach the backup manager as {"command": {...}}, like start and restore.</summary>
+    private static JsonElement BackupRoot(object command) => JsonSerializer.SerializeToElement(new { command });
+
+    public Task<bool> OnConfigPushAsync(ConfigPushCommand cmd, CancellationToken ct)
+    {
+        using var doc = JsonDocument.Parse($"{{\"payload\":{cmd.ConfigJson}}}");
+        HandleCmdConfigPush(doc.RootElement);
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnRecordingNotifyAsync(RecordingNotifyCommand cmd, CancellationToken ct)
+    {
+        HandleCmdRecordingNotify(WsRoot(cmd));
+        return Task.FromResult(true);
+    }
+
+    /// <summary>The command names a version, hash and force flag; AutoUpdateManager decides.</summary>
+    public async Task<bool> OnUpdateAsync(UpdateCommand cmd, CancellationToken ct)
+    {
+        _log.Agent($"[NATS] Update to v{cmd.Version} requested (force={cmd.Force})");
+        await _autoUpdate.CheckAndApply(new AgentUpdateInfo { LatestVersion = cmd.Version, Sha256 = cmd.Sha256, Mandatory = cmd.Force });
+        return true;
+    }
+
+    /// <summary>
+    /// As cmd_restart: the service exits and its recovery action restarts it, here after the grace
+    /// period so the reply goes out first.
+    /// </summary>
+    public Task<bool> OnRestartAsync(RestartCommand cmd, CancellationToken ct)
+    {
+        _log.Agent($"Restart command received via NATS (reason={cmd.Reason}, grace={cmd.GracePeriodS}s)");
+        _ = Task.Run(async () =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(cmd.GracePeriodS));
+            Environment.Exit(0);
+        });
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnUninstallAsync(UninstallCommand cmd, CancellationToken ct)
+    {
+        _log.Agent("Uninstall command received via NATS — running NSIS Uninstall.exe silently");
+        HandleCmdUninstall();
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnPatchScanAsync(CancellationToken ct)
+    {
+        _ = Task.Run(() => _patchManager.TriggerScan(), ct);
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnPatchInstallAsync(PatchInstallCommand cmd, CancellationToken ct)
+    {
+        var kbs = cmd.Kbs.ToList();
+        _ = Task.Run(() => _patchManager.TriggerInstall(kbs), ct);
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnPatchApproveAsync(PatchApproveCommand cmd, CancellationToken ct)
+    {
+        _patchManager.AddApprovedKbs(cmd.Kbs.ToList());
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnPatchCancelAsync(PatchCancelCommand cmd, CancellationToken ct)
+    {
+        _patchManager.CancelInstall();
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> OnPatchUninstallAsync(PatchUninstallCommand cmd, CancellationToken ct)
+    {
+        var kbs = cmd.Kbs.ToList();
+        _ = Task.Run(() => _patchManager.TriggerUninstall(kbs), ct);
+        return Task.FromResult(true);
+    }
+
+    /// <summary>Sets the Windows Update AU policy value NoAutoUpdate (0 = automatic updates on).</summary>
+    public Task<bool> OnPatchSetAutoUpdateAsync(PatchSetAutoUpdateCommand cmd, CancellationToken ct)
+    {
+        try
+        {
+            using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU");
+            key.SetValue("NoAutoUpdate", cmd.Enabled ? 0 : 1, Microsoft.Win32.RegistryValueKind.DWord);
+            _log.Agent($"[Patch] Windows automatic updates {(cmd.Enabled ? "enabled" : "disabled")} (reason={cmd.Reason})");
+            return Task.FromResult(true);
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[Patch] set auto-update failed: {ex.Message}");
+            return Task.FromResult(false);
+        }
+    }
+
+    public async Task<bool> OnPollScriptsAsync(CancellationToken ct)
+    {
+        _lastScriptPoll = DateTime.MinValue; // bypass the poll cooldown
+        await PollScripts();
+        return true;
+    }
+
+    /// <summary>
+    /// Builds the diagnostic bundle, uploads it to the control plane and reports the outcome as a
+    /// diagnostics_uploaded / diagnostics_upload_failed event keyed by the bundle's name.
+    /// </summary>
+    public async Task<bool> OnCollectDiagnosticAsync(CollectDiagnosticCommand cmd, CancellationToken ct)
+    {
+        var requestId = "";
+        try
+        {
+            var (zipPath, size, sha256) = await DiagnosticBundle.CreateAndComputeMetadataAsync(ct);
+            requestId = Path.GetFileNameWithoutExtension(zipPath);
+            var id = _identity ?? throw new InvalidOperationException("agent is not enrolled");
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+            using var req = new HttpRequestMessage(HttpMethod.Post,
+                $"{CredentialStore.GetControlPlaneUrl().TrimEnd('/')}/remote/agents/{id.AgentId}/diagnostics?sha256={sha256}");
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", id.AccessToken);
+            req.Content = new ByteArrayContent(await File.ReadAllBytesAsync(zipPath, ct));
+            req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
+            using var resp = await http.SendAsync(req, ct);
+            resp.EnsureSuccessStatusCode();
+            await NatsEventPublisher.PublishDiagnosticsUploadedAsync(requestId, size, sha256, ct);
+            _log.Agent($"[Diagnostics] bundle {requestId} uploaded ({size} bytes)");
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[Diagnostics] collect/upload failed: {ex.Message}");
+            await NatsEventPublisher.PublishDiagnosticsUploadFailedAsync(requestId, ex.Message, ct);
+            return false;
+        }
+    }
+
+    public async Task<bool> OnBackupCancelAsync(BackupCancelCommand cmd, CancellationToken ct)
+    {
+        await _backup.HandleCancelAsync(BackupRoot(new { jobId = cmd.JobId, reason = cmd.Reason }), ct);
+        return true;
+    }
+
+    public async Task<bool> OnBackupConfigPushAsync(BackupConfigPushCommand cmd, CancellationToken ct)
+    {
+        try
+        {
+            var config = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(cmd.ConfigJson) ?? new();
+            config["configVersion"] = JsonSerializer.SerializeToElement(cmd.ConfigVersion);
+            await _backup.HandleConfigPushAsync(BackupRoot(config), ct);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"[NATS] OnBackupConfigPush error: {ex.Message}");
+            return false;
+        }
+    }
+
+    public async Task<bool> OnBackupTestStorageAsync(BackupTestStorageCommand cmd, CancellationToken ct)
+    {
+        await _backup.HandleTestStorageAsync(BackupRoot(new { testId = cmd.TestId, storageProvider = cmd.StorageProvider }), ct);
+        return true;
+    }
+
+    /// <summary>The server refused a restore the user asked for: the tray's restore view shows why.</summary>
+    public Task<bool> OnBackupRestoreDeniedAsync(BackupRestoreDeniedCommand cmd, CancellationToken ct)
+    {
+        _pipe.Broadcast(IpcMessage.Create("BACKUP_RESTORE_RESP", new BackupRestoreResponse
+        {
+            Status = "failed",
+            RestoreJobId = cmd.RestoreId,
+            Message = cmd.Reason,
+        }));
+        return Task.FromResult(true);
+    }
+
+    // The terminal commands carry no fields in this protocol (006 terminal.proto): there is no
+    // session id, size or input to hand to TerminalManager, so each is refused.
+    public Task<bool> OnOpenTerminalAsync(OpenTerminalCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+
+    public Task<bool> OnTerminalInputAsync(TerminalInputCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+
+    public Task<bool> OnTerminalResizeAsync(TerminalResizeCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+
+    public Task<bool> OnTerminalCloseAsync(TerminalCloseCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+
+    private Task<bool> RefuseTerminalCommand(IMessage cmd)
+    {
+        _log.Warning($"[NATS] {cmd.Descriptor.Name} names no terminal session — ignored");
+        return Task.FromResult(false);
+    }
+
+    public async Task<bool> OnSessionAvailableAsync(SessionAvailableCommand cmd, CancellationToken ct)
+    {
+        await HandleCmdSessionAvailable(WsRoot(cmd));
+        return true;
+    }
+
+    public async Task<bool> OnSessionTerminateAsync(SessionTerminateCommand cmd, CancellationToken ct)
+    {
+        await HandleCmdSessionTerminate(WsRoot(cmd));
+        return true;
+    }
 
     /// <summary>Restore command — merges the restore fields into the job config
     /// and hands it to the backup handler's restore pipeline.</summary>
-    public async Task<bool> OnBackupRestore(Alrivio.Agent.V1.BackupRestoreCommand cmd, CancellationToken ct)
+    public async Task<bool> OnBackupRestoreAsync(Alrivio.Agent.V1.BackupRestoreCommand cmd, CancellationToken ct)
     {
         try
         {
@@ -50,7 +263,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
     /// <summary>Backup start — hands the job config to the backup handler.
     /// The cmd carries JobId + PlanId + ConfigJson.</summary>
-    public async Task<bool> OnBackupStart(Alrivio.Agent.V1.BackupStartCommand cmd, CancellationToken ct)
+    public async Task<bool> OnBackupStartAsync(Alrivio.Agent.V1.BackupStartCommand cmd, CancellationToken ct)
     {
         try
         {
@@ -75,7 +288,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         }
     }
     /// <summary>Backup verify — runs the restore pipeline in verify-only mode.</summary>
-    public async Task<bool> OnBackupVerify(Alrivio.Agent.V1.BackupVerifyCommand cmd, CancellationToken ct)
+    public async Task<bool> OnBackupVerifyAsync(Alrivio.Agent.V1.BackupVerifyCommand cmd, CancellationToken ct)
     {
         try
         {
@@ -124,7 +337,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
     /// A result is published on every path (missing engine, launch failure,
     /// timeout, non-zero exit, exception) so the requester, which matches
     /// replies by correlation id, always gets an answer.</summary>
-    public async Task OnBackupListFiles(Alrivio.Agent.V1.BackupListFilesCommand cmd, CancellationToken ct)
+    public async Task OnBackupListFilesAsync(Alrivio.Agent.V1.BackupListFilesCommand cmd, CancellationToken ct)
     {
         // Null ids fall back to empty strings so every published result carries non-null
         // correlation and source values.
@@ -274,5 +487,32 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             // created.
             try { process?.Dispose(); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Reads the engine's --list-files-stdin answer: {"entries":[{"path","size","modified",
+    /// "itemType","blockCount","hashFull"}, ...]}. Missing fields take their empty values.
+    /// </summary>
+    internal static List<BackupFileEntry> ParseListFilesEntries(string stdout)
+    {
+        var list = new List<BackupFileEntry>();
+        using var doc = JsonDocument.Parse(stdout);
+        if (!doc.RootElement.TryGetProperty("entries", out var entries) || entries.ValueKind != JsonValueKind.Array)
+            return list;
+        foreach (var e in entries.EnumerateArray())
+        {
+            string Str(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+            bool Num(string name, out JsonElement v) => e.TryGetProperty(name, out v) && v.ValueKind == JsonValueKind.Number;
+            list.Add(new BackupFileEntry
+            {
+                Path = Str("path"),
+                Size = Num("size", out var size) && size.TryGetUInt64(out var bytes) ? bytes : 0,
+                Modified = Str("modified"),
+                ItemType = Str("itemType"),
+                BlockCount = Num("blockCount", out var blocks) && blocks.TryGetUInt32(out var count) ? count : 0,
+                HashFull = Str("hashFull"),
+            });
+        }
+        return list;
     }
 }

@@ -14,11 +14,8 @@ using Microsoft.Extensions.Hosting;
 using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Managers;
 using AlriVio.Agent.Core;
-using AlriVio.Agent.Core.Enums;
 using AlriVio.Agent.Core.Models;
-using AlriVio.Agent.Service.Backup;
 using AlriVio.Agent.Service.Remote;
-using AlriVio.Agent.Protocol.Daps;
 
 namespace AlriVio.Agent.Service;
 
@@ -143,6 +140,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         _retentionTimer?.Dispose();
         _cmdWs?.Dispose();
         _terminal.Dispose();
+        _heartbeat.Dispose();
         _guard?.Dispose();
         _guard = null;
         try

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using AlriVio.Agent.Common;
-using AlriVio.Agent.Common.Diagnostics;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Common.Managers;
-using AlriVio.Agent.Protocol.Ops.V1;
 
 namespace AlriVio.Agent.Service;
 

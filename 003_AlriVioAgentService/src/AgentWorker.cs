@@ -65,7 +65,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
     private RemoteBadgePolicyPayload? _lastRemoteBadge;
     private DateTime _brandingFetchedAt = DateTime.MinValue;
 
-    // Guards WaitForEnrollment → RunMonitoringLoop against being invoked twice.
+    // Guards HandleEnrollRequest against a second enrollment starting while one is in flight.
     private bool _enrollmentInFlight = false;
     /// <summary>
     /// Lock object for _enrollmentInFlight.
@@ -112,62 +112,6 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         _terminal  = new TerminalManager(_api);
         _patchManager = new PatchManager(_api);
         LoadVersion();
-    }
-
-    /// <summary>
-    /// Two paths lead to RunMonitoringLoop: an identity already on disk, or WaitForEnrollment
-    /// polling until one appears. Each path starts the bootstrap managers before monitoring.
-    /// </summary>
-    protected override async Task ExecuteAsync(CancellationToken ct)
-    {
-        _log.Agent($"Service started  |  v{_agentVersion}");
-        _log.Agent($"Control plane    |  {CredentialStore.GetControlPlaneUrl()}");
-
-        // Boot ring buffer
-        _log.Agent($"{AlriVio.Agent.Common.Diagnostics.DiagnosticsCodes.ServiceBootRingBuffer} drained {AlriVio.Agent.Common.Diagnostics.EarlyBootRingBuffer.Count} early-boot diagnostic entries");
-
-        _retention.Initialize();
-        // The sweep runs once at startup; later sweeps go through RunRetentionCycleAsync.
-        _retention.RunNow(); // initial sweep
-
-        // Start the liveness watchdog on its own OS thread so thread-pool
-        // starvation stays observable.
-        LivenessWatchdog.Start(_log);
-
-        // A failure to clean up the old update backup must not stop the service from starting, so
-        // every exception is dropped.
-        try { _autoUpdate.CleanupOldBackup(); } catch { }
-
-        // Sync registry version
-        SyncRegistryVersion();
-
-        // Check enrollment
-        _identity = CredentialStore.Load();
-        if (_identity is null)
-        {
-            _log.Agent("No enrollment found — waiting for setup");
-            // The status is broadcast before enrollment so the tray can show the unenrolled state.
-            // The branding fetch returns early here because there is no identity yet.
-            BroadcastStatus();
-            _ = FetchBrandingAsync();
-            await WaitForEnrollment(ct);
-            // WaitForEnrollment runs the monitoring loop itself once enrollment lands, so
-            // ExecuteAsync must not go on to a second loop.
-            return;
-        }
-        _log.Agent($"Enrolled as Agent ID: {_identity.AgentId}");
-
-        // Set up bootstrap-identity managers
-        await TryStartBootstrapManagersAsync(CredentialStore.GetControlPlaneUrl(), ct);
-
-        BroadcastStatus();
-        // Branding may be empty here because the agent was just enrolled and
-        // still waiting for its first heartbeat — the Org assignment that
-        // populates `portalUserEmail` lands on that response. RunMonitoringLoop
-        // fetches again at the end so the cached payload catches up.
-        _ = FetchBrandingAsync();
-
-        await RunMonitoringLoop(ct);
     }
 
     /// <summary>
@@ -250,72 +194,123 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 break;
             }
 
+            // Waiting for enrollment is progress too, so the liveness watchdog must not kill an
+            // agent that is simply not enrolled yet.
+            LivenessWatchdog.Touch();
             await Task.Delay(5000, ct);
         }
     }
 
     /// <summary>
-    /// Shutdown order: timers and events first, then the local managers and the pipe, then remote
-    /// sessions, then the NATS transport, heartbeat and credentials refresh, and the raw heartbeat
-    /// connection last. Each step catches its own errors so one failure cannot skip the rest.
+    /// Reads the version from version.json next to the binary; the built-in default stays when the
+    /// file is missing or has no "version".
     /// </summary>
-    public override async Task StopAsync(CancellationToken ct)
+    private void LoadVersion()
     {
-        _log.Agent("Service stopped");
-        _retentionTimer?.Dispose();
-
-        // Stop power event monitoring
-        if (_powerEventHandler is not null)
+        try
         {
-            // Unsubscribing from the static SystemEvents event stops it keeping this instance
-            // alive and calling into it after shutdown.
-            SystemEvents.PowerModeChanged -= _powerEventHandler;
-            _powerEventHandler = null;
+            var path = Path.Combine(AppContext.BaseDirectory, "version.json");
+            if (File.Exists(path))
+            {
+                using var doc = JsonDocument.Parse(File.ReadAllText(path));
+                _agentVersion = doc.RootElement.GetProperty("version").GetString() ?? _agentVersion;
+            }
         }
-        _guard?.Stop();
-        _patchManager.Stop();
-        _backup.Stop();
-        _pipe.Stop();
-        try { if (_cmdWs is not null) await _cmdWs.DisconnectAsync(ct);
-        } catch (Exception ex) { _log.Debug($"Background task failed in StopAsync: {ex}"); }
-
-        // ── Stop remote sessions and release any orphaned input block ──
-        // Best-effort; never lets a cleanup IPC failure abort the rest of
-        // graceful shutdown.
-        try { await StopRemoteSessionsAndBlockOrphanActiveMlAsync("service-shutdown"); }
-        catch (Exception ex) { _log.Debug($"Graceful drain failed (non-fatal): {ex.Message}"); }
-
-        // ── Graceful drain of the NATS transport ──
-        if (_natsTransport is not null)
-        {
-            try { await _natsTransport.StopAsync(); }
-            catch (Exception ex) { _log.Debug($"[nats-transport] graceful drain failed: {ex.Message}"); }
-        }
-        if (_natsHeartbeat is not null)
-        {
-            try { await _natsHeartbeat.StopAsync(); }
-            catch (Exception ex) { _log.Debug($"[nats-heartbeat] graceful drain failed: {ex.Message}"); }
-        }
-        if (_natsCredsRefresh is not null)
-        {
-            try { _natsCredsRefresh.Dispose(); } catch { }
-            _natsCredsRefresh = null;
-        }
-        // Dispose the heartbeat manager and close the raw heartbeat NATS connection.
-        if (_heartbeat is not null)
-        {
-            try { _heartbeat.Dispose(); }
-            catch (Exception ex) { _log.Debug($"[heartbeat] dispose failed: {ex.Message}"); }
-        }
-        if (_natsHeartbeatConn is not null)
-        {
-            // Closed only after the heartbeat publisher and manager are stopped, since both may
-            // still use this connection.
-            try { await _natsHeartbeatConn.DisposeAsync(); }
-            catch (Exception ex) { _log.Debug($"[nats-heartbeat] dispose failed: {ex.Message}"); }
-        }
-
-        await base.StopAsync(ct);
+        catch { }
     }
 
+    /// <summary>
+    /// A remote reboot into safe mode sets the safeboot flag; once the agent is back up in safe
+    /// mode (SM_CLEANBOOT non-zero) the flag is deleted so the next boot is normal again.
+    /// </summary>
+    private void ClearSafebootIfActive()
+    {
+        try
+        {
+            if (NativeMethods.GetSystemMetrics(67) == 0) return;
+            using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bcdedit.exe", "/deletevalue {current} safeboot")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            });
+            p?.WaitForExit(10_000);
+            _log.Agent($"[SafeMode] Booted in safe mode — safeboot flag cleared (exit={p?.ExitCode})");
+        }
+        catch (Exception ex) { _log.Error($"[SafeMode] safeboot check failed: {ex.Message}"); }
+    }
+
+    /// <summary>Tray processes that were running before this service process started.</summary>
+    private static List<System.Diagnostics.Process> StaleTrayProcesses()
+    {
+        var serviceStart = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+        return System.Diagnostics.Process.GetProcessesByName("AlriVio.Agent").Where(p =>
+        {
+            try { return p.StartTime < serviceStart; }
+            catch { return false; }
+        }).ToList();
+    }
+
+    /// <summary>Asks connected trays to exit when trays from before this start are running.</summary>
+    private void BroadcastTrayShutdownHint()
+    {
+        if (StaleTrayProcesses().Count == 0) return;
+        _log.Agent("[StaleTray] Asking trays from a previous service run to exit");
+        _pipe.Broadcast(IpcMessage.Create("TRAY_SHUTDOWN_REQUEST"));
+    }
+
+    /// <summary>Kills the trays from before this start that did not exit after the hint.</summary>
+    private void KillStaleTrayProcesses()
+    {
+        foreach (var p in StaleTrayProcesses())
+        {
+            try
+            {
+                _log.Agent($"[StaleTray] Killing stale tray PID={p.Id}");
+                p.Kill();
+            }
+            catch (Exception ex) { _log.Error($"[StaleTray] kill PID={p.Id} failed: {ex.Message}"); }
+        }
+    }
+
+    private async Task TryStartBootstrapManagersAsync(string controlPlaneUrl, CancellationToken ct)
+    {
+        try { await InitializeBootstrapAuthAsync(controlPlaneUrl, ct); }
+        catch (Exception ex) { _log.Error($"[Bootstrap] manager start failed: {ex.Message}"); }
+    }
+
+    /// <summary>
+    /// Enrolls with the code the installer staged, if any. The code is deleted unless the attempt
+    /// failed transiently; a code waiting for review is approved in the background, and
+    /// WaitForEnrollment picks the saved identity up.
+    /// </summary>
+    private async Task TryConsumePendingEnrollmentCodeAsync()
+    {
+        try
+        {
+            var path = Constants.PendingEnrollmentCodePath;
+            var result = await PendingEnrollmentBootstrap.TryConsumeAsync(
+                () => PendingEnrollmentCode.Read(path),
+                async code =>
+                {
+                    var manager = new EnrollmentManager(_api);
+                    var response = await manager.Enroll(code, _agentVersion);
+                    switch (response?.Status)
+                    {
+                        case null: return EnrollAttemptOutcome.TransientFailure;
+                        case "ENROLLED": return EnrollAttemptOutcome.Consumed;
+                        case "PENDING_REVIEW":
+                            if (!string.IsNullOrEmpty(response.EnrollmentId))
+                                _ = manager.WaitForApproval(response.EnrollmentId, CancellationToken.None);
+                            return EnrollAttemptOutcome.Consumed;
+                        case "ALREADY_ENROLLED": return EnrollAttemptOutcome.AlreadyEnrolled;
+                        default: return EnrollAttemptOutcome.InvalidRequest;
+                    }
+                },
+                () => PendingEnrollmentCode.Delete(path));
+            _identity = CredentialStore.Load();
+            if (result != PendingCodeResult.NoCode)
+                _log.Agent($"[Enroll] Pending enrollment code: {result}, enrolled={_identity is not null}");
+        }
+        catch (Exception ex) { _log.Error($"[Enroll] pending enrollment code failed: {ex.Message}"); }
+    }
 }

@@ -55,7 +55,8 @@ public class EnrollmentManager
             SaveCredentials(
                 response.AgentId, response.CredentialId, response.AccessToken,
                 response.AccessTokenExpiresAt, response.AgentBootstrapToken,
-                response.AgentBootstrapTokenExpiresAt);
+                response.AgentBootstrapTokenExpiresAt,
+                response.NatsUrl, response.NatsJwt, response.NatsSeed, response.NatsExpiresAt);
             // The custom URL is persisted only on success, so a failed enrollment never changes
             // the stored server.
             if (!string.IsNullOrEmpty(customServerUrl))
@@ -101,7 +102,8 @@ public class EnrollmentManager
                     SaveCredentials(
                         status.AgentId, status.CredentialId, status.AccessToken,
                         status.AccessTokenExpiresAt, status.AgentBootstrapToken,
-                        status.AgentBootstrapTokenExpiresAt);
+                        status.AgentBootstrapTokenExpiresAt,
+                        status.NatsUrl, status.NatsJwt, status.NatsSeed, status.NatsExpiresAt);
                     if (!string.IsNullOrEmpty(customServerUrl))
                         _urlPersister(customServerUrl);
                     _log.Agent("Enrollment approved by admin");
@@ -127,7 +129,11 @@ public class EnrollmentManager
         string accessToken,
         string expiresAt,
         string? bootstrapToken,
-        string? bootstrapExpiresAt)
+        string? bootstrapExpiresAt,
+        string? natsUrl,
+        string? natsJwt,
+        string? natsSeed,
+        string? natsExpiresAt)
     {
         // The main identity is saved first and on its own, so a failed bootstrap save never loses
         // it.
@@ -136,7 +142,11 @@ public class EnrollmentManager
             AgentId = agentId ?? "",
             CredentialId = credentialId ?? "",
             AccessToken = accessToken ?? "",
-            AccessTokenExpiresAt = expiresAt ?? ""
+            AccessTokenExpiresAt = expiresAt ?? "",
+            NatsUrl = natsUrl ?? "",
+            NatsJwt = natsJwt ?? "",
+            NatsSeed = natsSeed ?? "",
+            NatsExpiresAt = natsExpiresAt ?? ""
         });
 
         if (!string.IsNullOrEmpty(bootstrapToken)

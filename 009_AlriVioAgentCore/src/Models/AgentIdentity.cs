@@ -18,6 +18,7 @@ namespace AlriVio.Agent.Core.Models
         [JsonPropertyName("enrolledAt")]         public string EnrolledAt { get; set; } = "";
 
         // NATS Mailbox slot.
+        [JsonPropertyName("natsUrl")]            public string NatsUrl { get; set; } = "";
         [JsonPropertyName("natsJwt")]            public string NatsJwt { get; set; } = "";
         /// <summary>
         /// The JWT and seed are stored together with their own expiry, separate from the access

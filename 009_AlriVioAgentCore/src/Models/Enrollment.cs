@@ -25,6 +25,10 @@ public sealed class EnrollmentResponse
     [JsonPropertyName("agentBootstrapToken")]          public string? AgentBootstrapToken { get; set; }
     [JsonPropertyName("agentBootstrapTokenExpiresAt")] public string? AgentBootstrapTokenExpiresAt { get; set; }
     [JsonPropertyName("message")]                      public string? Message { get; set; }
+    [JsonPropertyName("natsUrl")]                      public string? NatsUrl { get; set; }
+    [JsonPropertyName("natsJwt")]                      public string? NatsJwt { get; set; }
+    [JsonPropertyName("natsSeed")]                     public string? NatsSeed { get; set; }
+    [JsonPropertyName("natsExpiresAt")]                public string? NatsExpiresAt { get; set; }
 }
 
 /// <summary>Answer to GET remote/enrollments/code/{id}/status; credentials once approved.</summary>
@@ -37,4 +41,8 @@ public sealed class EnrollmentStatusResponse
     [JsonPropertyName("accessTokenExpiresAt")]         public string? AccessTokenExpiresAt { get; set; }
     [JsonPropertyName("agentBootstrapToken")]          public string? AgentBootstrapToken { get; set; }
     [JsonPropertyName("agentBootstrapTokenExpiresAt")] public string? AgentBootstrapTokenExpiresAt { get; set; }
+    [JsonPropertyName("natsUrl")]                      public string? NatsUrl { get; set; }
+    [JsonPropertyName("natsJwt")]                      public string? NatsJwt { get; set; }
+    [JsonPropertyName("natsSeed")]                     public string? NatsSeed { get; set; }
+    [JsonPropertyName("natsExpiresAt")]                public string? NatsExpiresAt { get; set; }
 }
