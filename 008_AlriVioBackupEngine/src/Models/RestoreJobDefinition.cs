@@ -20,7 +20,7 @@ namespace AlriVio.BackupEngine.Models
         /// </summary>
         public string ManifestJobId { get; set; } = null!;
 
-        public string StorageType { get; set; } = "local"; // local, azure, gcs, aws
+        public string StorageType { get; set; } = "local"; // a StorageAdapterFactory provider: local, network, s3 (or aws), ...
         public string? StorageConfig { get; set; } // JSON-encoded storage configuration
 
         public string RestorePath { get; set; } = null!; // Target directory

@@ -151,6 +151,9 @@ internal static class NtfsInterop
         out uint lpNumberOfBytesRead,
         IntPtr lpOverlapped);
 
+    /// <summary>PARTITION_INFORMATION_EX.PartitionStyle of a GPT disk (MBR is 0, RAW 2).</summary>
+    public const int PARTITION_STYLE_GPT = 1;
+
     /// <summary>
     /// A value of -1 marks failure for CreateFileW and FindFirstStreamW; a zero handle does not.
     /// </summary>

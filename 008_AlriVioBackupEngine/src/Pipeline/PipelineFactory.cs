@@ -73,6 +73,7 @@ public sealed class PipelineFactory
         };
     }
 
+#if IMAGE_PIPELINE // ImagePipeline (full_image) is not written yet (README)
     /// <summary>
     /// Build a ImagePipeline for full_image backup type.
     /// Returns null if the job is not a full_image job.
@@ -85,6 +86,7 @@ public sealed class PipelineFactory
             return new ImagePipeline(job, sendPipeMessage);
         return null;
     }
+#endif
 
     /// <summary>Bundle of pipeline components created by Build().</summary>
     public sealed class PipelineComponents : IAsyncDisposable

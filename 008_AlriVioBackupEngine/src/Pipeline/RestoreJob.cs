@@ -472,7 +472,7 @@ namespace AlriVio.BackupEngine.Pipeline
                     targetPath = @"\\?\" + targetPath;
 
                 // FileMode.Create truncates an existing file, including the original in in-place
-                // mode. The stream stays open until the attributes, ACL and ADS steps finish.
+                // mode.
                 using var fileStream = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 // Set sparse file attribute if applicable (Windows-specific)
@@ -536,15 +536,25 @@ namespace AlriVio.BackupEngine.Pipeline
                     }
                 }
 
+                // The data stream is closed first: its final flush would otherwise reset the
+                // write time, and the named streams must be written before ReadOnly is set.
+                await fileStream.DisposeAsync();
+
+                // Restore ADS if requested
+                if (_job.RestoreAds && entry.Ads is { Count: > 0 })
+                {
+                    await RestoreAlternateDataStreamsAsync(targetPath, entry.Ads);
+                }
+
                 // Restore file attributes
                 if (!string.IsNullOrEmpty(entry.Attributes))
                 {
                     try
                     {
-                        // Parses the enum's string form, e.g. "ReadOnly, Archive". A ReadOnly
-                        // attribute set here does not stop the later timestamp and ACL steps,
-                        // which go through the path and not the open stream.
-                        var attrs = Enum.Parse<FileAttributes>(entry.Attributes);
+                        // The manifest holds the FileAttributes value in hex (ManifestBuilder), e.g.
+                        // "21" for ReadOnly | Archive. A ReadOnly attribute set here does not stop
+                        // the later timestamp and ACL steps, which go through the path.
+                        var attrs = (FileAttributes)Convert.ToInt32(entry.Attributes, 16);
                         File.SetAttributes(targetPath, attrs);
                     }
                     catch { /* attribute restore is best-effort */ }
@@ -556,8 +566,6 @@ namespace AlriVio.BackupEngine.Pipeline
                     try
                     {
                         var modified = DateTime.Parse(entry.Modified, null, System.Globalization.DateTimeStyles.RoundtripKind);
-                        // Set while the write stream is still open, so later writes or disposal
-                        // could change this timestamp.
                         File.SetLastWriteTimeUtc(targetPath, modified);
                     }
                     catch { /* timestamp restore is best-effort */ }
@@ -567,12 +575,6 @@ namespace AlriVio.BackupEngine.Pipeline
                 if (_job.RestoreAcls && !string.IsNullOrEmpty(entry.Acl))
                 {
                     RestoreAcl(targetPath, entry.Acl);
-                }
-
-                // Restore ADS if requested
-                if (_job.RestoreAds && entry.Ads is { Count: > 0 })
-                {
-                    await RestoreAlternateDataStreamsAsync(targetPath, entry.Ads);
                 }
 
                 Interlocked.Increment(ref _filesRestored);

@@ -1,0 +1,27 @@
+namespace AlriVio.BackupEngine.Models;
+
+/// <summary>
+/// One backup run as the service hands it to the engine (JSON keys in camelCase). The manifest is
+/// written as {jobId}-{generation}; <see cref="ParentJobId"/> names the manifest whose unchanged
+/// entries are carried over.
+/// </summary>
+public sealed class JobDefinition
+{
+    public string JobId { get; set; } = "";
+    public string PlanId { get; set; } = "";
+    public string? ParentJobId { get; set; }
+    public string JobType { get; set; } = "backup";
+    /// <summary>file_folder, nas, database or full_image.</summary>
+    public string BackupType { get; set; } = "file_folder";
+    /// <summary>Folders (or files) to back up.</summary>
+    public List<string> SourcePaths { get; set; } = new();
+    public bool CompressionEnabled { get; set; } = true;
+    public string EncryptionMode { get; set; } = "server_managed";
+    public string? EncryptionKeyId { get; set; }
+    /// <summary>Base64 key the block key is derived from; EncryptionKey is the legacy name.</summary>
+    public string? BlockEncryptionKey { get; set; }
+    public string? EncryptionKey { get; set; }
+    /// <summary>Base64 key for the manifest and the wrapped block key; falls back to EncryptionKey.</summary>
+    public string? ManifestEncryptionKey { get; set; }
+    public StorageCredentials Storage { get; set; } = new();
+}

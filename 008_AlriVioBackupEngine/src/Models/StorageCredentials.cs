@@ -1,0 +1,32 @@
+namespace AlriVio.BackupEngine.Models;
+
+/// <summary>
+/// Where a backup target lives and how to reach it, as the server sends it (the JSON keys are the
+/// property names in camelCase). <see cref="Provider"/> picks the adapter in StorageAdapterFactory.
+/// </summary>
+public sealed class StorageCredentials
+{
+    public string Provider { get; set; } = "";
+    public string? PoolId { get; set; }
+    /// <summary>Folder inside the target under which blocks/ and manifests/ are kept.</summary>
+    public string? PathPrefix { get; set; }
+    /// <summary>Root folder of a "local" target.</summary>
+    public string? LocalPath { get; set; }
+    public string? UncPath { get; set; }
+    public string? UncUsername { get; set; }
+    public string? UncPassword { get; set; }
+    public string? Bucket { get; set; }
+    public string? Endpoint { get; set; }
+    public string? Region { get; set; }
+    public string? AccessKey { get; set; }
+    public string? SecretKey { get; set; }
+}
+
+/// <summary>SQL Server connection for database backups; a null Username means integrated auth.</summary>
+public sealed class DatabaseCredentials
+{
+    public string Host { get; set; } = "localhost";
+    public List<string>? Instances { get; set; }
+    public string? Username { get; set; }
+    public string? Password { get; set; }
+}
