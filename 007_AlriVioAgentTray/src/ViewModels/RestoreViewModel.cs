@@ -291,7 +291,7 @@ public sealed class RestoreViewModel : NotifyBase
             Folder(folders, slash > 0 ? entry.Path[..slash] : "").Files.Add(file);
         }
         Raise(SelectionNames);
-        SelectedFolder = FolderTree.FirstOrDefault();
+        SelectedFolder = folders.Values.FirstOrDefault(f => f.FileCount > 0);
         RefreshCurrentFiles();
     }
 
