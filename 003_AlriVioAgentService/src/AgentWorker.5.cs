@@ -142,6 +142,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             _log.Agent($"Control Plane: {CredentialStore.GetControlPlaneUrl()}");
             await TryStartBootstrapManagersAsync(CredentialStore.GetControlPlaneUrl(), ct);
             _ = FetchBrandingAsync();
+            _ = ForceUpdateHandler.SendHealthSignalAsync(TimeSpan.FromSeconds(30), ct); // updater probation after an update
             await RunMonitoringLoop(ct);
         }
         else
