@@ -13,7 +13,7 @@ namespace AlriVio.Agent.Service;
 /// Terminal sessions on this machine: one shell per session id, fed with input, resized and
 /// closed on request, its output and exit code handed back to whoever opened it. On Windows the
 /// shell (ComSpec) runs in a pseudo console (ConPTY; PtyDllSearchPath adds the os64 folder to the
-/// DLL search path first); elsewhere /bin/bash runs with redirected streams.
+/// DLL search path first); elsewhere /bin/bash (without rc files) runs with redirected streams.
 /// <para>
 /// Two ways in: the NATS terminal commands call <see cref="Open"/>, <see cref="Input"/>,
 /// <see cref="Resize"/> and <see cref="Close"/>; a TOOLS session the control plane pushes is joined
@@ -186,6 +186,8 @@ public sealed class TerminalManager : IDisposable
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             };
+            // No rc files: a command in one that reads stdin would take the first input meant for the shell.
+            if (shell == "/bin/bash") { psi.ArgumentList.Add("--noprofile"); psi.ArgumentList.Add("--norc"); }
             psi.ArgumentList.Add("-i");
             psi.Environment["TERM"] = "dumb";
             _proc = Process.Start(psi) ?? throw new InvalidOperationException($"{shell} did not start");
