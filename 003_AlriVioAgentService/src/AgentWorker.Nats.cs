@@ -39,11 +39,20 @@ public sealed partial class AgentWorker
             finally { _natsReestablishLock.Release(); }
         }
 
+        EnsureNatsCredsRefresh();
+        await CommandPollLoopAsync(ct);
+    }
+
+    /// <summary>
+    /// The refresh reads the current identity on each tick, so one manager serves every enrollment;
+    /// it is made again after a reset stopped it.
+    /// </summary>
+    private void EnsureNatsCredsRefresh()
+    {
+        if (_natsCredsRefresh is not null) return;
         _natsCredsRefresh = new NatsCredsRefreshManager(() => _identity);
         _natsCredsRefresh.JwtRefreshed += OnJwtRefreshed;
         _natsCredsRefresh.Start();
-
-        await CommandPollLoopAsync(ct);
     }
 
     /// <summary>
@@ -60,7 +69,12 @@ public sealed partial class AgentWorker
             Name = $"alrivio-agent-{identity.AgentId}",
             AuthOpts = auth,
         });
-        await nc.ConnectAsync();
+        try { await nc.ConnectAsync(); }
+        catch
+        {
+            await nc.DisposeAsync();
+            throw;
+        }
         _natsHeartbeatConn = nc;
         _natsTenantId = tenantId;
 
@@ -73,5 +87,6 @@ public sealed partial class AgentWorker
         _natsTransport = new NatsCommandTransport(nc, tenantId, identity.AgentId, this, _log);
         await _natsTransport.StartAsync(ct);
         _log.Agent($"[NATS] Connected to {nc.Opts.Url} as tenant={tenantId} agent={identity.AgentId}");
+        EnsureNatsCredsRefresh();
     }
 }
