@@ -11,16 +11,12 @@ namespace AlriVio.BackupEngine;
 
 /// <summary>
 /// Engine start. The service runs it with --list-files-stdin; --backup and --restore run one job
-/// from a JSON file by hand and print each pipe message as a JSON line {type, payload}.
+/// from a JSON file by hand and print each pipe message as a JSON line {type, payload}. Job JSON,
+/// from the service or a file, has camelCase keys (restoreJobId, manifestJobId, ...) read
+/// case-insensitively (JsonSerializerOptions.Web).
 /// </summary>
 public static class Program
 {
-    /// <summary>
-    /// Job JSON from the service and job files: camelCase keys (restoreJobId, manifestJobId, ...),
-    /// matched case-insensitively.
-    /// </summary>
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-
     public static async Task<int> Main(string[] args)
     {
         switch (args.FirstOrDefault())
@@ -49,7 +45,7 @@ public static class Program
     {
         try
         {
-            var request = JsonSerializer.Deserialize<ListFilesRequest>(await input.ReadToEndAsync(ct), Json);
+            var request = JsonSerializer.Deserialize<ListFilesRequest>(await input.ReadToEndAsync(ct), JsonSerializerOptions.Web);
             if (string.IsNullOrEmpty(request?.SourceId))
                 throw new ArgumentException("source_id is required");
             await using var storage = StorageAdapterFactory.Create(request.Storage ?? new StorageCredentials());
@@ -96,8 +92,8 @@ public static class Program
 
     private static async Task<int> RunBackupAsync(string jobJson)
     {
-        var job = JsonSerializer.Deserialize<JobDefinition>(jobJson, Json)!;
-        await using var storage = StorageAdapterFactory.Create(job.Storage);
+        var job = JsonSerializer.Deserialize<JobDefinition>(jobJson, JsonSerializerOptions.Web)!;
+        await using var storage = StorageAdapterFactory.Create(StorageCredentials.FromJob(job.StorageType, job.StorageConfig));
         try
         {
             await new BackupJob(job, storage, PrintMessage, CancellationToken.None).RunAsync();
@@ -108,8 +104,8 @@ public static class Program
 
     private static async Task<int> RunRestoreAsync(string restoreJson)
     {
-        var definition = JsonSerializer.Deserialize<RestoreJobDefinition>(restoreJson, Json)!;
-        await using var storage = StorageAdapterFactory.Create(RestoreStorage(definition));
+        var definition = JsonSerializer.Deserialize<RestoreJobDefinition>(restoreJson, JsonSerializerOptions.Web)!;
+        await using var storage = StorageAdapterFactory.Create(StorageCredentials.FromJob(definition.StorageType, definition.StorageConfig));
         await using var restore = new RestoreJob(definition, storage, PrintMessage, CancellationToken.None);
         try
         {
@@ -119,16 +115,6 @@ public static class Program
         catch { return 1; } // reported as ERROR
     }
 
-    /// <summary>A restore's storage: StorageConfig (JSON), with StorageType as the provider when it names none.</summary>
-    public static StorageCredentials RestoreStorage(RestoreJobDefinition definition)
-    {
-        var creds = string.IsNullOrEmpty(definition.StorageConfig)
-            ? new StorageCredentials()
-            : JsonSerializer.Deserialize<StorageCredentials>(definition.StorageConfig, Json)!;
-        if (string.IsNullOrEmpty(creds.Provider)) creds.Provider = definition.StorageType;
-        return creds;
-    }
-
     private static void PrintMessage(string type, object payload) =>
-        Console.WriteLine(JsonSerializer.Serialize(new { type, payload }, Json));
+        Console.WriteLine(JsonSerializer.Serialize(new { type, payload }, JsonSerializerOptions.Web));
 }

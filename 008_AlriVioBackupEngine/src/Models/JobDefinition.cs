@@ -23,5 +23,7 @@ public sealed class JobDefinition
     public string? EncryptionKey { get; set; }
     /// <summary>Base64 key for the manifest and the wrapped block key; falls back to EncryptionKey.</summary>
     public string? ManifestEncryptionKey { get; set; }
-    public StorageCredentials Storage { get; set; } = new();
+    /// <summary>The target, as in RestoreJobDefinition: a provider name and its config as JSON text.</summary>
+    public string StorageType { get; set; } = "local";
+    public string? StorageConfig { get; set; }
 }

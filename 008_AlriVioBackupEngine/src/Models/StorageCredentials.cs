@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace AlriVio.BackupEngine.Models;
 
 /// <summary>
@@ -20,6 +22,19 @@ public sealed class StorageCredentials
     public string? Region { get; set; }
     public string? AccessKey { get; set; }
     public string? SecretKey { get; set; }
+
+    /// <summary>
+    /// The credentials of a job's storageType and storageConfig (JSON text); storageType names
+    /// the provider when the config does not.
+    /// </summary>
+    public static StorageCredentials FromJob(string? storageType, string? storageConfig)
+    {
+        var creds = string.IsNullOrEmpty(storageConfig)
+            ? new StorageCredentials()
+            : JsonSerializer.Deserialize<StorageCredentials>(storageConfig, JsonSerializerOptions.Web) ?? new StorageCredentials();
+        if (string.IsNullOrEmpty(creds.Provider)) creds.Provider = storageType ?? "";
+        return creds;
+    }
 }
 
 /// <summary>SQL Server connection for database backups; a null Username means integrated auth.</summary>

@@ -34,6 +34,9 @@ public sealed class BackupJob
     private long _bytesProcessed;
     private long _bytesUploaded;
     private long _newBlocks;
+    private long _totalBytes;
+    private string _currentFile = "";
+    private DateTime _startedAt;
     private DateTime _lastProgress = DateTime.MinValue;
 
     /// <param name="stateDir">Holds the plan's dedup index and anomaly baseline; defaults to BackupStateDir.</param>
@@ -54,7 +57,8 @@ public sealed class BackupJob
         _log.Agent($"[Backup] Starting job {_job.JobId} (plan {_job.PlanId}, {_job.BackupType})");
         try
         {
-            return await RunCoreAsync(DateTime.UtcNow);
+            _startedAt = DateTime.UtcNow;
+            return await RunCoreAsync();
         }
         catch (OperationCanceledException) when (_ct.IsCancellationRequested)
         {
@@ -69,7 +73,7 @@ public sealed class BackupJob
         }
     }
 
-    private async Task<ManifestModel> RunCoreAsync(DateTime startedAt)
+    private async Task<ManifestModel> RunCoreAsync()
     {
         if (_job.SourcePaths.Count == 0)
             throw new InvalidOperationException("The job names no source folder");
@@ -78,6 +82,7 @@ public sealed class BackupJob
         ReportPhase("scanning");
         var files = FileScanner.Scan(_job.SourcePaths);
         _filesTotal = files.Count;
+        _totalBytes = files.Sum(f => f.Size);
         var spaceChecker = new DiskSpaceChecker();
         if (!spaceChecker.CheckLocalSpace(spaceChecker.EstimateFromFiles(files)))
             throw new IOException("Not enough free space on the agent's data volume");
@@ -118,11 +123,14 @@ public sealed class BackupJob
                         anomaly.TrackFile(file.FullPath);
                         var unchanged = kept.TryGetValue(file.FullPath, out var prev)
                             && prev.Size == file.Size && prev.Modified == file.ModifiedUtc.ToString("O");
-                        if (!unchanged)
+                        _currentFile = file.FullPath;
+                        if (unchanged)
+                            Interlocked.Add(ref _bytesProcessed, file.Size);
+                        else
                             await ChunkFileAsync(file, ReadPath(file.FullPath, snapshots), components.Chunker, builder, anomaly, orchestrator, cts.Token);
                         Interlocked.Increment(ref _filesProcessed);
                         foreach (var signal in anomaly.CheckInline())
-                            _sendPipeMessage("ANOMALY", new { jobId = _job.JobId, signal });
+                            ReportAnomaly(signal);
                         ReportProgress(force: false);
                     }
                 }
@@ -150,11 +158,11 @@ public sealed class BackupJob
         ReportProgress(force: true);
 
         ReportPhase("finalizing");
-        var durationSeconds = (int)(DateTime.UtcNow - startedAt).TotalSeconds;
+        var durationSeconds = (int)(DateTime.UtcNow - _startedAt).TotalSeconds;
         var stats = new ManifestStats
         {
             TotalFiles = files.Count,
-            TotalBytes = files.Sum(f => f.Size),
+            TotalBytes = _totalBytes,
             FilesFailed = _filesFailed,
             BlocksTotal = orchestrator.BlocksProcessed,
             DedupHits = orchestrator.BlocksDeduplicated,
@@ -164,14 +172,14 @@ public sealed class BackupJob
         };
         var manifest = builder.Build(_job.JobId, _job.JobType, _job.BackupType, _job.ParentJobId,
             _job.EncryptionMode, _job.EncryptionKeyId, _job.CompressionEnabled, stats, null, null);
-        var manifestKeyName = new StoragePathBuilder(_job.Storage.PathPrefix)
+        var manifestKeyName = new StoragePathBuilder(StorageCredentials.FromJob(_job.StorageType, _job.StorageConfig).PathPrefix)
             .ManifestKey(_job.JobId, DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));
         await _storage.UploadManifestAsync(manifestKeyName, SealManifest(manifest, components.Encryptor, manifestKey), _ct);
 
         components.Dedup.VacuumIfNeeded(Constants.BackupDedupVacuumThresholdBytes);
         anomaly.SetCurrentMetrics(orchestrator.DedupRatio, stats.TotalBytes, durationSeconds);
         foreach (var signal in anomaly.CheckInline().Concat(anomaly.CheckCompletion()))
-            _sendPipeMessage("ANOMALY", new { jobId = _job.JobId, signal });
+            ReportAnomaly(signal);
         var summary = anomaly.BuildSummary(_job.JobId);
         baselineStore.Save(_job.PlanId, anomaly.BuildUpdatedRollingAveragesJson(_job.JobId), extensions.BuildHistoryJson());
 
@@ -180,6 +188,9 @@ public sealed class BackupJob
             jobId = _job.JobId,
             planId = _job.PlanId,
             success = _filesFailed == 0,
+            totalBytes = stats.TotalBytes,
+            totalFiles = stats.TotalFiles,
+            durationSeconds,
             manifestKey = manifestKeyName,
             stats,
             anomaly = summary
@@ -302,19 +313,30 @@ public sealed class BackupJob
         _sendPipeMessage("PHASE_CHANGE", new { jobId = _job.JobId, phase });
     }
 
+    /// <summary>Signal type and the signal itself, as the service publishes it.</summary>
+    private void ReportAnomaly(AnomalySignal signal) =>
+        _sendPipeMessage("ANOMALY", new { jobId = _job.JobId, anomalyType = signal.Type, detail = signal });
+
     private void ReportProgress(bool force)
     {
-        if (!force && (DateTime.UtcNow - _lastProgress).TotalMilliseconds < Constants.BackupProgressReportIntervalMs) return;
-        _lastProgress = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
+        if (!force && (now - _lastProgress).TotalMilliseconds < Constants.BackupProgressReportIntervalMs) return;
+        _lastProgress = now;
+        var bytes = Interlocked.Read(ref _bytesProcessed);
+        var bytesPerSecond = bytes / Math.Max(0.001, (now - _startedAt).TotalSeconds);
         _sendPipeMessage("PROGRESS", new
         {
             jobId = _job.JobId,
             phase = _phase,
+            bytesProcessed = bytes,
+            totalBytes = _totalBytes,
             filesProcessed = _filesProcessed,
-            filesTotal = _filesTotal,
+            totalFiles = _filesTotal,
             filesFailed = _filesFailed,
-            bytesProcessed = Interlocked.Read(ref _bytesProcessed),
-            bytesUploaded = Interlocked.Read(ref _bytesUploaded)
+            bytesUploaded = Interlocked.Read(ref _bytesUploaded),
+            speedMbps = Math.Round(bytesPerSecond * 8 / 1_000_000, 2),
+            etaSeconds = bytesPerSecond > 0 ? (int)((_totalBytes - bytes) / bytesPerSecond) : -1,
+            currentFile = _currentFile
         });
     }
 }
