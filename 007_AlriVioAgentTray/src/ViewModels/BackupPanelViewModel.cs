@@ -216,7 +216,8 @@ public sealed class BackupPanelViewModel : NotifyBase
         _detailJobId = null;
         var prefix = _detailFolder.Path.TrimEnd('\\', '/');
         FolderFiles.Clear();
-        foreach (var f in resp.Files.Where(f => !f.IsDirectory && f.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+        foreach (var f in resp.Files.Where(f => !f.IsDirectory && f.Path.Length > prefix.Length && f.Path[prefix.Length] is '\\' or '/'
+                                                && f.Path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
         {
             FolderFiles.Add(new BackupFolderFileVm
             {
