@@ -78,6 +78,7 @@ public sealed class BackupJob
         if (_job.SourcePaths.Count == 0)
             throw new InvalidOperationException("The job names no source folder");
         BackupDirectories.EnsureCreated();
+        Directory.CreateDirectory(_stateDir);
 
         ReportPhase("scanning");
         var files = FileScanner.Scan(_job.SourcePaths);
