@@ -31,7 +31,7 @@ public class ViewModelTests
     public void BackupPanel_ignores_the_progress_of_a_restore_job()
     {
         var vm = new BackupPanelViewModel();
-        vm.RestoreJobIds.Add("r1");
+        vm.HandleMessage(IpcMessage.Create("BACKUP_STARTED", new { jobId = "r1", jobType = "restore" }));
         vm.HandleMessage(IpcMessage.Create("BACKUP_PROGRESS", new BackupProgressPayload { JobId = "r1", PercentComplete = 50 }));
         vm.HandleMessage(IpcMessage.Create("BACKUP_FAILED", new BackupCompletedPayload { JobId = "r1" }));
         Assert.False(vm.IsRunning);
@@ -43,7 +43,7 @@ public class ViewModelTests
     public void BackupPanel_folder_detail_lists_the_folder_files_of_the_newest_backup()
     {
         var vm = new BackupPanelViewModel();
-        vm.HandleMessage(IpcMessage.Create("BACKUP_SCHEDULE", new BackupPlanInfo { Name = "Daily", SourcePaths = { @"C:\Users\a\Documents" } }));
+        vm.HandleMessage(IpcMessage.Create("BACKUP_SCHEDULE", new { plans = new[] { new BackupPlanInfo { Name = "Daily", SourcePaths = { @"C:\Users\a\Documents" } } } }));
         var list = new BackupSnapshotsListResponse { Snapshots = { new() { JobId = "new", CompletedAt = DateTime.UtcNow.ToString("O") }, new() { JobId = "old" } } };
         vm.ApplyFolderBrowseResponse(list);
         vm.OpenFolderDetail(vm.ProtectedFolders[0]);
@@ -58,6 +58,7 @@ public class ViewModelTests
         Assert.Equal("new", vm.FolderDetailSourceJobId);
         Assert.Equal("cv.docx", Assert.Single(vm.FolderFiles).DisplayName);
         Assert.Equal("1/30 days", vm.HeatmapStatsText);
+        Assert.Equal("Plan: Daily", vm.PrimaryPlanWithLabel);
     }
 
     [Fact]

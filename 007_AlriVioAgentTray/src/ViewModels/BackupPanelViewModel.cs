@@ -38,7 +38,7 @@ public sealed class BackupPanelViewModel : NotifyBase
     };
     private static readonly string[] DetailNames = { nameof(FolderDetailShowEmpty), nameof(FolderDetailEmptyText) };
 
-    /// <summary>Restore jobs started from this tray; their BACKUP_PROGRESS/COMPLETED/FAILED are not backups.</summary>
+    /// <summary>Restore and verify jobs; their BACKUP_PROGRESS/COMPLETED/FAILED are not backups.</summary>
     public HashSet<string> RestoreJobIds { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public ObservableCollection<BackupDayCellVm> DayCells { get; } = new();
@@ -99,11 +99,26 @@ public sealed class BackupPanelViewModel : NotifyBase
     public string FolderSelectedSummary => $"{_folderSelectedCount} of {FolderFiles.Count} file(s) selected";
     public bool HasFolderSelection => _folderSelectedCount > 0;
 
+    /// <summary>The job every BACKUP_* message names; BACKUP_STARTED also gives its kind (backup, restore, verify).</summary>
+    private sealed class JobRef
+    {
+        public string JobId { get; set; } = "";
+        public string? JobType { get; set; }
+    }
+
+    /// <summary>BACKUP_SCHEDULE carries the backup config: a list of plans, or one plan.</summary>
+    private sealed class PlanList
+    {
+        public List<BackupPlanInfo>? Plans { get; set; }
+    }
+
     /// <summary>Applies one STATUS_UPDATE, BACKUP_SCHEDULE or BACKUP_* message.</summary>
     public void HandleMessage(IpcMessage msg)
     {
-        var job = msg.GetPayload<BackupProgressPayload>()?.JobId;
-        if (!string.IsNullOrEmpty(job) && RestoreJobIds.Contains(job)) return;
+        var job = msg.GetPayload<JobRef>();
+        if (msg.Type == "BACKUP_STARTED" && job is { JobId.Length: > 0, JobType: { } kind } && kind != "backup")
+            RestoreJobIds.Add(job.JobId);
+        if (!string.IsNullOrEmpty(job?.JobId) && RestoreJobIds.Contains(job.JobId)) return;
         switch (msg.Type)
         {
             case "STATUS_UPDATE":
@@ -114,7 +129,8 @@ public sealed class BackupPanelViewModel : NotifyBase
                 Raise(nameof(NextBackup));
                 break;
             case "BACKUP_SCHEDULE":
-                if (msg.GetPayload<BackupPlanInfo>() is not { } plan) return;
+                var plan = msg.GetPayload<PlanList>()?.Plans is { } plans ? plans.FirstOrDefault() : msg.GetPayload<BackupPlanInfo>();
+                if (plan is null) return;
                 _plan = plan;
                 ProtectedFolders.Clear();
                 foreach (var path in plan.SourcePaths) ProtectedFolders.Add(FolderCard(path));
