@@ -10,7 +10,6 @@ namespace AlriVio.Agent.Service.Tests;
 /// then PROGRESS and JOB_COMPLETE for each BACKUP_JOB; with FAKE_ENGINE_CRASH_MARKER set it dies on
 /// its first job.
 /// </summary>
-[Collection(AgentStateFiles.Name)]
 public class BackupManagerTests
 {
     private const string FakeEngine = """

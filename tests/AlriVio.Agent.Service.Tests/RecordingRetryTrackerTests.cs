@@ -3,7 +3,6 @@ using Xunit;
 
 namespace AlriVio.Agent.Service.Tests;
 
-[Collection(AgentStateFiles.Name)]
 public class RecordingRetryTrackerTests
 {
     [Fact]

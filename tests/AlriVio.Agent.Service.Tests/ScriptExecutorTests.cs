@@ -4,7 +4,6 @@ using Xunit;
 
 namespace AlriVio.Agent.Service.Tests;
 
-[Collection(AgentStateFiles.Name)]
 public class ScriptExecutorTests
 {
     [Fact]

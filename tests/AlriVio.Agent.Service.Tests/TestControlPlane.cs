@@ -5,14 +5,11 @@ using System.Text;
 using AlriVio.Agent.Common;
 using Xunit;
 
-namespace AlriVio.Agent.Service.Tests;
+// The tests read and write the agent's own state files (control-plane URL, retry and backup
+// state) and the one AlriVioBackup pipe, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Tests that write the agent's state files (control-plane URL, retry and backup state) run one at a time.</summary>
-[CollectionDefinition(Name)]
-public class AgentStateFiles
-{
-    public const string Name = "agent state files";
-}
+namespace AlriVio.Agent.Service.Tests;
 
 /// <summary>Puts a file back as it was (or removes it) when disposed.</summary>
 internal sealed class PreservedFile : IDisposable
