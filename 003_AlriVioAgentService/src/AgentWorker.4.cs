@@ -249,7 +249,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             case "BACKUP_PAUSE_REQ":
             case "BACKUP_RUN_NOW_REQ":
             case "BACKUP_SNAPSHOTS_LIST_REQ":
-                _backup.HandleTrayMessageAsync(msg.Type);
+                _backup.HandleTrayMessageAsync(msg.Type, msg.Payload);
                 break;
 
             case "BACKUP_RESTORE_REQ":
