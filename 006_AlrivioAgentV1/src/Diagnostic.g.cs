@@ -24,12 +24,12 @@ namespace Alrivio.Agent.V1 {
       byte[] descriptorData = global::System.Convert.FromBase64String(
           string.Concat(
             "CiJtc3Bjb3JleC9hZ2VudC92MS9kaWFnbm9zdGljLnByb3RvEhFtc3Bjb3Jl",
-            "eC5hZ2VudC52MSIaChhDb2xsZWN0RGlhZ25vc3RpY0NvbW1hbmRCE6oCEEFs",
-            "cml2aW8uQWdlbnQuVjFiBnByb3RvMw=="));
+            "eC5hZ2VudC52MSIuChhDb2xsZWN0RGlhZ25vc3RpY0NvbW1hbmQSEgoKcmVx",
+            "dWVzdF9pZBgBIAEoCUITqgIQQWxyaXZpby5BZ2VudC5WMWIGcHJvdG8z"));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.CollectDiagnosticCommand), global::Alrivio.Agent.V1.CollectDiagnosticCommand.Parser, null, null, null, null, null)
+            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.CollectDiagnosticCommand), global::Alrivio.Agent.V1.CollectDiagnosticCommand.Parser, new[]{ "RequestId" }, null, null, null, null)
           }));
     }
     #endregion
@@ -71,6 +71,7 @@ namespace Alrivio.Agent.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public CollectDiagnosticCommand(CollectDiagnosticCommand other) : this() {
+      requestId_ = other.requestId_;
       _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
     }
 
@@ -78,6 +79,18 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public CollectDiagnosticCommand Clone() {
       return new CollectDiagnosticCommand(this);
+    }
+
+    /// <summary>Field number for the "request_id" field.</summary>
+    public const int RequestIdFieldNumber = 1;
+    private string requestId_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string RequestId {
+      get { return requestId_; }
+      set {
+        requestId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -95,6 +108,7 @@ namespace Alrivio.Agent.V1 {
       if (ReferenceEquals(other, this)) {
         return true;
       }
+      if (RequestId != other.RequestId) return false;
       return Equals(_unknownFields, other._unknownFields);
     }
 
@@ -102,6 +116,7 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override int GetHashCode() {
       int hash = 1;
+      if (RequestId.Length != 0) hash ^= RequestId.GetHashCode();
       if (_unknownFields != null) {
         hash ^= _unknownFields.GetHashCode();
       }
@@ -120,6 +135,10 @@ namespace Alrivio.Agent.V1 {
     #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
     #else
+      if (RequestId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteString(RequestId);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(output);
       }
@@ -130,6 +149,10 @@ namespace Alrivio.Agent.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (RequestId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteString(RequestId);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(ref output);
       }
@@ -140,6 +163,9 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public int CalculateSize() {
       int size = 0;
+      if (RequestId.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(RequestId);
+      }
       if (_unknownFields != null) {
         size += _unknownFields.CalculateSize();
       }
@@ -151,6 +177,9 @@ namespace Alrivio.Agent.V1 {
     public void MergeFrom(CollectDiagnosticCommand other) {
       if (other == null) {
         return;
+      }
+      if (other.RequestId.Length != 0) {
+        RequestId = other.RequestId;
       }
       _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
     }
@@ -171,6 +200,10 @@ namespace Alrivio.Agent.V1 {
           default:
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
             break;
+          case 10: {
+            RequestId = input.ReadString();
+            break;
+          }
         }
       }
     #endif
@@ -190,6 +223,10 @@ namespace Alrivio.Agent.V1 {
           default:
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
             break;
+          case 10: {
+            RequestId = input.ReadString();
+            break;
+          }
         }
       }
     }

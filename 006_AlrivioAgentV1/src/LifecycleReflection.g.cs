@@ -24,31 +24,33 @@ namespace Alrivio.Agent.V1 {
       byte[] descriptorData = global::System.Convert.FromBase64String(
           string.Concat(
             "CiFtc3Bjb3JleC9hZ2VudC92MS9saWZlY3ljbGUucHJvdG8SEW1zcGNvcmV4",
-            "LmFnZW50LnYxIj8KDVVwZGF0ZUNvbW1hbmQSDwoHdmVyc2lvbhgBIAEoCRIO",
-            "CgZzaGEyNTYYAiABKAkSDQoFZm9yY2UYAyABKAgiOAoOUmVzdGFydENvbW1h",
-            "bmQSDgoGcmVhc29uGAEgASgJEhYKDmdyYWNlX3BlcmlvZF9zGAIgASgNIjUK",
-            "EFVuaW5zdGFsbENvbW1hbmQSDgoGcmVhc29uGAEgASgJEhEKCXdpcGVfZGF0",
-            "YRgCIAEoCCJAChFDb25maWdQdXNoQ29tbWFuZBITCgtjb25maWdfanNvbhgB",
-            "IAEoCRIWCg5jb25maWdfdmVyc2lvbhgCIAEoCSI4ChJTZXRMb2dMZXZlbENv",
-            "bW1hbmQSDQoFbGV2ZWwYASABKAkSEwoLdHRsX3NlY29uZHMYAiABKA0iPAoS",
-            "Rm9yY2VVcGRhdGVDb21tYW5kEg4KBnJ1bl9pZBgBIAEoCRIWCg50YXJnZXRf",
-            "dmVyc2lvbhgCIAEoCSITChFIb3N0UmVib290Q29tbWFuZCKVAQoRVXBkYXRl",
-            "U3RhdHVzRXZlbnQSEQoJdXBkYXRlX2lkGAEgASgJEjcKBnN0YXR1cxgCIAEo",
-            "DjInLm1zcGNvcmV4LmFnZW50LnYxLlVwZGF0ZVByb2dyZXNzU3RhdHVzEhQK",
-            "DHByb2dyZXNzX3BjdBgDIAEoDRIPCgdtZXNzYWdlGAQgASgJEg0KBWVycm9y",
-            "GAUgASgJIhUKE0FnZW50Q29ubmVjdGVkRXZlbnQiGQoXQWdlbnREaXNjb25u",
-            "ZWN0aW5nRXZlbnQqowIKFFVwZGF0ZVByb2dyZXNzU3RhdHVzEiYKIlVQREFU",
-            "RV9QUk9HUkVTU19TVEFUVVNfVU5TUEVDSUZJRUQQABImCiJVUERBVEVfUFJP",
-            "R1JFU1NfU1RBVFVTX0RPV05MT0FESU5HEAESJAogVVBEQVRFX1BST0dSRVNT",
-            "X1NUQVRVU19WRVJJRllJTkcQAhIlCiFVUERBVEVfUFJPR1JFU1NfU1RBVFVT",
-            "X0lOU1RBTExJTkcQAxIlCiFVUERBVEVfUFJPR1JFU1NfU1RBVFVTX1JFU1RB",
-            "UlRJTkcQBBIkCiBVUERBVEVfUFJPR1JFU1NfU1RBVFVTX0NPTVBMRVRFRBAF",
-            "EiEKHVVQREFURV9QUk9HUkVTU19TVEFUVVNfRkFJTEVEEAZCE6oCEEFscml2",
-            "aW8uQWdlbnQuVjFiBnByb3RvMw=="));
+            "LmFnZW50LnYxIqMBCg1VcGRhdGVDb21tYW5kEg8KB3ZlcnNpb24YASABKAkS",
+            "DgoGc2hhMjU2GAIgASgJEg0KBWZvcmNlGAMgASgIEhEKCXVwZGF0ZV9pZBgE",
+            "IAEoCRIUCgxkb3dubG9hZF91cmwYBSABKAkSDwoHY2hhbm5lbBgGIAEoCRIY",
+            "Cgtyb2xsb3V0X3BjdBgHIAEoDUgAiAEBQg4KDF9yb2xsb3V0X3BjdCI4Cg5S",
+            "ZXN0YXJ0Q29tbWFuZBIOCgZyZWFzb24YASABKAkSFgoOZ3JhY2VfcGVyaW9k",
+            "X3MYAiABKA0iNQoQVW5pbnN0YWxsQ29tbWFuZBIOCgZyZWFzb24YASABKAkS",
+            "EQoJd2lwZV9kYXRhGAIgASgIIkAKEUNvbmZpZ1B1c2hDb21tYW5kEhMKC2Nv",
+            "bmZpZ19qc29uGAEgASgJEhYKDmNvbmZpZ192ZXJzaW9uGAIgASgJIjgKElNl",
+            "dExvZ0xldmVsQ29tbWFuZBINCgVsZXZlbBgBIAEoCRITCgt0dGxfc2Vjb25k",
+            "cxgCIAEoDSI8ChJGb3JjZVVwZGF0ZUNvbW1hbmQSDgoGcnVuX2lkGAEgASgJ",
+            "EhYKDnRhcmdldF92ZXJzaW9uGAIgASgJIhMKEUhvc3RSZWJvb3RDb21tYW5k",
+            "IpUBChFVcGRhdGVTdGF0dXNFdmVudBIRCgl1cGRhdGVfaWQYASABKAkSNwoG",
+            "c3RhdHVzGAIgASgOMicubXNwY29yZXguYWdlbnQudjEuVXBkYXRlUHJvZ3Jl",
+            "c3NTdGF0dXMSFAoMcHJvZ3Jlc3NfcGN0GAMgASgNEg8KB21lc3NhZ2UYBCAB",
+            "KAkSDQoFZXJyb3IYBSABKAkiFQoTQWdlbnRDb25uZWN0ZWRFdmVudCIZChdB",
+            "Z2VudERpc2Nvbm5lY3RpbmdFdmVudCqjAgoUVXBkYXRlUHJvZ3Jlc3NTdGF0",
+            "dXMSJgoiVVBEQVRFX1BST0dSRVNTX1NUQVRVU19VTlNQRUNJRklFRBAAEiYK",
+            "IlVQREFURV9QUk9HUkVTU19TVEFUVVNfRE9XTkxPQURJTkcQARIkCiBVUERB",
+            "VEVfUFJPR1JFU1NfU1RBVFVTX1ZFUklGWUlORxACEiUKIVVQREFURV9QUk9H",
+            "UkVTU19TVEFUVVNfSU5TVEFMTElORxADEiUKIVVQREFURV9QUk9HUkVTU19T",
+            "VEFUVVNfUkVTVEFSVElORxAEEiQKIFVQREFURV9QUk9HUkVTU19TVEFUVVNf",
+            "Q09NUExFVEVEEAUSIQodVVBEQVRFX1BST0dSRVNTX1NUQVRVU19GQUlMRUQQ",
+            "BkITqgIQQWxyaXZpby5BZ2VudC5WMWIGcHJvdG8z"));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { },
           new pbr::GeneratedClrTypeInfo(new[] {typeof(global::Alrivio.Agent.V1.UpdateProgressStatus), }, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.UpdateCommand), global::Alrivio.Agent.V1.UpdateCommand.Parser, new[]{ "Version", "Sha256", "Force" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.UpdateCommand), global::Alrivio.Agent.V1.UpdateCommand.Parser, new[]{ "Version", "Sha256", "Force", "UpdateId", "DownloadUrl", "Channel", "RolloutPct" }, new[]{ "RolloutPct" }, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.RestartCommand), global::Alrivio.Agent.V1.RestartCommand.Parser, new[]{ "Reason", "GracePeriodS" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.UninstallCommand), global::Alrivio.Agent.V1.UninstallCommand.Parser, new[]{ "Reason", "WipeData" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.ConfigPushCommand), global::Alrivio.Agent.V1.ConfigPushCommand.Parser, new[]{ "ConfigJson", "ConfigVersion" }, null, null, null, null),
@@ -85,6 +87,7 @@ namespace Alrivio.Agent.V1 {
   {
     private static readonly pb::MessageParser<UpdateCommand> _parser = new pb::MessageParser<UpdateCommand>(() => new UpdateCommand());
     private pb::UnknownFieldSet _unknownFields;
+    private int _hasBits0;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pb::MessageParser<UpdateCommand> Parser { get { return _parser; } }
@@ -112,9 +115,14 @@ namespace Alrivio.Agent.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public UpdateCommand(UpdateCommand other) : this() {
+      _hasBits0 = other._hasBits0;
       version_ = other.version_;
       sha256_ = other.sha256_;
       force_ = other.force_;
+      updateId_ = other.updateId_;
+      downloadUrl_ = other.downloadUrl_;
+      channel_ = other.channel_;
+      rolloutPct_ = other.rolloutPct_;
       _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
     }
 
@@ -160,6 +168,69 @@ namespace Alrivio.Agent.V1 {
       }
     }
 
+    /// <summary>Field number for the "update_id" field.</summary>
+    public const int UpdateIdFieldNumber = 4;
+    private string updateId_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string UpdateId {
+      get { return updateId_; }
+      set {
+        updateId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "download_url" field.</summary>
+    public const int DownloadUrlFieldNumber = 5;
+    private string downloadUrl_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string DownloadUrl {
+      get { return downloadUrl_; }
+      set {
+        downloadUrl_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "channel" field.</summary>
+    public const int ChannelFieldNumber = 6;
+    private string channel_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string Channel {
+      get { return channel_; }
+      set {
+        channel_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "rollout_pct" field.</summary>
+    public const int RolloutPctFieldNumber = 7;
+    private readonly static uint RolloutPctDefaultValue = 0;
+
+    private uint rolloutPct_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public uint RolloutPct {
+      get { if ((_hasBits0 & 1) != 0) { return rolloutPct_; } else { return RolloutPctDefaultValue; } }
+      set {
+        _hasBits0 |= 1;
+        rolloutPct_ = value;
+      }
+    }
+    /// <summary>Gets whether the "rollout_pct" field is set</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool HasRolloutPct {
+      get { return (_hasBits0 & 1) != 0; }
+    }
+    /// <summary>Clears the value of the "rollout_pct" field</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void ClearRolloutPct() {
+      _hasBits0 &= ~1;
+    }
+
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override bool Equals(object other) {
@@ -178,6 +249,10 @@ namespace Alrivio.Agent.V1 {
       if (Version != other.Version) return false;
       if (Sha256 != other.Sha256) return false;
       if (Force != other.Force) return false;
+      if (UpdateId != other.UpdateId) return false;
+      if (DownloadUrl != other.DownloadUrl) return false;
+      if (Channel != other.Channel) return false;
+      if (RolloutPct != other.RolloutPct) return false;
       return Equals(_unknownFields, other._unknownFields);
     }
 
@@ -188,6 +263,10 @@ namespace Alrivio.Agent.V1 {
       if (Version.Length != 0) hash ^= Version.GetHashCode();
       if (Sha256.Length != 0) hash ^= Sha256.GetHashCode();
       if (Force != false) hash ^= Force.GetHashCode();
+      if (UpdateId.Length != 0) hash ^= UpdateId.GetHashCode();
+      if (DownloadUrl.Length != 0) hash ^= DownloadUrl.GetHashCode();
+      if (Channel.Length != 0) hash ^= Channel.GetHashCode();
+      if (HasRolloutPct) hash ^= RolloutPct.GetHashCode();
       if (_unknownFields != null) {
         hash ^= _unknownFields.GetHashCode();
       }
@@ -218,6 +297,22 @@ namespace Alrivio.Agent.V1 {
         output.WriteRawTag(24);
         output.WriteBool(Force);
       }
+      if (UpdateId.Length != 0) {
+        output.WriteRawTag(34);
+        output.WriteString(UpdateId);
+      }
+      if (DownloadUrl.Length != 0) {
+        output.WriteRawTag(42);
+        output.WriteString(DownloadUrl);
+      }
+      if (Channel.Length != 0) {
+        output.WriteRawTag(50);
+        output.WriteString(Channel);
+      }
+      if (HasRolloutPct) {
+        output.WriteRawTag(56);
+        output.WriteUInt32(RolloutPct);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(output);
       }
@@ -240,6 +335,22 @@ namespace Alrivio.Agent.V1 {
         output.WriteRawTag(24);
         output.WriteBool(Force);
       }
+      if (UpdateId.Length != 0) {
+        output.WriteRawTag(34);
+        output.WriteString(UpdateId);
+      }
+      if (DownloadUrl.Length != 0) {
+        output.WriteRawTag(42);
+        output.WriteString(DownloadUrl);
+      }
+      if (Channel.Length != 0) {
+        output.WriteRawTag(50);
+        output.WriteString(Channel);
+      }
+      if (HasRolloutPct) {
+        output.WriteRawTag(56);
+        output.WriteUInt32(RolloutPct);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(ref output);
       }
@@ -258,6 +369,18 @@ namespace Alrivio.Agent.V1 {
       }
       if (Force != false) {
         size += 1 + 1;
+      }
+      if (UpdateId.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(UpdateId);
+      }
+      if (DownloadUrl.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(DownloadUrl);
+      }
+      if (Channel.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(Channel);
+      }
+      if (HasRolloutPct) {
+        size += 1 + pb::CodedOutputStream.ComputeUInt32Size(RolloutPct);
       }
       if (_unknownFields != null) {
         size += _unknownFields.CalculateSize();
@@ -279,6 +402,18 @@ namespace Alrivio.Agent.V1 {
       }
       if (other.Force != false) {
         Force = other.Force;
+      }
+      if (other.UpdateId.Length != 0) {
+        UpdateId = other.UpdateId;
+      }
+      if (other.DownloadUrl.Length != 0) {
+        DownloadUrl = other.DownloadUrl;
+      }
+      if (other.Channel.Length != 0) {
+        Channel = other.Channel;
+      }
+      if (other.HasRolloutPct) {
+        RolloutPct = other.RolloutPct;
       }
       _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
     }
@@ -311,6 +446,22 @@ namespace Alrivio.Agent.V1 {
             Force = input.ReadBool();
             break;
           }
+          case 34: {
+            UpdateId = input.ReadString();
+            break;
+          }
+          case 42: {
+            DownloadUrl = input.ReadString();
+            break;
+          }
+          case 50: {
+            Channel = input.ReadString();
+            break;
+          }
+          case 56: {
+            RolloutPct = input.ReadUInt32();
+            break;
+          }
         }
       }
     #endif
@@ -340,6 +491,22 @@ namespace Alrivio.Agent.V1 {
           }
           case 24: {
             Force = input.ReadBool();
+            break;
+          }
+          case 34: {
+            UpdateId = input.ReadString();
+            break;
+          }
+          case 42: {
+            DownloadUrl = input.ReadString();
+            break;
+          }
+          case 50: {
+            Channel = input.ReadString();
+            break;
+          }
+          case 56: {
+            RolloutPct = input.ReadUInt32();
             break;
           }
         }

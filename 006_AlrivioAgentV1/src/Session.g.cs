@@ -24,21 +24,28 @@ namespace Alrivio.Agent.V1 {
       byte[] descriptorData = global::System.Convert.FromBase64String(
           string.Concat(
             "Ch9tc3Bjb3JleC9hZ2VudC92MS9zZXNzaW9uLnByb3RvEhFtc3Bjb3JleC5h",
-            "Z2VudC52MRofZ29vZ2xlL3Byb3RvYnVmL3RpbWVzdGFtcC5wcm90byIZChdT",
-            "ZXNzaW9uQXZhaWxhYmxlQ29tbWFuZCI9ChdTZXNzaW9uVGVybWluYXRlQ29t",
-            "bWFuZBISCgpzZXNzaW9uX2lkGAEgASgJEg4KBnJlYXNvbhgCIAEoCSKlAQoS",
-            "UmVtb3RlU2Vzc2lvbkV2ZW50EhIKCnNlc3Npb25faWQYASABKAkSPQoKZXZl",
-            "bnRfdHlwZRgCIAEoDjIpLm1zcGNvcmV4LmFnZW50LnYxLlJlbW90ZVNlc3Np",
-            "b25FdmVudFR5cGUSJgoCYXQYAyABKAsyGi5nb29nbGUucHJvdG9idWYuVGlt",
-            "ZXN0YW1wEhQKDHBheWxvYWRfanNvbhgEIAEoCSqMAQoWUmVtb3RlU2Vzc2lv",
-            "bkV2ZW50VHlwZRIpCiVSRU1PVEVfU0VTU0lPTl9FVkVOVF9UWVBFX1VOU1BF",
-            "Q0lGSUVEEAASKwonUkVNT1RFX1NFU1NJT05fRVZFTlRfVFlQRV9TRVNTSU9O",
-            "X0VSUk9SEAESGgoWUkVNT1RFX1NFU1NJT05fRVZUX0VORBACQhOqAhBBbHJp",
-            "dmlvLkFnZW50LlYxYgZwcm90bzM="));
+            "Z2VudC52MRofZ29vZ2xlL3Byb3RvYnVmL3RpbWVzdGFtcC5wcm90byLaAgoX",
+            "U2Vzc2lvbkF2YWlsYWJsZUNvbW1hbmQSEgoKc2Vzc2lvbl9pZBgBIAEoCRIU",
+            "CgxzZXNzaW9uX3R5cGUYAiABKAkSEwoLb3BlcmF0b3JfaWQYAyABKAkSFQoN",
+            "b3BlcmF0b3JfbmFtZRgEIAEoCRIZChFyZWNvcmRpbmdfZW5hYmxlZBgFIAEo",
+            "CBIXCg9qb2luX3Rva2VuX2hpbnQYBiABKAkSFwoPcmVxdWlyZV9jb25zZW50",
+            "GAcgASgIEhsKE2FnZW50X2Rpc3BhdGNoX2pzb24YCCABKAkSEwoLYWNjZXNz",
+            "X21vZGUYCSABKAkSHAoPYWxsb3dfY2xpcGJvYXJkGAogASgISACIAQESIAoT",
+            "YWxsb3dfZmlsZV90cmFuc2ZlchgLIAEoCEgBiAEBQhIKEF9hbGxvd19jbGlw",
+            "Ym9hcmRCFgoUX2FsbG93X2ZpbGVfdHJhbnNmZXIiPQoXU2Vzc2lvblRlcm1p",
+            "bmF0ZUNvbW1hbmQSEgoKc2Vzc2lvbl9pZBgBIAEoCRIOCgZyZWFzb24YAiAB",
+            "KAkipQEKElJlbW90ZVNlc3Npb25FdmVudBISCgpzZXNzaW9uX2lkGAEgASgJ",
+            "Ej0KCmV2ZW50X3R5cGUYAiABKA4yKS5tc3Bjb3JleC5hZ2VudC52MS5SZW1v",
+            "dGVTZXNzaW9uRXZlbnRUeXBlEiYKAmF0GAMgASgLMhouZ29vZ2xlLnByb3Rv",
+            "YnVmLlRpbWVzdGFtcBIUCgxwYXlsb2FkX2pzb24YBCABKAkqjAEKFlJlbW90",
+            "ZVNlc3Npb25FdmVudFR5cGUSKQolUkVNT1RFX1NFU1NJT05fRVZFTlRfVFlQ",
+            "RV9VTlNQRUNJRklFRBAAEisKJ1JFTU9URV9TRVNTSU9OX0VWRU5UX1RZUEVf",
+            "U0VTU0lPTl9FUlJPUhABEhoKFlJFTU9URV9TRVNTSU9OX0VWVF9FTkQQAkIT",
+            "qgIQQWxyaXZpby5BZ2VudC5WMWIGcHJvdG8z"));
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Google.Protobuf.WellKnownTypes.TimestampReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(new[] {typeof(global::Alrivio.Agent.V1.RemoteSessionEventType), }, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.SessionAvailableCommand), global::Alrivio.Agent.V1.SessionAvailableCommand.Parser, null, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.SessionAvailableCommand), global::Alrivio.Agent.V1.SessionAvailableCommand.Parser, new[]{ "SessionId", "SessionType", "OperatorId", "OperatorName", "RecordingEnabled", "JoinTokenHint", "RequireConsent", "AgentDispatchJson", "AccessMode", "AllowClipboard", "AllowFileTransfer" }, new[]{ "AllowClipboard", "AllowFileTransfer" }, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.SessionTerminateCommand), global::Alrivio.Agent.V1.SessionTerminateCommand.Parser, new[]{ "SessionId", "Reason" }, null, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Alrivio.Agent.V1.RemoteSessionEvent), global::Alrivio.Agent.V1.RemoteSessionEvent.Parser, new[]{ "SessionId", "EventType", "At", "PayloadJson" }, null, null, null, null)
           }));
@@ -64,6 +71,7 @@ namespace Alrivio.Agent.V1 {
   {
     private static readonly pb::MessageParser<SessionAvailableCommand> _parser = new pb::MessageParser<SessionAvailableCommand>(() => new SessionAvailableCommand());
     private pb::UnknownFieldSet _unknownFields;
+    private int _hasBits0;
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pb::MessageParser<SessionAvailableCommand> Parser { get { return _parser; } }
@@ -91,6 +99,18 @@ namespace Alrivio.Agent.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public SessionAvailableCommand(SessionAvailableCommand other) : this() {
+      _hasBits0 = other._hasBits0;
+      sessionId_ = other.sessionId_;
+      sessionType_ = other.sessionType_;
+      operatorId_ = other.operatorId_;
+      operatorName_ = other.operatorName_;
+      recordingEnabled_ = other.recordingEnabled_;
+      joinTokenHint_ = other.joinTokenHint_;
+      requireConsent_ = other.requireConsent_;
+      agentDispatchJson_ = other.agentDispatchJson_;
+      accessMode_ = other.accessMode_;
+      allowClipboard_ = other.allowClipboard_;
+      allowFileTransfer_ = other.allowFileTransfer_;
       _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
     }
 
@@ -98,6 +118,168 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public SessionAvailableCommand Clone() {
       return new SessionAvailableCommand(this);
+    }
+
+    /// <summary>Field number for the "session_id" field.</summary>
+    public const int SessionIdFieldNumber = 1;
+    private string sessionId_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string SessionId {
+      get { return sessionId_; }
+      set {
+        sessionId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "session_type" field.</summary>
+    public const int SessionTypeFieldNumber = 2;
+    private string sessionType_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string SessionType {
+      get { return sessionType_; }
+      set {
+        sessionType_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "operator_id" field.</summary>
+    public const int OperatorIdFieldNumber = 3;
+    private string operatorId_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string OperatorId {
+      get { return operatorId_; }
+      set {
+        operatorId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "operator_name" field.</summary>
+    public const int OperatorNameFieldNumber = 4;
+    private string operatorName_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string OperatorName {
+      get { return operatorName_; }
+      set {
+        operatorName_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "recording_enabled" field.</summary>
+    public const int RecordingEnabledFieldNumber = 5;
+    private bool recordingEnabled_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool RecordingEnabled {
+      get { return recordingEnabled_; }
+      set {
+        recordingEnabled_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "join_token_hint" field.</summary>
+    public const int JoinTokenHintFieldNumber = 6;
+    private string joinTokenHint_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string JoinTokenHint {
+      get { return joinTokenHint_; }
+      set {
+        joinTokenHint_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "require_consent" field.</summary>
+    public const int RequireConsentFieldNumber = 7;
+    private bool requireConsent_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool RequireConsent {
+      get { return requireConsent_; }
+      set {
+        requireConsent_ = value;
+      }
+    }
+
+    /// <summary>Field number for the "agent_dispatch_json" field.</summary>
+    public const int AgentDispatchJsonFieldNumber = 8;
+    private string agentDispatchJson_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string AgentDispatchJson {
+      get { return agentDispatchJson_; }
+      set {
+        agentDispatchJson_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "access_mode" field.</summary>
+    public const int AccessModeFieldNumber = 9;
+    private string accessMode_ = "";
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public string AccessMode {
+      get { return accessMode_; }
+      set {
+        accessMode_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+      }
+    }
+
+    /// <summary>Field number for the "allow_clipboard" field.</summary>
+    public const int AllowClipboardFieldNumber = 10;
+    private readonly static bool AllowClipboardDefaultValue = false;
+
+    private bool allowClipboard_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool AllowClipboard {
+      get { if ((_hasBits0 & 1) != 0) { return allowClipboard_; } else { return AllowClipboardDefaultValue; } }
+      set {
+        _hasBits0 |= 1;
+        allowClipboard_ = value;
+      }
+    }
+    /// <summary>Gets whether the "allow_clipboard" field is set</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool HasAllowClipboard {
+      get { return (_hasBits0 & 1) != 0; }
+    }
+    /// <summary>Clears the value of the "allow_clipboard" field</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void ClearAllowClipboard() {
+      _hasBits0 &= ~1;
+    }
+
+    /// <summary>Field number for the "allow_file_transfer" field.</summary>
+    public const int AllowFileTransferFieldNumber = 11;
+    private readonly static bool AllowFileTransferDefaultValue = false;
+
+    private bool allowFileTransfer_;
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool AllowFileTransfer {
+      get { if ((_hasBits0 & 2) != 0) { return allowFileTransfer_; } else { return AllowFileTransferDefaultValue; } }
+      set {
+        _hasBits0 |= 2;
+        allowFileTransfer_ = value;
+      }
+    }
+    /// <summary>Gets whether the "allow_file_transfer" field is set</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public bool HasAllowFileTransfer {
+      get { return (_hasBits0 & 2) != 0; }
+    }
+    /// <summary>Clears the value of the "allow_file_transfer" field</summary>
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    public void ClearAllowFileTransfer() {
+      _hasBits0 &= ~2;
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -115,6 +297,17 @@ namespace Alrivio.Agent.V1 {
       if (ReferenceEquals(other, this)) {
         return true;
       }
+      if (SessionId != other.SessionId) return false;
+      if (SessionType != other.SessionType) return false;
+      if (OperatorId != other.OperatorId) return false;
+      if (OperatorName != other.OperatorName) return false;
+      if (RecordingEnabled != other.RecordingEnabled) return false;
+      if (JoinTokenHint != other.JoinTokenHint) return false;
+      if (RequireConsent != other.RequireConsent) return false;
+      if (AgentDispatchJson != other.AgentDispatchJson) return false;
+      if (AccessMode != other.AccessMode) return false;
+      if (AllowClipboard != other.AllowClipboard) return false;
+      if (AllowFileTransfer != other.AllowFileTransfer) return false;
       return Equals(_unknownFields, other._unknownFields);
     }
 
@@ -122,6 +315,17 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public override int GetHashCode() {
       int hash = 1;
+      if (SessionId.Length != 0) hash ^= SessionId.GetHashCode();
+      if (SessionType.Length != 0) hash ^= SessionType.GetHashCode();
+      if (OperatorId.Length != 0) hash ^= OperatorId.GetHashCode();
+      if (OperatorName.Length != 0) hash ^= OperatorName.GetHashCode();
+      if (RecordingEnabled != false) hash ^= RecordingEnabled.GetHashCode();
+      if (JoinTokenHint.Length != 0) hash ^= JoinTokenHint.GetHashCode();
+      if (RequireConsent != false) hash ^= RequireConsent.GetHashCode();
+      if (AgentDispatchJson.Length != 0) hash ^= AgentDispatchJson.GetHashCode();
+      if (AccessMode.Length != 0) hash ^= AccessMode.GetHashCode();
+      if (HasAllowClipboard) hash ^= AllowClipboard.GetHashCode();
+      if (HasAllowFileTransfer) hash ^= AllowFileTransfer.GetHashCode();
       if (_unknownFields != null) {
         hash ^= _unknownFields.GetHashCode();
       }
@@ -140,6 +344,50 @@ namespace Alrivio.Agent.V1 {
     #if !GOOGLE_PROTOBUF_REFSTRUCT_COMPATIBILITY_MODE
       output.WriteRawMessage(this);
     #else
+      if (SessionId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteString(SessionId);
+      }
+      if (SessionType.Length != 0) {
+        output.WriteRawTag(18);
+        output.WriteString(SessionType);
+      }
+      if (OperatorId.Length != 0) {
+        output.WriteRawTag(26);
+        output.WriteString(OperatorId);
+      }
+      if (OperatorName.Length != 0) {
+        output.WriteRawTag(34);
+        output.WriteString(OperatorName);
+      }
+      if (RecordingEnabled != false) {
+        output.WriteRawTag(40);
+        output.WriteBool(RecordingEnabled);
+      }
+      if (JoinTokenHint.Length != 0) {
+        output.WriteRawTag(50);
+        output.WriteString(JoinTokenHint);
+      }
+      if (RequireConsent != false) {
+        output.WriteRawTag(56);
+        output.WriteBool(RequireConsent);
+      }
+      if (AgentDispatchJson.Length != 0) {
+        output.WriteRawTag(66);
+        output.WriteString(AgentDispatchJson);
+      }
+      if (AccessMode.Length != 0) {
+        output.WriteRawTag(74);
+        output.WriteString(AccessMode);
+      }
+      if (HasAllowClipboard) {
+        output.WriteRawTag(80);
+        output.WriteBool(AllowClipboard);
+      }
+      if (HasAllowFileTransfer) {
+        output.WriteRawTag(88);
+        output.WriteBool(AllowFileTransfer);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(output);
       }
@@ -150,6 +398,50 @@ namespace Alrivio.Agent.V1 {
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+      if (SessionId.Length != 0) {
+        output.WriteRawTag(10);
+        output.WriteString(SessionId);
+      }
+      if (SessionType.Length != 0) {
+        output.WriteRawTag(18);
+        output.WriteString(SessionType);
+      }
+      if (OperatorId.Length != 0) {
+        output.WriteRawTag(26);
+        output.WriteString(OperatorId);
+      }
+      if (OperatorName.Length != 0) {
+        output.WriteRawTag(34);
+        output.WriteString(OperatorName);
+      }
+      if (RecordingEnabled != false) {
+        output.WriteRawTag(40);
+        output.WriteBool(RecordingEnabled);
+      }
+      if (JoinTokenHint.Length != 0) {
+        output.WriteRawTag(50);
+        output.WriteString(JoinTokenHint);
+      }
+      if (RequireConsent != false) {
+        output.WriteRawTag(56);
+        output.WriteBool(RequireConsent);
+      }
+      if (AgentDispatchJson.Length != 0) {
+        output.WriteRawTag(66);
+        output.WriteString(AgentDispatchJson);
+      }
+      if (AccessMode.Length != 0) {
+        output.WriteRawTag(74);
+        output.WriteString(AccessMode);
+      }
+      if (HasAllowClipboard) {
+        output.WriteRawTag(80);
+        output.WriteBool(AllowClipboard);
+      }
+      if (HasAllowFileTransfer) {
+        output.WriteRawTag(88);
+        output.WriteBool(AllowFileTransfer);
+      }
       if (_unknownFields != null) {
         _unknownFields.WriteTo(ref output);
       }
@@ -160,6 +452,39 @@ namespace Alrivio.Agent.V1 {
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public int CalculateSize() {
       int size = 0;
+      if (SessionId.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(SessionId);
+      }
+      if (SessionType.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(SessionType);
+      }
+      if (OperatorId.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(OperatorId);
+      }
+      if (OperatorName.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(OperatorName);
+      }
+      if (RecordingEnabled != false) {
+        size += 1 + 1;
+      }
+      if (JoinTokenHint.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(JoinTokenHint);
+      }
+      if (RequireConsent != false) {
+        size += 1 + 1;
+      }
+      if (AgentDispatchJson.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(AgentDispatchJson);
+      }
+      if (AccessMode.Length != 0) {
+        size += 1 + pb::CodedOutputStream.ComputeStringSize(AccessMode);
+      }
+      if (HasAllowClipboard) {
+        size += 1 + 1;
+      }
+      if (HasAllowFileTransfer) {
+        size += 1 + 1;
+      }
       if (_unknownFields != null) {
         size += _unknownFields.CalculateSize();
       }
@@ -171,6 +496,39 @@ namespace Alrivio.Agent.V1 {
     public void MergeFrom(SessionAvailableCommand other) {
       if (other == null) {
         return;
+      }
+      if (other.SessionId.Length != 0) {
+        SessionId = other.SessionId;
+      }
+      if (other.SessionType.Length != 0) {
+        SessionType = other.SessionType;
+      }
+      if (other.OperatorId.Length != 0) {
+        OperatorId = other.OperatorId;
+      }
+      if (other.OperatorName.Length != 0) {
+        OperatorName = other.OperatorName;
+      }
+      if (other.RecordingEnabled != false) {
+        RecordingEnabled = other.RecordingEnabled;
+      }
+      if (other.JoinTokenHint.Length != 0) {
+        JoinTokenHint = other.JoinTokenHint;
+      }
+      if (other.RequireConsent != false) {
+        RequireConsent = other.RequireConsent;
+      }
+      if (other.AgentDispatchJson.Length != 0) {
+        AgentDispatchJson = other.AgentDispatchJson;
+      }
+      if (other.AccessMode.Length != 0) {
+        AccessMode = other.AccessMode;
+      }
+      if (other.HasAllowClipboard) {
+        AllowClipboard = other.AllowClipboard;
+      }
+      if (other.HasAllowFileTransfer) {
+        AllowFileTransfer = other.AllowFileTransfer;
       }
       _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
     }
@@ -191,6 +549,50 @@ namespace Alrivio.Agent.V1 {
           default:
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, input);
             break;
+          case 10: {
+            SessionId = input.ReadString();
+            break;
+          }
+          case 18: {
+            SessionType = input.ReadString();
+            break;
+          }
+          case 26: {
+            OperatorId = input.ReadString();
+            break;
+          }
+          case 34: {
+            OperatorName = input.ReadString();
+            break;
+          }
+          case 40: {
+            RecordingEnabled = input.ReadBool();
+            break;
+          }
+          case 50: {
+            JoinTokenHint = input.ReadString();
+            break;
+          }
+          case 56: {
+            RequireConsent = input.ReadBool();
+            break;
+          }
+          case 66: {
+            AgentDispatchJson = input.ReadString();
+            break;
+          }
+          case 74: {
+            AccessMode = input.ReadString();
+            break;
+          }
+          case 80: {
+            AllowClipboard = input.ReadBool();
+            break;
+          }
+          case 88: {
+            AllowFileTransfer = input.ReadBool();
+            break;
+          }
         }
       }
     #endif
@@ -210,6 +612,50 @@ namespace Alrivio.Agent.V1 {
           default:
             _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
             break;
+          case 10: {
+            SessionId = input.ReadString();
+            break;
+          }
+          case 18: {
+            SessionType = input.ReadString();
+            break;
+          }
+          case 26: {
+            OperatorId = input.ReadString();
+            break;
+          }
+          case 34: {
+            OperatorName = input.ReadString();
+            break;
+          }
+          case 40: {
+            RecordingEnabled = input.ReadBool();
+            break;
+          }
+          case 50: {
+            JoinTokenHint = input.ReadString();
+            break;
+          }
+          case 56: {
+            RequireConsent = input.ReadBool();
+            break;
+          }
+          case 66: {
+            AgentDispatchJson = input.ReadString();
+            break;
+          }
+          case 74: {
+            AccessMode = input.ReadString();
+            break;
+          }
+          case 80: {
+            AllowClipboard = input.ReadBool();
+            break;
+          }
+          case 88: {
+            AllowFileTransfer = input.ReadBool();
+            break;
+          }
         }
       }
     }
