@@ -10,7 +10,8 @@ using AlriVio.BackupEngine.Storage;
 namespace AlriVio.BackupEngine;
 
 /// <summary>
-/// Engine start. The service runs it with --list-files-stdin; --backup and --restore run one job
+/// Engine start. The service runs it with --list-files-stdin, and long-running with --pipe
+/// AlriVioBackup (PipeWorker; the auth token is the first line of stdin); --backup and --restore run one job
 /// from a JSON file by hand and print each pipe message as a JSON line {type, payload}. Job JSON,
 /// from the service or a file, has camelCase keys (restoreJobId, manifestJobId, ...) read
 /// case-insensitively (JsonSerializerOptions.Web).
@@ -25,12 +26,14 @@ public static class Program
                 using (var input = new StreamReader(Console.OpenStandardInput(), Encoding.UTF8))
                 await using (var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)))
                     return await ListFilesAsync(input, output, CancellationToken.None);
+            case "--pipe" when args.Length > 1:
+                return await new PipeWorker().RunAsync(args[1], Console.In.ReadLine()?.Trim() ?? "");
             case "--backup" when args.Length > 1:
                 return await RunBackupAsync(await File.ReadAllTextAsync(args[1]));
             case "--restore" when args.Length > 1:
                 return await RunRestoreAsync(await File.ReadAllTextAsync(args[1]));
             default:
-                Console.Error.WriteLine("usage: AlriVio.BackupEngine --list-files-stdin | --backup <job.json> | --restore <restore.json>");
+                Console.Error.WriteLine("usage: AlriVio.BackupEngine --list-files-stdin | --pipe <name> | --backup <job.json> | --restore <restore.json>");
                 return 2;
         }
     }
@@ -49,11 +52,7 @@ public static class Program
             if (string.IsNullOrEmpty(request?.SourceId))
                 throw new ArgumentException("source_id is required");
             await using var storage = StorageAdapterFactory.Create(request.Storage ?? new StorageCredentials());
-            var payload = await storage.DownloadManifestAsync(request.SourceId, ct);
-            if (request.Encrypted)
-                payload = AesGcmCrypto.Decrypt(payload, Convert.FromBase64String(request.EncryptionKeyB64 ?? ""));
-            var manifest = JsonSerializer.Deserialize<ManifestDocument>(payload)
-                ?? throw new InvalidDataException($"Manifest {request.SourceId} is empty");
+            var manifest = await LoadManifestAsync(storage, request.SourceId, request.Encrypted ? request.EncryptionKeyB64 ?? "" : null, ct);
             await output.WriteAsync(JsonSerializer.Serialize(new
             {
                 entries = manifest.Entries.Select(e => new
@@ -80,6 +79,15 @@ public static class Program
             await output.WriteAsync(JsonSerializer.Serialize(new { error, message = ex.Message }));
             return 1;
         }
+    }
+
+    /// <summary>The job's latest manifest, AES-GCM-decrypted with the base64 key when one is given.</summary>
+    internal static async Task<ManifestDocument> LoadManifestAsync(IStorageAdapter storage, string jobId, string? keyBase64, CancellationToken ct)
+    {
+        var payload = await storage.DownloadManifestAsync(jobId, ct);
+        if (keyBase64 != null)
+            payload = AesGcmCrypto.Decrypt(payload, Convert.FromBase64String(keyBase64));
+        return JsonSerializer.Deserialize<ManifestDocument>(payload) ?? throw new InvalidDataException($"Manifest {jobId} is empty");
     }
 
     private sealed class ListFilesRequest

@@ -11,8 +11,11 @@ public sealed class JobDefinition
     public string PlanId { get; set; } = "";
     public string? ParentJobId { get; set; }
     public string JobType { get; set; } = "backup";
-    /// <summary>file_folder, nas, database or full_image.</summary>
-    public string BackupType { get; set; } = "file_folder";
+    /// <summary>file_folder, nas, database or full_image; when the job names none, the first of the plan's BackupTypes.</summary>
+    public string BackupType { get => _backupType ?? BackupTypes?.FirstOrDefault() ?? "file_folder"; set => _backupType = value; }
+    private string? _backupType;
+    /// <summary>The plan's types, as its config lists them (backupTypes).</summary>
+    public List<string>? BackupTypes { get; set; }
     /// <summary>Folders (or files) to back up.</summary>
     public List<string> SourcePaths { get; set; } = new();
     public bool CompressionEnabled { get; set; } = true;

@@ -39,6 +39,9 @@ public sealed class BackupJob
     private DateTime _startedAt;
     private DateTime _lastProgress = DateTime.MinValue;
 
+    /// <summary>The phase last reported (PHASE_CHANGE), for the pipe's CHECKPOINT.</summary>
+    public string Phase => _phase;
+
     /// <param name="stateDir">Holds the plan's dedup index and anomaly baseline; defaults to BackupStateDir.</param>
     public BackupJob(JobDefinition job, IStorageAdapter storage, Action<string, object> sendPipeMessage,
         CancellationToken ct, ThrottleState? throttle = null, string? stateDir = null)
