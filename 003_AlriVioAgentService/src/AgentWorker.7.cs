@@ -190,11 +190,6 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
     private async Task InitializeBootstrapAuthAsync(string controlPlaneUrl, CancellationToken ct)
     {
-        // Bootstrap auth exists only on Windows; elsewhere all three fields keep their prior
-        // values.
-        if (!OperatingSystem.IsWindows())
-            return;
-
         // Old managers are torn down before reload so re-initialization never leaves two renewal
         // loops running.
         try { _accessTokenManager?.Stop(); _accessTokenManager?.Dispose(); } catch { /* ignore */ }
@@ -224,6 +219,8 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         // The delegate reads _bootstrap on each call, so a credential swapped in by rotation is
         // picked up without rebuilding this manager.
         _accessTokenManager = new AccessTokenManager(controlPlaneUrl, () => _bootstrap, (HttpMessageHandler)null);
+        // A refreshed access token replaces the enrollment one for every later control-plane call.
+        _accessTokenManager.TokenRefreshed = jwt => { if (_identity is { } id) id.AccessToken = jwt; };
         try
         {
             await _accessTokenManager.EnsureFreshAsync(ct);

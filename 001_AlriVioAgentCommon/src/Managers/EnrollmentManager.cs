@@ -150,8 +150,7 @@ public class EnrollmentManager
         });
 
         if (!string.IsNullOrEmpty(bootstrapToken)
-            && !string.IsNullOrEmpty(bootstrapExpiresAt)
-            && OperatingSystem.IsWindows())
+            && !string.IsNullOrEmpty(bootstrapExpiresAt))
         {
             try
             {

@@ -6,8 +6,9 @@ namespace AlriVio.Agent.Common.Managers;
 public static class FileOps
 {
     /// <summary>True for a drive-letter path with a root separator, e.g. <c>C:\foo</c> or <c>d:/</c>;
-    /// false for relative, drive-relative (<c>C:foo</c>) and UNC paths.</summary>
-    public static bool IsAbsoluteDriveRooted(string path) =>
+    /// false for relative, drive-relative (<c>C:foo</c>) and UNC paths. Off Windows, where there
+    /// are no drives, any fully qualified path (<c>/srv/foo</c>).</summary>
+    public static bool IsAbsoluteDriveRooted(string path) => !OperatingSystem.IsWindows() ? Path.IsPathFullyQualified(path) :
         path.Length >= 3 && char.IsAsciiLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/');
 
     /// <summary>The set attribute flags by name, e.g. ["ReadOnly", "Hidden", "Archive"].</summary>

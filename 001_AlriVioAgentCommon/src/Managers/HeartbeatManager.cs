@@ -300,7 +300,8 @@ public class HeartbeatManager : IDisposable
         {
             try
             {
-                _alertEvaluator.Evaluate(metrics, _lastSecurity, _lastBridge);
+                var alerts = _alertEvaluator.Evaluate(metrics, _lastSecurity, _lastBridge);
+                if (alerts.Count > 0) payload["alerts"] = alerts;
             }
             catch (Exception ex) { _log.Error($"Alert evaluation failed: {ex.Message}"); }
         }
