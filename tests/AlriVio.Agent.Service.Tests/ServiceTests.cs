@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using Alrivio.Agent.V1;
 using AlriVio.Agent.Common;
+using AlriVio.Agent.Common.Guards;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Service;
 using Google.Protobuf;
@@ -63,13 +64,15 @@ public class ServiceTests
     {
         var worker = new AgentWorker();
         var transport = new NatsCommandTransport(new NatsConnection(), "t1", "a1", worker, Logger.Instance);
+        // A guard that was never started: a real one would plant decoys on every fixed drive ("/").
+        typeof(AgentWorker).GetField("_guard", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(worker, new RansomwareGuard(new GuardConfig()));
 
         var reply = await Send(transport, new CommandEnvelope
         {
             Id = "cmd-1",
             ConfigPush = new ConfigPushCommand
             {
-                ConfigJson = """{"type":"remote_policy_update","remoteAccessPolicy":{"desktopAccess":"DENY","terminalAccess":"ALLOW"},"remoteBadgePolicy":{"enabled":false}}""",
+                ConfigJson = """{"type":"remote_policy_update","remoteAccessPolicy":{"desktopAccess":"DENY","terminalAccess":"ALLOW"},"remoteBadgePolicy":{"enabled":false},"guardPolicy":{"enabled":false}}""",
             },
         });
         Assert.Equal(CommandStatus.Completed, reply.Status);
@@ -77,6 +80,7 @@ public class ServiceTests
         var policy = worker.BuildPolicyStatus().ServerPolicy!;
         Assert.Equal(("DENY", "ALLOW"), (policy.DesktopAccess, policy.TerminalAccess));
         Assert.False(Field<RemoteBadgePolicyPayload>(worker, "_lastRemoteBadge")!.Enabled);
+        Assert.Null(Field<RansomwareGuard>(worker, "_guard"));
 
         reply = await Send(transport, new CommandEnvelope
         {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -46,16 +47,22 @@ internal sealed class TestControlPlane : IDisposable
 
     public TestControlPlane()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         Directory.CreateDirectory(Constants.StateDir);
         _urlFile = new PreservedFile(Constants.ControlPlaneUrlPath);
         File.WriteAllText(Constants.ControlPlaneUrlPath, $"http://127.0.0.1:{port}/api/v2");
         _ = Task.Run(ServeAsync);
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private async Task ServeAsync()
@@ -90,5 +97,35 @@ internal sealed class TestControlPlane : IDisposable
     {
         _listener.Close();
         _urlFile.Dispose();
+    }
+}
+
+/// <summary>Debian's nats-server on a free 127.0.0.1 port for one test; null when it is not installed.</summary>
+internal sealed class TestNatsServer : IDisposable
+{
+    private readonly Process _process;
+
+    public string Url { get; }
+
+    private TestNatsServer(string exe)
+    {
+        var port = TestControlPlane.FreePort();
+        Url = $"nats://127.0.0.1:{port}";
+        _process = Process.Start(exe, $"-a 127.0.0.1 -p {port} -l /dev/null");
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+    }
+
+    public static TestNatsServer? Start() =>
+        new[] { "/usr/sbin/nats-server", "/usr/bin/nats-server" }.FirstOrDefault(File.Exists) is { } exe ? new TestNatsServer(exe) : null;
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
     }
 }
