@@ -32,9 +32,9 @@ public class OpHandlerTests
         foreach (var key in new[] { "name", "type", "label", "totalBytes", "freeBytes", "isReady" })
             Assert.True(drive.TryGetProperty(key, out _), key);
 
-        // Paths here have no drive letter, so every path op is refused before touching the disk.
-        Assert.Equal("INVALID_ARGS", (await Run(handler, FileOp("stat", new { path = "/tmp" }))).ErrorCode);
-        Assert.Equal("INVALID_ARGS", (await Run(handler, FileOp("delete", new { path = "/tmp" }))).ErrorCode);
+        // A path that is not rooted (drive letter on Windows, "/" elsewhere) is refused before touching the disk.
+        Assert.Equal("INVALID_ARGS", (await Run(handler, FileOp("stat", new { path = "tmp" }))).ErrorCode);
+        Assert.Equal("INVALID_ARGS", (await Run(handler, FileOp("delete", new { path = "tmp/x" }))).ErrorCode);
     }
 
     [Fact]
