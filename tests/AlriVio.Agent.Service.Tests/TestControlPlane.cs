@@ -26,7 +26,7 @@ internal sealed class PreservedFile : IDisposable
 
     public void Dispose()
     {
-        if (_saved is null) File.Delete(_path);
+        if (_saved is null) { if (File.Exists(_path)) File.Delete(_path); }
         else File.WriteAllBytes(_path, _saved);
     }
 }
