@@ -283,9 +283,9 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             case "CHECK_UPDATES":
                 _log.Agent("Manual update check from tray");
                 if (_lastAgentUpdate is not null)
-                    _pipe.Broadcast(IpcMessage.Create("UPDATE_AVAILABLE", new { available = true, current = "0.60.21", latest = _lastAgentUpdate.LatestVersion, notes = _lastAgentUpdate.ReleaseNotes }));
+                    _pipe.Broadcast(IpcMessage.Create("UPDATE_AVAILABLE", new { available = true, current = _agentVersion, latest = _lastAgentUpdate.LatestVersion, notes = _lastAgentUpdate.ReleaseNotes }));
                 else
-                    _pipe.Broadcast(IpcMessage.Create("UPDATE_AVAILABLE", new { available = false, current = "0.60.21", message = "You are running the latest version" }));
+                    _pipe.Broadcast(IpcMessage.Create("UPDATE_AVAILABLE", new { available = false, current = _agentVersion, message = "You are running the latest version" }));
                 break;
             case "REQUEST_UPDATE":
                 _log.Agent("Update requested from tray");

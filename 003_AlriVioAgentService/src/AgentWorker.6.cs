@@ -35,11 +35,16 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         return Task.FromResult(true);
     }
 
-    /// <summary>The command names a version, hash and force flag; AutoUpdateManager decides.</summary>
+    /// <summary>The command names a version, download, hash, channel and rollout; AutoUpdateManager decides. Kept for the tray's CHECK_UPDATES/REQUEST_UPDATE.</summary>
     public async Task<bool> OnUpdateAsync(UpdateCommand cmd, CancellationToken ct)
     {
         _log.Agent($"[NATS] Update to v{cmd.Version} requested (force={cmd.Force})");
-        await _autoUpdate.CheckAndApply(new AgentUpdateInfo { LatestVersion = cmd.Version, Sha256 = cmd.Sha256, Mandatory = cmd.Force });
+        _lastAgentUpdate = new AgentUpdateInfo
+        {
+            UpdateId = cmd.UpdateId, LatestVersion = cmd.Version, DownloadUrl = cmd.DownloadUrl, Sha256 = cmd.Sha256, Mandatory = cmd.Force,
+            Channel = string.IsNullOrEmpty(cmd.Channel) ? null : cmd.Channel, RolloutPct = cmd.HasRolloutPct ? (int)cmd.RolloutPct : null,
+        };
+        await _autoUpdate.CheckAndApply(_lastAgentUpdate);
         return true;
     }
 
