@@ -5,6 +5,7 @@ using Alrivio.Agent.V1;
 using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Guards;
 using AlriVio.Agent.Common.Ipc;
+using AlriVio.Agent.Common.Managers;
 using AlriVio.Agent.Service;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
@@ -116,5 +117,32 @@ public class ServiceTests
 
         var garbage = await transport.DispatchAsync([0xFF, 0xFF, 0xFF], CancellationToken.None);
         Assert.Equal((CommandStatus.Rejected, "INVALID_ENVELOPE"), (garbage.Status, garbage.ErrorCode));
+    }
+
+    [Fact]
+    public async Task AnUpdateCommandDownloadsFromItsUrlAndIsRefusedAtTheHashCheck()
+    {
+        var port = TestControlPlane.FreePort();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            await ctx.Response.OutputStream.WriteAsync("MZ installer"u8.ToArray());
+            ctx.Response.Close();
+        });
+        var worker = new AgentWorker();
+        var transport = new NatsCommandTransport(new NatsConnection(), "t1", "a1", worker, Logger.Instance);
+        var logStart = File.Exists(Constants.LogFilePath) ? new FileInfo(Constants.LogFilePath).Length : 0;
+
+        var url = $"http://127.0.0.1:{port}/agent.exe";
+        var reply = await Send(transport, new CommandEnvelope { Id = "u1", Update = new UpdateCommand { UpdateId = "up-1", Version = "99.0.0", DownloadUrl = url, Sha256 = new string('0', 64) } });
+
+        Assert.Equal(CommandStatus.Completed, reply.Status);
+        var kept = Field<AgentUpdateInfo>(worker, "_lastAgentUpdate")!;
+        Assert.Equal<(string?, string?, string?, int?)>(("up-1", url, null, null), (kept.UpdateId, kept.DownloadUrl, kept.Channel, kept.RolloutPct));
+        var log = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Constants.LogFilePath)[(int)logStart..]);
+        Assert.Contains($"[Update] Failed: SHA256 mismatch: expected {new string('0', 64)}", log);
     }
 }
