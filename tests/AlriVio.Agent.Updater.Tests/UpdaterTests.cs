@@ -169,6 +169,7 @@ public class UpdaterTests
         {
             for (var i = 0; i < 100; i++, await Task.Delay(100))
             {
+                if (!File.Exists(UpdaterConfig.LogFilePath)) continue; // a clean machine has no log until the first line
                 using var f = new FileStream(UpdaterConfig.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 f.Seek(logStart, SeekOrigin.Begin);
                 var line = new StreamReader(f).ReadToEnd().Split('\n').FirstOrDefault(l => l.Contains(part));
