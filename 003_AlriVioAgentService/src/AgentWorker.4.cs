@@ -397,7 +397,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         {
             Enrolled = _identity != null,
             AgentId = _identity?.AgentId ?? "",
-            ServerUrl = "https://app.alrivio.com",
+            ServerUrl = CredentialStore.GetControlPlaneUrl(),
             AgentVersion = _agentVersion,
             LastHeartbeat = _lastHeartbeat > DateTime.MinValue ? _lastHeartbeat.ToString("yyyy-MM-ddTHH:mm:ssZ") : null,
             CpuPercent = _lastCpu,

@@ -216,7 +216,11 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
     public async Task<bool> OnSessionAvailableAsync(SessionAvailableCommand cmd, CancellationToken ct)
     {
-        await HandleCmdSessionAvailable(WsRoot(cmd));
+        // The WS push carries these as policy.requireConsent and an agentDispatch object.
+        var p = System.Text.Json.Nodes.JsonNode.Parse(JsonFormatter.Default.Format(cmd))!.AsObject();
+        p["policy"] = new System.Text.Json.Nodes.JsonObject { ["requireConsent"] = cmd.RequireConsent };
+        if (cmd.AgentDispatchJson.Length > 0) p["agentDispatch"] = System.Text.Json.Nodes.JsonNode.Parse(cmd.AgentDispatchJson);
+        await HandleCmdSessionAvailable(JsonSerializer.SerializeToElement(new { payload = p }));
         return true;
     }
 

@@ -286,14 +286,23 @@ public sealed class ResponseEngine : IDisposable
             int timeoutSec = Math.Max(1, _config.SuspendTimeoutSec);
             timer.Change(TimeSpan.FromSeconds(timeoutSec), Timeout.InfiniteTimeSpan);
 
+            // The prompt shows the points per source and the files the process touched.
+            string breakdown, affectedFiles;
+            lock (score.Lock)
+            {
+                breakdown = string.Join(", ", score.Events.GroupBy(e => e.Source).Select(g => $"{g.Key} {g.Sum(e => e.Points)}"));
+                affectedFiles = string.Join("\n", score.Events.Select(e => e.AffectedFile).OfType<string>().Distinct().Take(10));
+            }
             OnSendIpc?.Invoke("GUARD_SUSPEND_PROMPT", new
             {
                 pid = score.Pid,
                 processName = score.ProcessName,
                 processPath = score.ProcessPath,
                 score = score.RunningScore,
-                timeout = _config.SuspendTimeoutSec,
+                timeout = timeoutSec,
                 reason = $"{_suspended.Count} suspended",
+                breakdown,
+                affectedFiles,
             });
         }
         catch (ArgumentException)
