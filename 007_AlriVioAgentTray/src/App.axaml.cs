@@ -220,15 +220,15 @@ public class App : Avalonia.Application
                         }
                         break;
                     case IpcMessageTypes.ConsentDismiss:
-                        // The dismiss names its session; only that prompt closes, since closing a
-                        // prompt without an answer reports a denial for its session.
+                        // The dismiss names its session; only that prompt closes, and with no answer:
+                        // the service has already decided (or timed out) that session.
                         var dismissed = msg.GetPayload<Dictionary<string, string>>()?.GetValueOrDefault("sessionId");
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
                             // Close whichever consent window is still up so the dialog doesn't linger.
                             if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
                                 foreach (var w in d.Windows.OfType<ConsentWindow>().Where(w => dismissed is null || w.SessionId == dismissed).ToList())
-                                    try { w.Close(); } catch { }
+                                    try { w.OnDecision = null; w.Close(); } catch { }
                         });
                         break;
                 }

@@ -36,6 +36,8 @@ namespace AlriVio.Agent.Tray.Views.Tabs
                 {
                     ClearPauseCountdown();
                 }
+                // A finished backup joins the history and becomes the last backup.
+                if (captured.Type == "BACKUP_COMPLETED") RequestSnapshotsList();
             });
         }
 

@@ -44,6 +44,8 @@ public partial class BackupTabView : UserControl
         // constructor synchronous.
         try { Program.Pipe.Send(IpcMessage.Create("GET_STATUS", null)); }
         catch { /* pipe may not be connected */ }
+        // The backup list fills the history heat map and the last-backup card.
+        RequestSnapshotsList();
 
         Program.Pipe.OnMessage += OnPipeMessage;
         _pipeAttached = true;
@@ -322,9 +324,14 @@ public partial class BackupTabView : UserControl
 
             // Fire a snapshot list request so the drill-in can populate the
             // per-snapshot cards.
-            try { Program.Pipe.Send(IpcMessage.Create("BACKUP_SNAPSHOTS_LIST_REQ", null)); }
-            catch { /* ignore */ }
+            RequestSnapshotsList();
         }
+    }
+
+    private static void RequestSnapshotsList()
+    {
+        try { Program.Pipe.Send(IpcMessage.Create("BACKUP_SNAPSHOTS_LIST_REQ", null)); }
+        catch { /* ignore */ }
     }
 
     private void BtnBackToFolders_Click(object? sender, RoutedEventArgs e) => _vm.BackToFolders();

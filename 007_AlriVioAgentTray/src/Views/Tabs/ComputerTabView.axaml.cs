@@ -57,6 +57,16 @@ public partial class ComputerTabView : UserControl
                         PatchRebootPanel.IsVisible = true;
                     });
                     break;
+                case "DIAGNOSTICS_READY":
+                    // The bundle the Bundle button asked for: its name under the button, its path as the tip.
+                    var bundle = msg.GetPayload<Dictionary<string, string>>()?.GetValueOrDefault("path");
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (NameScope.GetNameScope(this)?.Find("BtnBundle") is not Button { Content: Panel { Children: [_, TextBlock sub] } } btn) return;
+                        sub.Text = Path.GetFileName(bundle);
+                        ToolTip.SetTip(btn, bundle);
+                    });
+                    break;
                 case "PATCH_REBOOT_COUNTDOWN":
                     var countdown = msg.GetPayload<PatchRebootCountdownPayload>();
                     Dispatcher.UIThread.Post(() =>
