@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Ipc;
+using AlriVio.BackupEngine.Database;
 using AlriVio.BackupEngine.Models;
 using AlriVio.BackupEngine.Pipeline;
 using AlriVio.BackupEngine.Storage;
@@ -42,7 +43,7 @@ public sealed class PipeWorker
         using var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, leaveOpen: true);
         _writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
         Send("AUTH", new { token });
-        Send("READY", new { version = typeof(PipeWorker).Assembly.GetName().Version?.ToString(3) });
+        Send("READY", new { version = typeof(PipeWorker).Assembly.GetName().Version?.ToString(3), databases = SqlServerDumper.DiscoverInstances() });
         _log.Agent($"[Engine] Connected to pipe {pipeName}");
 
         using var heartbeat = new Timer(_ => Send("HEARTBEAT", new { }), null,

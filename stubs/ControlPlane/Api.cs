@@ -214,6 +214,49 @@ public static class Api
             });
         });
 
+        // Hosted backup storage (the backup engine's msp_hosted target), for the agent's own access
+        // token: objects kept as files under storage/{agentId}/{poolId or "default"}/{key}.
+        var storage = api.MapGroup("/agents/{id}/storage").AddEndpointFilter(async (ctx, next) =>
+        {
+            var c = ctx.HttpContext;
+            var id = (string)c.Request.RouteValues["id"]!;
+            if (store.Agent(id) is null) return Error(404, "AGENT_NOT_FOUND");
+            var claims = store.Verify(Bearer(c));
+            if ((string?)claims?["sub"] != id || (string?)claims?["typ"] != "agent_access") return Error(401, "INVALID_ACCESS_TOKEN");
+            return await next(ctx);
+        });
+        string PoolDir(string id, HttpContext c)
+        {
+            var pool = c.Request.Query["poolId"].ToString();
+            return Path.Combine(store.Dir, "storage", id, pool.Length == 0 ? "default" : string.Concat(pool.Select(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_' ? ch : '_')));
+        }
+        string? ObjectPath(string id, string key, HttpContext c) =>
+            key.Split('/').Any(s => s is "" or "." or ".." || s.Contains('\\')) ? null : Path.Combine(PoolDir(id, c), key);
+        storage.MapGet("", (string id, HttpContext c) =>
+        {
+            var dir = PoolDir(id, c);
+            Directory.CreateDirectory(dir);
+            return Json(new JsonObject { ["poolId"] = c.Request.Query["poolId"].ToString(), ["availableBytes"] = new DriveInfo(dir).AvailableFreeSpace });
+        });
+        storage.MapGet("/objects", (string id, string? prefix, HttpContext c) =>
+        {
+            var dir = PoolDir(id, c);
+            var keys = Directory.Exists(dir)
+                ? Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dir, f).Replace('\\', '/'))
+                    .Where(k => k.StartsWith(prefix ?? "", StringComparison.Ordinal)).Order(StringComparer.Ordinal).Select(k => (JsonNode?)k).ToArray()
+                : [];
+            return Json(new JsonObject { ["keys"] = new JsonArray(keys) });
+        });
+        storage.MapPut("/objects/{**key}", async (string id, string key, HttpContext c) =>
+        {
+            if (ObjectPath(id, key, c) is not { } path) return Error(400, "INVALID_KEY");
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await using (var file = File.Create(path)) await c.Request.Body.CopyToAsync(file);
+            return Json(new JsonObject { ["key"] = key, ["bytes"] = new FileInfo(path).Length });
+        });
+        storage.MapMethods("/objects/{**key}", ["GET", "HEAD"], (string id, string key, HttpContext c) =>
+            ObjectPath(id, key, c) is { } path && File.Exists(path) ? Results.File(path, "application/octet-stream") : Error(404, "OBJECT_NOT_FOUND"));
+
         // Reports and uploads (patch scan and install results, guard forensics, script results,
         // diagnostic bundles, recordings): any other POST or PUT is kept as sent under received/ and
         // acknowledged; a ?sha256= that does not match the body is refused.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace AlriVio.BackupEngine.Tests;
 
-public sealed class BackupEngineTests : IDisposable
+public sealed partial class BackupEngineTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("engine-test-").FullName;
     private readonly string _blockKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
@@ -18,7 +18,12 @@ public sealed class BackupEngineTests : IDisposable
 
     private string Src => Path.Combine(_root, "src");
     private string Target => Path.Combine(_root, "target");
-    private string StorageConfig => JsonSerializer.Serialize(new { localPath = Target });
+    // The target: the local folder Target unless a test names another (UseTarget).
+    private string _storageType = "local";
+    private string? _storageConfig;
+    private Func<StorageCredentials, IStorageAdapter> _createStorage = StorageAdapterFactory.Create;
+    private string StorageConfig => _storageConfig ?? JsonSerializer.Serialize(new { localPath = Target });
+    private IStorageAdapter Storage() => _createStorage(StorageCredentials.FromJob(_storageType, StorageConfig));
 
     public void Dispose()
     {
@@ -151,7 +156,7 @@ public sealed class BackupEngineTests : IDisposable
         return files;
     }
 
-    private async Task<ManifestModel> Backup(string jobId, string? parentJobId)
+    private async Task<ManifestModel> Backup(string jobId, string? parentJobId, Action<JobDefinition>? edit = null)
     {
         var job = new JobDefinition
         {
@@ -161,11 +166,12 @@ public sealed class BackupEngineTests : IDisposable
             SourcePaths = [Src],
             BlockEncryptionKey = _blockKey,
             ManifestEncryptionKey = _manifestKey,
-            StorageType = "local",
+            StorageType = _storageType,
             StorageConfig = StorageConfig
         };
-        await using var storage = StorageAdapterFactory.Create(StorageCredentials.FromJob(job.StorageType, job.StorageConfig));
-        return await new BackupJob(job, storage, Record, CancellationToken.None, stateDir: Path.Combine(_root, "state")).RunAsync();
+        edit?.Invoke(job);
+        await using var storage = Storage();
+        return (await new BackupJob(job, storage, Record, CancellationToken.None, stateDir: Path.Combine(_root, "state")).RunAsync())!;
     }
 
     private async Task Restore(string jobId, string restorePath, bool verifyOnly)
@@ -175,13 +181,13 @@ public sealed class BackupEngineTests : IDisposable
         {
             restoreJobId = "restore-" + jobId,
             manifestJobId = jobId,
-            storageType = "local",
+            storageType = _storageType,
             storageConfig = StorageConfig,
             restorePath,
             verifyOnly,
             manifestEncryptionKey = _manifestKey
         }), JsonSerializerOptions.Web)!;
-        await using var storage = StorageAdapterFactory.Create(StorageCredentials.FromJob(definition.StorageType, definition.StorageConfig));
+        await using var storage = Storage();
         await using var restore = new RestoreJob(definition, storage, Record, CancellationToken.None);
         await restore.RunAsync();
     }

@@ -1,6 +1,8 @@
 using AlriVio.Agent.Common;
+using AlriVio.Agent.Common.Ipc;
 using AlriVio.BackupEngine.Models;
 using Microsoft.Data.SqlClient;
+using Microsoft.Win32;
 
 namespace AlriVio.BackupEngine.Database;
 
@@ -65,6 +67,39 @@ public sealed class SqlServerDumper
             databases.Add(reader.GetString(0));
 
         return databases;
+    }
+
+    /// <summary>
+    /// The SQL Server instances installed on this machine (registry), as the engine's READY reports
+    /// them in "databases"; null where they cannot be read.
+    /// </summary>
+    public static List<DiscoveredDatabaseDto>? DiscoverInstances()
+    {
+        const string Root = @"SOFTWARE\Microsoft\Microsoft SQL Server";
+        try
+        {
+            using var names = Registry.LocalMachine.OpenSubKey($@"{Root}\Instance Names\SQL");
+            return names?.GetValueNames().Select(instance =>
+            {
+                // Each instance name maps to its id (MSSQL16.SQLEXPRESS), the key of its settings.
+                var id = names.GetValue(instance) as string;
+                using var setup = Registry.LocalMachine.OpenSubKey($@"{Root}\{id}\Setup");
+                using var tcp = Registry.LocalMachine.OpenSubKey($@"{Root}\{id}\MSSQLServer\SuperSocketNetLib\Tcp\IPAll");
+                var port = (tcp?.GetValue("TcpPort") as string) is { Length: > 0 } fixedPort ? fixedPort : tcp?.GetValue("TcpDynamicPorts") as string;
+                return new DiscoveredDatabaseDto
+                {
+                    Engine = "sqlserver",
+                    Version = setup?.GetValue("Version") as string ?? "",
+                    Instances = [instance],
+                    Port = int.TryParse(port, out var p) ? p : null
+                };
+            }).ToList() ?? [];
+        }
+        catch (Exception ex)
+        {
+            Logger.Instance.Debug($"[SqlServer] No instance list: {ex.Message}");
+            return null;
+        }
     }
 
     private string BuildConnectionString()

@@ -29,4 +29,7 @@ public sealed class JobDefinition
     /// <summary>The target, as in RestoreJobDefinition: a provider name and its config as JSON text.</summary>
     public string StorageType { get; set; } = "local";
     public string? StorageConfig { get; set; }
+    /// <summary>database jobs: the SQL Server to dump, and the databases (all user databases when none).</summary>
+    public DatabaseCredentials? DatabaseCredentials { get; set; }
+    public List<string>? Databases { get; set; }
 }

@@ -22,6 +22,13 @@ public sealed class StorageCredentials
     public string? Region { get; set; }
     public string? AccessKey { get; set; }
     public string? SecretKey { get; set; }
+    /// <summary>Azure: the blob container, and either the account's connection string or its name and key (Endpoint, when set, is the blob service URL).</summary>
+    public string? Container { get; set; }
+    public string? ConnectionString { get; set; }
+    public string? AccountName { get; set; }
+    public string? AccountKey { get; set; }
+    /// <summary>GCS: the service account key (JSON text); Bucket names the bucket.</summary>
+    public string? ServiceAccountJson { get; set; }
 
     /// <summary>
     /// The credentials of a job's storageType and storageConfig (JSON text); storageType names

@@ -4,6 +4,7 @@ using System.Text.Json;
 using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Guards;
 using AlriVio.BackupEngine.Anomaly;
+using AlriVio.BackupEngine.Database;
 using AlriVio.BackupEngine.Models;
 using AlriVio.BackupEngine.Shared.Crypto;
 using AlriVio.BackupEngine.Storage;
@@ -54,14 +55,22 @@ public sealed class BackupJob
         _stateDir = stateDir ?? Constants.BackupStateDir;
     }
 
-    /// <summary>Runs the backup and returns the manifest it uploaded.</summary>
-    public async Task<ManifestModel> RunAsync()
+    /// <summary>
+    /// Runs the backup and returns the manifest it uploaded; a full_image job runs through
+    /// ImagePipeline, whose manifest is an ImageManifest, and returns null.
+    /// </summary>
+    public async Task<ManifestModel?> RunAsync()
     {
         _log.Agent($"[Backup] Starting job {_job.JobId} (plan {_job.PlanId}, {_job.BackupType})");
         try
         {
             _startedAt = DateTime.UtcNow;
-            return await RunCoreAsync();
+            if (PipelineFactory.CreatePipeline(_job, _sendPipeMessage) is { } image)
+            {
+                await image.RunAsync(_storage, _throttle, DedupIndexPath(), _ct);
+                return null;
+            }
+            return _job.BackupType == "database" ? await RunDatabaseAsync() : await RunCoreAsync(_job.SourcePaths);
         }
         catch (OperationCanceledException) when (_ct.IsCancellationRequested)
         {
@@ -76,15 +85,42 @@ public sealed class BackupJob
         }
     }
 
-    private async Task<ManifestModel> RunCoreAsync()
+    /// <summary>
+    /// A database job: each database (the job's, else every user database of the server) dumped by
+    /// SqlServerDumper into BackupTempDir, the dumps backed up as files, then deleted.
+    /// </summary>
+    private async Task<ManifestModel> RunDatabaseAsync()
     {
-        if (_job.SourcePaths.Count == 0)
+        BackupDirectories.EnsureCreated();
+        ReportPhase("dumping");
+        var dumper = new SqlServerDumper(_job.DatabaseCredentials ?? new DatabaseCredentials());
+        var databases = _job.Databases is { Count: > 0 } named ? named : await dumper.ListDatabasesAsync(_ct);
+        if (databases.Count == 0)
+            throw new InvalidOperationException("The server has no user database to back up");
+        var dumps = new List<string>();
+        try
+        {
+            foreach (var database in databases)
+                await using (var dump = (FileStream)await dumper.DumpDatabaseAsync(database, Constants.BackupTempDir, _ct))
+                    dumps.Add(dump.Name);
+            return await RunCoreAsync(dumps);
+        }
+        finally
+        {
+            foreach (var dump in dumps)
+                try { File.Delete(dump); } catch (Exception ex) { _log.Error($"[Backup] Could not delete {dump}: {ex.Message}"); }
+        }
+    }
+
+    private async Task<ManifestModel> RunCoreAsync(IReadOnlyList<string> sourcePaths)
+    {
+        if (sourcePaths.Count == 0)
             throw new InvalidOperationException("The job names no source folder");
         BackupDirectories.EnsureCreated();
         Directory.CreateDirectory(_stateDir);
 
         ReportPhase("scanning");
-        var files = FileScanner.Scan(_job.SourcePaths);
+        var files = FileScanner.Scan(sourcePaths);
         _filesTotal = files.Count;
         _totalBytes = files.Sum(f => f.Size);
         var spaceChecker = new DiskSpaceChecker();
@@ -272,8 +308,8 @@ public sealed class BackupJob
             return JsonSerializer.SerializeToUtf8Bytes(manifest);
         var manifestKey = Convert.FromBase64String(manifestKeyBase64);
         manifest.Encryption!.AadBound = encryptor.AadBound;
-        manifest.Encryption.BlockKeyId = Convert.ToHexString(SHA256.HashData(encryptor.BlockKey!))[..16].ToLowerInvariant();
-        manifest.Encryption.WrappedBlockKey = Convert.ToHexString(Encryptor.Seal(encryptor.BlockKey!, manifestKey)).ToLowerInvariant();
+        manifest.Encryption.BlockKeyId = encryptor.BlockKeyId;
+        manifest.Encryption.WrappedBlockKey = encryptor.WrapBlockKey(manifestKey);
         return Encryptor.Seal(JsonSerializer.SerializeToUtf8Bytes(manifest), manifestKey);
     }
 

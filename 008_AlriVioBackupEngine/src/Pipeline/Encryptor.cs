@@ -28,6 +28,12 @@ public sealed class Encryptor
 
     public bool AadBound => IsEnabled && _useAad;
 
+    /// <summary>The manifest's blockKeyId: the first 16 hex digits of the block key's SHA-256.</summary>
+    public string BlockKeyId => Convert.ToHexString(SHA256.HashData(BlockKey!))[..16].ToLowerInvariant();
+
+    /// <summary>The manifest's wrappedBlockKey: the block key sealed under the manifest key, hex.</summary>
+    public string WrapBlockKey(byte[] manifestKey) => Convert.ToHexString(Seal(BlockKey!, manifestKey)).ToLowerInvariant();
+
     public static string GenerateRandomSaltBase64() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 
     public void Encrypt(BlockData block)

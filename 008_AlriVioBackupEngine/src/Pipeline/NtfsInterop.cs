@@ -151,6 +151,10 @@ internal static class NtfsInterop
         out uint lpNumberOfBytesRead,
         IntPtr lpOverlapped);
 
+    /// <summary>Moves a raw handle's read position (dwMoveMethod 0 = from the start).</summary>
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool SetFilePointerEx(IntPtr hFile, long liDistanceToMove, out long lpNewFilePointer, uint dwMoveMethod);
+
     /// <summary>PARTITION_INFORMATION_EX.PartitionStyle of a GPT disk (MBR is 0, RAW 2).</summary>
     public const int PARTITION_STYLE_GPT = 1;
 

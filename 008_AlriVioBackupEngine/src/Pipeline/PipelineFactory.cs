@@ -73,7 +73,6 @@ public sealed class PipelineFactory
         };
     }
 
-#if IMAGE_PIPELINE // ImagePipeline (full_image) is not written yet (README)
     /// <summary>
     /// Build a ImagePipeline for full_image backup type.
     /// Returns null if the job is not a full_image job.
@@ -86,7 +85,6 @@ public sealed class PipelineFactory
             return new ImagePipeline(job, sendPipeMessage);
         return null;
     }
-#endif
 
     /// <summary>Bundle of pipeline components created by Build().</summary>
     public sealed class PipelineComponents : IAsyncDisposable

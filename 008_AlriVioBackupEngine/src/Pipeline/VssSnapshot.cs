@@ -6,7 +6,9 @@ namespace AlriVio.BackupEngine.Pipeline;
 /// <summary>
 /// A volume shadow copy (WMI Win32_ShadowCopy) that files are read from during one backup, so open
 /// files are read consistently. Where no snapshot can be made, TryCreate returns null and the
-/// files are read live. Dispose deletes the snapshot.
+/// files are read live. While it exists the marker folder {BackupTempDir}/vss-{shadowId} names it,
+/// so the service's VssReaper deletes it if the engine dies holding it. Dispose deletes the
+/// snapshot, then the marker.
 /// </summary>
 public sealed class VssSnapshot : IDisposable
 {
@@ -21,6 +23,11 @@ public sealed class VssSnapshot : IDisposable
         _volume = volume;
         _device = device;
     }
+
+    /// <summary>The snapshot's device (\\?\GLOBALROOT\Device\HarddiskVolumeShadowCopyN), readable as a raw volume.</summary>
+    public string Device => _device;
+
+    private string Marker => Path.Combine(Constants.BackupTempDir, $"vss-{Guid.Parse(_id):D}");
 
     public static VssSnapshot? TryCreate(string volume)
     {
@@ -38,7 +45,9 @@ public sealed class VssSnapshot : IDisposable
             foreach (var shadow in searcher.Get())
             {
                 Log.Agent($"[VSS] Snapshot {id} of {volume}");
-                return new VssSnapshot(id, volume, (string)shadow["DeviceObject"]);
+                var snapshot = new VssSnapshot(id, volume, (string)shadow["DeviceObject"]);
+                Directory.CreateDirectory(snapshot.Marker);
+                return snapshot;
             }
             throw new InvalidOperationException($"Shadow copy {id} not found");
         }
@@ -61,6 +70,8 @@ public sealed class VssSnapshot : IDisposable
         {
             using var shadow = new ManagementObject($"Win32_ShadowCopy.ID='{_id}'");
             shadow.Delete();
+            // A snapshot that could not be deleted keeps its marker, for VssReaper.
+            Directory.Delete(Marker, recursive: true);
         }
         catch (Exception ex)
         {

@@ -71,12 +71,8 @@ public sealed class LocalStorageAdapter : IStorageAdapter
 
     public async Task<byte[]> DownloadManifestAsync(string jobId, CancellationToken ct)
     {
-        // The latest generation is the highest file name among this job's manifests.
         var latest = Directory.Exists(ManifestDir)
-            ? Directory.GetFiles(ManifestDir, $"{jobId}-*")
-                .Where(f => StoragePathBuilder.ExtractJobId(f) == jobId)
-                .OrderByDescending(f => f, StringComparer.Ordinal)
-                .FirstOrDefault()
+            ? StoragePathBuilder.LatestManifest(Directory.GetFiles(ManifestDir, $"{jobId}-*"), jobId)
             : null;
         if (latest == null)
             throw new FileNotFoundException($"Manifest not found for job {jobId}");

@@ -216,13 +216,10 @@ public sealed class NetworkStorageAdapter : IStorageAdapter, IAsyncDisposable
         if (!Directory.Exists(manifestDir))
             throw new FileNotFoundException($"Manifests directory not found for job {jobId}");
 
-        // Find all versions of this job's manifest
-        var files = Directory.GetFiles(manifestDir, $"{jobId}-*");
-        if (files.Length == 0)
-            throw new FileNotFoundException($"Manifest not found for job {jobId}");
-
-        // Get the latest version (highest file name)
-        var latest = files.OrderByDescending(f => f).First();
+        // The latest version of this job's manifest (highest generation); "{jobId}-*" also matches
+        // the manifests of a job whose id starts with "{jobId}-", which the choice leaves out.
+        var latest = StoragePathBuilder.LatestManifest(Directory.GetFiles(manifestDir, $"{jobId}-*"), jobId)
+            ?? throw new FileNotFoundException($"Manifest not found for job {jobId}");
         return await File.ReadAllBytesAsync(latest, ct);
     }
 

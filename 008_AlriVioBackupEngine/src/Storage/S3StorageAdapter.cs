@@ -57,9 +57,12 @@ public sealed class S3StorageAdapter : IStorageAdapter, IAsyncDisposable
         }
         if (!string.IsNullOrEmpty(creds.Region))
         {
-            // When both are set, Region is applied after ServiceURL and may override the endpoint
-            // the SDK uses.
-            config.RegionEndpoint = RegionEndpoint.GetBySystemName(creds.Region);
+            // Setting RegionEndpoint clears ServiceURL, which would send an S3-compatible target to
+            // AWS; beside an endpoint the region only signs the requests.
+            if (string.IsNullOrEmpty(creds.Endpoint))
+                config.RegionEndpoint = RegionEndpoint.GetBySystemName(creds.Region);
+            else
+                config.AuthenticationRegion = creds.Region;
         }
 
         _client = new AmazonS3Client(creds.AccessKey, creds.SecretKey, config);
@@ -116,6 +119,8 @@ public sealed class S3StorageAdapter : IStorageAdapter, IAsyncDisposable
                     BucketName = _bucket,
                     Key = key,
                     InputStream = data,
+                    // The SDK would close the stream after the first attempt, and the retry's rewind would fail.
+                    AutoCloseStream = false,
                     ContentType = "application/octet-stream"
                 }, ct);
             }, ct);
@@ -321,7 +326,7 @@ public sealed class S3StorageAdapter : IStorageAdapter, IAsyncDisposable
     {
         // Find the latest manifest for this job
         var prefix = $"{_paths.ManifestsPrefix}{jobId}-";
-        S3Object? latest = null;
+        var keys = new List<string>();
         string? continuationToken = null;
 
         do
@@ -333,23 +338,18 @@ public sealed class S3StorageAdapter : IStorageAdapter, IAsyncDisposable
                 ContinuationToken = continuationToken
             }, ct);
 
-            foreach (var obj in resp.S3Objects)
-            {
-                // "Latest" is decided by upload time, not by the generation in the key, so
-                // re-uploading an older generation makes it the one returned.
-                if (latest == null || obj.LastModified > latest.LastModified)
-                    latest = obj;
-            }
+            keys.AddRange(resp.S3Objects.Select(o => o.Key));
 
             // Each listing page holds at most 1000 keys; the loop follows continuation tokens
             // until every matching key has been seen.
             continuationToken = resp.IsTruncated ? resp.NextContinuationToken : null;
         } while (continuationToken != null);
 
-        if (latest == null)
-            throw new FileNotFoundException($"Manifest not found for job {jobId}");
+        // "Latest" is the highest generation in the key: upload times have a 1 s resolution.
+        var latest = StoragePathBuilder.LatestManifest(keys, jobId)
+            ?? throw new FileNotFoundException($"Manifest not found for job {jobId}");
 
-        var response = await _client.GetObjectAsync(_bucket, latest.Key, ct);
+        var response = await _client.GetObjectAsync(_bucket, latest, ct);
         using var ms = new MemoryStream();
         await response.ResponseStream.CopyToAsync(ms, ct);
         return ms.ToArray();

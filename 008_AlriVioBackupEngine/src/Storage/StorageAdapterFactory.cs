@@ -29,11 +29,9 @@ public static class StorageAdapterFactory
             "network" => new NetworkStorageAdapter(credentials),
             // Restore definitions name S3 "aws".
             "s3" or "aws" => new S3StorageAdapter(credentials),
-#if CLOUD_ADAPTERS // the Azure, GCS and hosted adapters are not written yet (README)
             "azure" => new AzureBlobAdapter(credentials),
             "gcs" => new GcsStorageAdapter(credentials),
             "msp_hosted" => new MspHostedAdapter(credentials),
-#endif
             _ => throw new ArgumentException($"Unknown storage provider: {credentials.Provider}")
         };
     }

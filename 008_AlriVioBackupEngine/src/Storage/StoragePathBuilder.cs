@@ -26,6 +26,13 @@ public sealed class StoragePathBuilder
     public static string ToLocalPath(string root, string key) =>
         Path.Combine(root, key.Replace('/', Path.DirectorySeparatorChar));
 
+    /// <summary>
+    /// The job's latest manifest among keys or file names: the highest generation (generations are
+    /// fixed-width and sort by name; upload times can tie), or null when the job has none.
+    /// </summary>
+    public static string? LatestManifest(IEnumerable<string> keysOrFileNames, string jobId) =>
+        keysOrFileNames.Where(k => ExtractJobId(k) == jobId).Max(StringComparer.Ordinal);
+
     /// <summary>The job id of a manifest key or file name, or null when it is not a manifest.</summary>
     public static string? ExtractJobId(string keyOrFileName)
     {
