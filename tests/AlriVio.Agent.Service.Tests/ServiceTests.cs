@@ -137,7 +137,7 @@ public class ServiceTests
         var logStart = File.Exists(Constants.LogFilePath) ? new FileInfo(Constants.LogFilePath).Length : 0;
 
         var url = $"http://127.0.0.1:{port}/agent.exe";
-        var reply = await Send(transport, new CommandEnvelope { Id = "u1", Update = new UpdateCommand { UpdateId = "up-1", Version = "99.0.0", DownloadUrl = url, Sha256 = new string('0', 64) } });
+        var reply = await Send(transport, new CommandEnvelope { Id = "u1", Update = new UpdateCommand { UpdateId = "up-1", Version = "99.0.1", DownloadUrl = url, Sha256 = new string('0', 64) } });
 
         Assert.Equal(CommandStatus.Completed, reply.Status);
         var kept = Field<AgentUpdateInfo>(worker, "_lastAgentUpdate")!;
