@@ -280,19 +280,27 @@ public sealed class BackupJob
         ? new MemoryStream(EfsReader.ReadEncryptedFile(path) ?? throw new IOException("EFS raw export failed"))
         : new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 20, useAsync: true);
 
-    private async Task UploadBlocksAsync(PipelineOrchestrator orchestrator, DedupIndex dedup, ManifestBuilder builder, CancellationToken ct)
+    private Task UploadBlocksAsync(PipelineOrchestrator orchestrator, DedupIndex dedup, ManifestBuilder builder, CancellationToken ct) =>
+        UploadNewBlocksAsync(orchestrator, dedup, _storage, block =>
+        {
+            if (block.IsCompressed) builder.MarkCompressed(block.Hash);
+            Interlocked.Add(ref _bytesUploaded, block.Data.Length);
+            Interlocked.Increment(ref _newBlocks);
+        }, ct);
+
+    /// <summary>Stores each new block the orchestrator hands on, enters it into the index and tells <paramref name="stored"/>.</summary>
+    internal static async Task UploadNewBlocksAsync(PipelineOrchestrator orchestrator, DedupIndex dedup, IStorageAdapter storage,
+        Action<BlockData> stored, CancellationToken ct)
     {
         await foreach (var block in orchestrator.OutputReader.ReadAllAsync(ct))
         {
             if (!block.IsDuplicate)
             {
                 using (var data = new MemoryStream(block.Data, writable: false))
-                    await _storage.UploadBlockAsync(block.Hash, data, block.Data.Length, ct);
+                    await storage.UploadBlockAsync(block.Hash, data, block.Data.Length, ct);
                 // Only stored blocks enter the index, so a later hit always names a stored block.
                 dedup.InsertBlock(block.Hash, block.EncryptedSize);
-                if (block.IsCompressed) builder.MarkCompressed(block.Hash);
-                Interlocked.Add(ref _bytesUploaded, block.Data.Length);
-                Interlocked.Increment(ref _newBlocks);
+                stored(block);
             }
             block.Data = [];
         }

@@ -58,7 +58,14 @@ public sealed class ImagePipeline
         }, cts.Token);
         var consumer = Task.Run(async () =>
         {
-            try { await UploadAsync(orchestrator, components.Dedup, storage, cts.Token); }
+            try
+            {
+                await BackupJob.UploadNewBlocksAsync(orchestrator, components.Dedup, storage, block =>
+                {
+                    Interlocked.Add(ref _bytesUploaded, block.Data.Length);
+                    Interlocked.Increment(ref _newBlocks);
+                }, cts.Token);
+            }
             catch { cts.Cancel(); throw; } // stops the reader; the upload error is what the job reports
         }, cts.Token);
         try { await Task.WhenAll(producer, consumer); }
@@ -170,22 +177,6 @@ public sealed class ImagePipeline
             ReportProgress(source);
         }
         return extent;
-    }
-
-    private async Task UploadAsync(PipelineOrchestrator orchestrator, DedupIndex dedup, IStorageAdapter storage, CancellationToken ct)
-    {
-        await foreach (var block in orchestrator.OutputReader.ReadAllAsync(ct))
-        {
-            if (!block.IsDuplicate)
-            {
-                using (var data = new MemoryStream(block.Data, writable: false))
-                    await storage.UploadBlockAsync(block.Hash, data, block.Data.Length, ct);
-                dedup.InsertBlock(block.Hash, block.EncryptedSize);
-                Interlocked.Add(ref _bytesUploaded, block.Data.Length);
-                Interlocked.Increment(ref _newBlocks);
-            }
-            block.Data = [];
-        }
     }
 
     /// <summary>The volume's runs of clusters in use (FSCTL_GET_VOLUME_BITMAP), as byte ranges on the volume.</summary>
