@@ -94,7 +94,7 @@ public sealed class MspHostedAdapter : IStorageAdapter
 
     public async Task<bool> BlockExistsAsync(string blockHash, CancellationToken ct)
     {
-        using var res = await SendAsync(HttpMethod.Head, Object(_paths.BlockKey(blockHash)), null, ct);
+        using var res = await SendAsync(HttpMethod.Head, ObjectPath(_paths.BlockKey(blockHash)), null, ct);
         if (res.StatusCode == HttpStatusCode.NotFound) return false;
         res.EnsureSuccessStatusCode();
         return true;
@@ -130,19 +130,19 @@ public sealed class MspHostedAdapter : IStorageAdapter
     private async Task PutAsync(string key, HttpContent content, CancellationToken ct)
     {
         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        using var res = await SendAsync(HttpMethod.Put, Object(key), content, ct);
+        using var res = await SendAsync(HttpMethod.Put, ObjectPath(key), content, ct);
         res.EnsureSuccessStatusCode();
     }
 
     private async Task<byte[]> GetAsync(string key, string notFound, CancellationToken ct)
     {
-        using var res = await SendAsync(HttpMethod.Get, Object(key), null, ct);
+        using var res = await SendAsync(HttpMethod.Get, ObjectPath(key), null, ct);
         if (res.StatusCode == HttpStatusCode.NotFound) throw new FileNotFoundException(notFound);
         res.EnsureSuccessStatusCode();
         return await res.Content.ReadAsByteArrayAsync(ct);
     }
 
-    private static string Object(string key) => "/objects/" + string.Join('/', key.Split('/').Select(Uri.EscapeDataString));
+    private static string ObjectPath(string key) => "/objects/" + string.Join('/', key.Split('/').Select(Uri.EscapeDataString));
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content, CancellationToken ct)
     {
