@@ -133,4 +133,46 @@ public class ServiceRunTests
             foreach (var file in kept) file.Dispose();
         }
     }
+
+    [Fact]
+    public async Task SessionNeedingConsentPromptsTheTrayAndItsAnswerReachesTheControlPlane()
+    {
+        using var cp = new TestControlPlane();
+        cp.Answer = r => Answer(r, "a-consent", null);
+        var kept = KeepAgentState();
+        File.WriteAllText(Constants.PendingEnrollmentCodePath, "CODE-3");
+        var worker = new AgentWorker();
+        try
+        {
+            await worker.StartAsync(CancellationToken.None);
+            await cp.WaitFor("/api/v2/remote/agents/a-consent/support-state");
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            await using var pipe = new NamedPipeClientStream(".", "AlriVioAgent", PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(timeout.Token);
+            using var reader = new StreamReader(pipe);
+            await using var writer = new StreamWriter(pipe) { AutoFlush = true };
+            async Task<IpcMessage> Next(string type)
+            {
+                while (IpcMessage.Deserialize((await reader.ReadLineAsync(timeout.Token))!) is var msg)
+                    if (msg?.Type == type) return msg;
+                throw new InvalidOperationException();
+            }
+            Assert.Equal(File.ReadAllText(Constants.ControlPlaneUrlPath), (await Next("STATUS_UPDATE")).GetPayload<StatusPayload>()!.ServerUrl);
+
+            var transport = new NatsCommandTransport(new NatsConnection(), "t1", "a-consent", worker, Logger.Instance);
+            var reply = transport.DispatchAsync(new CommandEnvelope
+            {
+                Id = "s", SessionAvailable = new SessionAvailableCommand { SessionId = "s1", SessionType = "WEBRTC", OperatorName = "Ann", RequireConsent = true },
+            }.ToByteArray(), CancellationToken.None);
+            Assert.Equal("Ann", (await Next("CONSENT_REQUEST")).GetPayload<ConsentRequestPayload>()!.OperatorName);
+            await writer.WriteLineAsync(IpcMessage.Create("CONSENT_RESPONSE", new ConsentResponsePayload { SessionId = "s1", Allowed = true }).Serialize());
+            Assert.Equal("""{"decision":"ALLOWED"}""", Encoding.UTF8.GetString((await cp.WaitFor("/api/v2/remote/agents/a-consent/sessions/s1/consent")).Body));
+            Assert.Equal(CommandStatus.Completed, (await reply).Status);
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+            foreach (var file in kept) file.Dispose();
+        }
+    }
 }
