@@ -636,6 +636,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 {
                     _pipe.Broadcast(IpcMessage.Create(type, payload));
                 };
+                _heartbeat.GuardStatusProvider = () => _guard?.GetStatus();
                 _guard.Start();
 
                 _log.Agent("Guard started by server policy");
