@@ -214,6 +214,11 @@ public static class Api
             });
         });
 
+        // The installer that manifest names (and an update command may name): installer.exe from the
+        // data folder, any file a person puts there; the stand-in signs nothing.
+        api.MapGet("/agent/installer/windows", () => Path.Combine(store.Dir, "installer.exe") is var file && File.Exists(file)
+            ? Results.File(file, "application/octet-stream") : Error(404, "NOT_FOUND"));
+
         // Hosted backup storage (the backup engine's msp_hosted target), for the agent's own access
         // token: objects kept as files under storage/{agentId}/{poolId or "default"}/{key}.
         var storage = api.MapGroup("/agents/{id}/storage").AddEndpointFilter(async (ctx, next) =>
