@@ -4,8 +4,9 @@ namespace AlriVio.Agent.Tests;
 
 /// <summary>
 /// `dotnet test AlriVio.Agent.sln` runs the test assemblies side by side. Those that use the agent's
-/// own state under CommonApplicationData/AlriVio and its pipes in the temp folder (AlriVioAgent, the
-/// updater's health pipe) compile this file and hold the lock for their whole run, one at a time.
+/// own files under CommonApplicationData/AlriVio (identity, backup state and config, log, updates) or
+/// its pipes in the temp folder (AlriVioAgent, the updater's health pipe) compile this file and hold
+/// the lock for their whole run, one at a time (Common, Service, BackupEngine).
 /// </summary>
 internal static class AgentStateLock
 {
