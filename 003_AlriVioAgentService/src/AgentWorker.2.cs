@@ -488,6 +488,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         {
             // The interpolated 65 only echoes the delay above. Keep the two values in step.
             _log.Agent($"[ConsentGate] User denied (or {65}s timeout) session {sessionId}");
+            BroadcastActiveSessionEnd(sessionId);
             // Best-effort: notify server the session was denied.
             if (_identity is not null)
             {

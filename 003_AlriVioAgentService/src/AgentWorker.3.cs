@@ -28,6 +28,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         if (!payload.TryGetProperty("agentDispatch", out var dispatch))
         {
             _log.Error($"[WebRTC] Session {sessionId} missing agentDispatch");
+            BroadcastActiveSessionEnd(sessionId);
             return;
         }
 
@@ -119,7 +120,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 Enabled = recordingEnabled,
                 Format = "mp4",
                 TenantId = tenantId,
-                UploadUrl = $"https://app.support-portal.example/api/v2/remote/sessions/{sessionId}/recording",
+                UploadUrl = $"{CredentialStore.GetControlPlaneUrl().TrimEnd('/')}/remote/sessions/{sessionId}/recording",
                 UploadToken = agentToken
             }
         };
@@ -229,6 +230,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         mgr.OnSessionEnded += (sid, endedPayload) =>
         {
             _log.Agent($"[WebRTC] Session {sid} ended: reason={endedPayload.Reason}");
+            BroadcastActiveSessionEnd(sid);
             if (_activeRemoteSessions.TryRemove(sid, out var removed))
                 removed.Dispose();
         };
@@ -272,6 +274,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
             // for the same id is not rejected as a duplicate.
             _activeRemoteSessions.TryRemove(sessionId, out _);
             mgr.Dispose();
+            BroadcastActiveSessionEnd(sessionId);
         }
     }
 

@@ -128,15 +128,15 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
     /// <summary>
     /// Builds the diagnostic bundle, uploads it to the control plane and reports the outcome as a
-    /// diagnostics_uploaded / diagnostics_upload_failed event keyed by the bundle's name.
+    /// diagnostics_uploaded / diagnostics_upload_failed event keyed by the command's request id (else the bundle's name).
     /// </summary>
     public async Task<bool> OnCollectDiagnosticAsync(CollectDiagnosticCommand cmd, CancellationToken ct)
     {
-        var requestId = "";
+        var requestId = cmd.RequestId;
         try
         {
             var (zipPath, size, sha256) = await DiagnosticBundle.CreateAndComputeMetadataAsync(ct);
-            requestId = Path.GetFileNameWithoutExtension(zipPath);
+            if (requestId.Length == 0) requestId = Path.GetFileNameWithoutExtension(zipPath);
             var id = _identity ?? throw new InvalidOperationException("agent is not enrolled");
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
             using var req = new HttpRequestMessage(HttpMethod.Post,
@@ -198,21 +198,16 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         return Task.FromResult(true);
     }
 
-    // The terminal commands carry no fields in this protocol (006 terminal.proto): there is no
-    // session id, size or input to hand to TerminalManager, so each is refused.
-    public Task<bool> OnOpenTerminalAsync(OpenTerminalCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+    /// <summary>A terminal session's output and exit go out as the terminal_output / terminal_exit events, in order.</summary>
+    public Task<bool> OnOpenTerminalAsync(OpenTerminalCommand cmd, CancellationToken ct) => Task.FromResult(_terminal.Open(cmd.SessionId, (int)cmd.Cols, (int)cmd.Rows,
+        data => NatsEventPublisher.PublishTerminalOutputAsync(cmd.SessionId, data).Wait(),
+        code => NatsEventPublisher.PublishTerminalExitAsync(cmd.SessionId, code).Wait()));
 
-    public Task<bool> OnTerminalInputAsync(TerminalInputCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+    public Task<bool> OnTerminalInputAsync(TerminalInputCommand cmd, CancellationToken ct) => Task.FromResult(_terminal.Input(cmd.SessionId, cmd.Data));
 
-    public Task<bool> OnTerminalResizeAsync(TerminalResizeCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
+    public Task<bool> OnTerminalResizeAsync(TerminalResizeCommand cmd, CancellationToken ct) => Task.FromResult(_terminal.Resize(cmd.SessionId, (int)cmd.Cols, (int)cmd.Rows));
 
-    public Task<bool> OnTerminalCloseAsync(TerminalCloseCommand cmd, CancellationToken ct) => RefuseTerminalCommand(cmd);
-
-    private Task<bool> RefuseTerminalCommand(IMessage cmd)
-    {
-        _log.Warning($"[NATS] {cmd.Descriptor.Name} names no terminal session — ignored");
-        return Task.FromResult(false);
-    }
+    public Task<bool> OnTerminalCloseAsync(TerminalCloseCommand cmd, CancellationToken ct) => Task.FromResult(_terminal.Close(cmd.SessionId));
 
     public async Task<bool> OnSessionAvailableAsync(SessionAvailableCommand cmd, CancellationToken ct)
     {

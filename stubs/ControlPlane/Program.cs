@@ -3,7 +3,11 @@
 // the agent's own code run on this machine against 127.0.0.1:
 //   serve: answers each HTTP endpoint the agent, its service and the updater call (Api.cs), keeping
 //          its state as plain JSON files in --data, and prints one line per HTTP request and per
-//          NATS event or request an agent sends (the AgentEvent decoded as protobuf JSON).
+//          NATS event or request an agent sends (the AgentEvent decoded as protobuf JSON). As the
+//          operator's side of a remote session it answers each signaling offer a session publishes
+//          (tenant.{tid}.session.{sid}.signaling.offer) on its signaling.answer subject, and ends a
+//          session the user closed from the tray (a remote_session END event with "user":true)
+//          with a session_terminate command.
 //   send:  sends one CommandEnvelope to an agent as a NATS request on tenant.{tid}.agent.{aid}.cmd
 //          and prints the CommandReply as protobuf JSON (exit code 2 when no reply comes).
 //
@@ -94,14 +98,34 @@ public static class Program
                 await msg.ReplyAsync(File.Exists(file) ? await File.ReadAllBytesAsync(file, ct) : [], cancellationToken: ct);
             }
         }, ct);
+        var offers = Task.Run(async () =>
+        {
+            await foreach (var msg in nats.SubscribeAsync<byte[]>("tenant.*.session.*.signaling.offer", cancellationToken: ct))
+            {
+                Out($"NATS {msg.Subject} {Clip(Encoding.UTF8.GetString(msg.Data ?? []))}");
+                var sdp = System.Text.Json.Nodes.JsonNode.Parse(msg.Data ?? [])?["envelope"]?["sdp"]?.GetValue<string>() ?? "";
+                var answer = System.Text.Json.JsonSerializer.Serialize(new { envelope = new { type = "answer", sdp = $"answer to: {sdp}" }, originType = "operator", messageId = Guid.NewGuid().ToString() });
+                await nats.PublishAsync(msg.Subject[..^"offer".Length] + "answer", Encoding.UTF8.GetBytes(answer), cancellationToken: ct);
+            }
+        }, ct);
         await foreach (var msg in nats.SubscribeAsync<byte[]>("tenant.*.agent.*.event.>", cancellationToken: ct))
         {
             string text;
-            try { text = JsonFormatter.Default.Format(AgentEvent.Parser.ParseFrom(msg.Data ?? [])); }
+            AgentEvent? evt = null;
+            try { text = JsonFormatter.Default.Format(evt = AgentEvent.Parser.ParseFrom(msg.Data ?? [])); }
             catch (InvalidProtocolBufferException e) { text = $"[{msg.Data?.Length ?? 0} bytes, not an AgentEvent: {e.Message}]"; }
             Out($"NATS {msg.Subject} {text}");
+            // The user ended a session from the tray: the server's policy lets the user end it, so it terminates the session.
+            if (evt?.RemoteSession is { EventType: RemoteSessionEventType.RemoteSessionEvtEnd } end && end.PayloadJson.Contains("\"user\":true"))
+                _ = Task.Run(async () =>
+                {
+                    var envelope = Envelope(evt.TenantId, evt.AgentId);
+                    envelope.SessionTerminate = new SessionTerminateCommand { SessionId = end.SessionId, Reason = "user_ended" };
+                    var reply = await nats.RequestAsync<byte[], byte[]>($"tenant.{evt.TenantId}.agent.{evt.AgentId}.cmd", envelope.ToByteArray(), cancellationToken: ct);
+                    Out($"NATS session_terminate {end.SessionId} -> {JsonFormatter.Default.Format(CommandReply.Parser.ParseFrom(reply.Data ?? []))}");
+                }, ct);
         }
-        await requests;
+        await Task.WhenAll(requests, offers);
     }
 
     private static async Task<int> Send(IConfiguration o)
@@ -119,12 +143,7 @@ public static class Program
             Console.Error.WriteLine($"unknown case '{caseName}'; cases: {string.Join(", ", cases.Select(f => char.ToUpperInvariant(f.JsonName[0]) + f.JsonName[1..]))}");
             return 1;
         }
-        var envelope = new CommandEnvelope
-        {
-            Id = Guid.NewGuid().ToString(), CorrelationId = Guid.NewGuid().ToString(), SchemaVersion = 1,
-            IssuedAt = Timestamp.FromDateTime(DateTime.UtcNow), IssuedBy = "control-plane stand-in",
-            TenantId = tenant, AgentId = agent,
-        };
+        var envelope = Envelope(tenant, agent);
         if (o["expires-in"] is { } seconds) envelope.ExpiresAt = Timestamp.FromDateTime(DateTime.UtcNow.AddSeconds(double.Parse(seconds)));
         field.Accessor.SetValue(envelope, JsonParser.Default.Parse(o["json"] ?? "{}", field.MessageType));
 
@@ -145,6 +164,13 @@ public static class Program
             return 2;
         }
     }
+
+    private static CommandEnvelope Envelope(string tenant, string agent) => new()
+    {
+        Id = Guid.NewGuid().ToString(), CorrelationId = Guid.NewGuid().ToString(), SchemaVersion = 1,
+        IssuedAt = Timestamp.FromDateTime(DateTime.UtcNow), IssuedBy = "control-plane stand-in",
+        TenantId = tenant, AgentId = agent,
+    };
 
     private static string Clip(string text) => text.Length <= 300 ? text : text[..300] + $"… ({text.Length} chars)";
 }

@@ -516,6 +516,42 @@ public static class NatsEventPublisher
     }
 
     // ========================================================================
+    //  terminal_output / terminal_exit publisher (TerminalManager sessions)
+    // ========================================================================
+
+    public static async Task PublishTerminalOutputAsync(string sessionId, string data, CancellationToken ct = default)
+    {
+        var s = Volatile.Read(ref _state);
+        if (s is null) return;
+        try
+        {
+            var envelope = WrapEnvelope(s, new AgentEvent { TerminalOutput = new TerminalOutputEvent { SessionId = sessionId ?? "", Data = data ?? "" } });
+            await s.Nc.PublishAsync($"tenant.{s.TenantId}.agent.{s.AgentId}.event.terminal_output",
+                envelope.ToByteArray(), cancellationToken: ct);
+        }
+        catch (Exception ex)
+        {
+            s.Log?.Error($"[NATS-EVT] terminal_output publish failed: {ex.Message}");
+        }
+    }
+
+    public static async Task PublishTerminalExitAsync(string sessionId, int exitCode, CancellationToken ct = default)
+    {
+        var s = Volatile.Read(ref _state);
+        if (s is null) return;
+        try
+        {
+            var envelope = WrapEnvelope(s, new AgentEvent { TerminalExit = new TerminalExitEvent { SessionId = sessionId ?? "", ExitCode = exitCode } });
+            await s.Nc.PublishAsync($"tenant.{s.TenantId}.agent.{s.AgentId}.event.terminal_exit",
+                envelope.ToByteArray(), cancellationToken: ct);
+        }
+        catch (Exception ex)
+        {
+            s.Log?.Error($"[NATS-EVT] terminal_exit publish failed: {ex.Message}");
+        }
+    }
+
+    // ========================================================================
     //  Internal — connection-mutable singleton state
     // ========================================================================
     internal sealed record State(

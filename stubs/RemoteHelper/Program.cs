@@ -1,0 +1,94 @@
+// Stand-in for the remote helper AlriVio.Remote: the host program that captures the screen and
+// runs the WebRTC connection in the user's session. It is not part of this repository and is not
+// rebuilt here; this plain program lets the service's AlriVioRemoteManager run a session end to end.
+// Started with --session <id> --pipe <name> (by the tray's LAUNCH_REMOTE, else by the service), it
+// connects to that pipe and speaks its framing, one JSON line {"type","payload"} per message:
+//   REMOTE_SESSION_CONFIG  -> REMOTE_AGENT_READY {sessionId}
+//   SIGNALING_CONNECTED    -> SIGNALING_SEND {type:"offer", sdp} (no media: the SDP names the session only)
+//   SIGNALING_RECV answer  -> REMOTE_SESSION_STARTED {sessionId}
+//   REMOTE_STOP_SESSION    -> with recording enabled in the config: writes the recording (the session's
+//                             message log, not video) to recordings/<session>.<format> in the agent's
+//                             data folder, POSTs it to recording.uploadUrl (Bearer uploadToken) and sends
+//                             REMOTE_RECORDING_UPLOAD {filePath, success, error}; then REMOTE_SESSION_ENDED
+//                             {reason} and exits. The pipe closing ends it too.
+// Each message in and out is written to stderr.
+using System.IO.Pipes;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var session = Arg("--session");
+var pipeName = Arg("--pipe");
+if (session is null || pipeName is null)
+{
+    Console.Error.WriteLine("usage: AlriVio.Remote --session <id> --pipe <name>");
+    return 1;
+}
+var transcript = new List<string>();
+JsonNode? config = null;
+await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+await pipe.ConnectAsync(30_000);
+using var reader = new StreamReader(pipe);
+await using var writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
+
+while (await reader.ReadLineAsync() is { } line)
+{
+    Log("in ", line);
+    var msg = JsonNode.Parse(line);
+    var payload = msg?["payload"];
+    switch ((string?)msg?["type"])
+    {
+        case "REMOTE_SESSION_CONFIG":
+            config = payload;
+            await Send("REMOTE_AGENT_READY", new { sessionId = session });
+            break;
+        case "SIGNALING_CONNECTED":
+            await Send("SIGNALING_SEND", new { type = "offer", sdp = $"v=0 session {session} via {payload?["transport"]}" });
+            break;
+        case "SIGNALING_RECV" when (payload?["type"]?.GetValue<string>() is "answer" or "webrtc_answer"):
+            await Send("REMOTE_SESSION_STARTED", new { sessionId = session });
+            break;
+        case "REMOTE_STOP_SESSION":
+            if (config?["recording"]?["enabled"]?.GetValue<bool>() == true) await UploadRecording(config["recording"]!);
+            await Send("REMOTE_SESSION_ENDED", new { reason = (string?)payload?["reason"] ?? "stopped" });
+            return 0;
+    }
+}
+Log("end", "pipe closed");
+return 0;
+
+async Task Send(string type, object payload)
+{
+    var line = JsonSerializer.Serialize(new { type, payload });
+    Log("out", line);
+    await writer.WriteLineAsync(line);
+}
+
+async Task UploadRecording(JsonNode recording)
+{
+    var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlriVio", "recordings");
+    Directory.CreateDirectory(dir);
+    var format = (string?)recording["format"];
+    var file = Path.Combine(dir, $"{session}.{(string.IsNullOrEmpty(format) ? "mp4" : format)}");
+    await File.WriteAllLinesAsync(file, transcript);
+    string? error = null;
+    try
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, (string?)recording["uploadUrl"]) { Content = new ByteArrayContent(await File.ReadAllBytesAsync(file)) };
+        req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (string?)recording["uploadToken"] ?? "");
+        using var resp = await http.SendAsync(req);
+        if (!resp.IsSuccessStatusCode) error = $"HTTP {(int)resp.StatusCode}";
+    }
+    catch (Exception ex) { error = ex.Message; }
+    await Send("REMOTE_RECORDING_UPLOAD", new { filePath = file, success = error is null, error });
+}
+
+void Log(string direction, string text)
+{
+    transcript.Add($"{DateTime.UtcNow:O} {direction} {text}");
+    Console.Error.WriteLine($"[AlriVio.Remote {session}] {direction} {text}");
+}
+
+string? Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
