@@ -9,6 +9,7 @@ public class RecordingRetryTrackerTests
     public async Task A_failed_recording_upload_is_retried_from_the_state_file_until_the_server_takes_it()
     {
         using var state = new PreservedFile(Constants.RecordingRetryStatePath);
+        Directory.CreateDirectory(Constants.StateDir); // a clean machine has no state folder until the service starts
         File.Delete(Constants.RecordingRetryStatePath);
         var status = 503;
         using var cp = new TestControlPlane { Answer = _ => (status, "{}") };
