@@ -121,7 +121,8 @@ public static class Program
                 {
                     var envelope = Envelope(evt.TenantId, evt.AgentId);
                     envelope.SessionTerminate = new SessionTerminateCommand { SessionId = end.SessionId, Reason = "user_ended" };
-                    var reply = await nats.RequestAsync<byte[], byte[]>($"tenant.{evt.TenantId}.agent.{evt.AgentId}.cmd", envelope.ToByteArray(), cancellationToken: ct);
+                    var reply = await nats.RequestAsync<byte[], byte[]>($"tenant.{evt.TenantId}.agent.{evt.AgentId}.cmd", envelope.ToByteArray(),
+                        replyOpts: new NatsSubOpts { Timeout = TimeSpan.FromSeconds(30) }, cancellationToken: ct);
                     Out($"NATS session_terminate {end.SessionId} -> {JsonFormatter.Default.Format(CommandReply.Parser.ParseFrom(reply.Data ?? []))}");
                 }, ct);
         }

@@ -1,5 +1,10 @@
+using System.Reflection;
 using System.Text.Json;
+using Alrivio.Agent.V1;
 using AlriVio.Agent.Common;
+using AlriVio.Agent.Core.Models;
+using Google.Protobuf;
+using NATS.Client.Core;
 using Xunit;
 
 namespace AlriVio.Agent.Service.Tests;
@@ -7,7 +12,7 @@ namespace AlriVio.Agent.Service.Tests;
 public class ScriptExecutorTests
 {
     [Fact]
-    public async Task Runs_a_pending_bash_script_and_reports_its_output_and_exit_code()
+    public async Task A_poll_scripts_command_runs_a_pending_bash_script_and_reports_its_output_and_exit_code()
     {
         using var cp = new TestControlPlane
         {
@@ -16,7 +21,11 @@ public class ScriptExecutorTests
                 : "{}"),
         };
 
-        await new ScriptExecutor(new ApiClient()).PollAndExecute("a1", "tok");
+        var worker = new AgentWorker();
+        typeof(AgentWorker).GetField("_identity", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(worker, new AgentIdentity { AgentId = "a1", AccessToken = "tok" });
+        var poll = await new NatsCommandTransport(new NatsConnection(), "t1", "a1", worker, Logger.Instance)
+            .DispatchAsync(new CommandEnvelope { Id = "p", PollScripts = new PollScriptsCommand() }.ToByteArray(), CancellationToken.None);
+        Assert.Equal(CommandStatus.Completed, poll.Status);
 
         var report = await cp.WaitFor("/api/v2/remote/agents/a1/scripts/e1/result");
         Assert.Equal("POST", report.Method);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
@@ -49,11 +50,15 @@ public class ServiceRunTests
         Assert.True(done());
     }
 
-    private static async Task<CommandReply> Command(NatsConnection nats, CommandEnvelope envelope)
+    private static async Task<CommandReply> Command(NatsConnection nats, CommandEnvelope envelope, string agentId = "a-run")
     {
         for (var i = 0; ; i++)
         {
-            try { return CommandReply.Parser.ParseFrom((await nats.RequestAsync<byte[], byte[]>("tenant.t1.agent.a-run.cmd", envelope.ToByteArray())).Data); }
+            try
+            {
+                return CommandReply.Parser.ParseFrom((await nats.RequestAsync<byte[], byte[]>($"tenant.t1.agent.{agentId}.cmd", envelope.ToByteArray(),
+                    replyOpts: new NatsSubOpts { Timeout = TimeSpan.FromSeconds(30) })).Data);
+            }
             catch (NatsNoRespondersException) when (i < 50) { await Task.Delay(100); }
         }
     }
@@ -135,18 +140,23 @@ public class ServiceRunTests
     }
 
     [Fact]
-    public async Task SessionNeedingConsentPromptsTheTrayAndItsAnswerReachesTheControlPlane()
+    public async Task SessionsNeedingConsentAreDeniedOrAllowedFromTheTrayAndAnAllowedOneRunsTheHelperUntilTerminated()
     {
+        using var nats = TestNatsServer.Start();
+        if (nats is null) return;
         using var cp = new TestControlPlane();
-        cp.Answer = r => Answer(r, "a-consent", null);
+        cp.Answer = r => Answer(r, "a-consent", nats.Url);
         var kept = KeepAgentState();
         File.WriteAllText(Constants.PendingEnrollmentCodePath, "CODE-3");
+        await using var client = new NatsConnection(NatsOpts.Default with { Url = nats.Url });
+        await using var offers = await client.SubscribeCoreAsync<byte[]>("tenant.t1.session.s2.signaling.offer");
         var worker = new AgentWorker();
+        Process? helper = null;
         try
         {
             await worker.StartAsync(CancellationToken.None);
             await cp.WaitFor("/api/v2/remote/agents/a-consent/support-state");
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             await using var pipe = new NamedPipeClientStream(".", "AlriVioAgent", PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(timeout.Token);
             using var reader = new StreamReader(pipe);
@@ -158,19 +168,39 @@ public class ServiceRunTests
                 throw new InvalidOperationException();
             }
             Assert.Equal(File.ReadAllText(Constants.ControlPlaneUrlPath), (await Next("STATUS_UPDATE")).GetPayload<StatusPayload>()!.ServerUrl);
-
-            var transport = new NatsCommandTransport(new NatsConnection(), "t1", "a-consent", worker, Logger.Instance);
-            var reply = transport.DispatchAsync(new CommandEnvelope
+            Task<CommandReply> Available(string sid) => Command(client, new CommandEnvelope
             {
-                Id = "s", SessionAvailable = new SessionAvailableCommand { SessionId = "s1", SessionType = "WEBRTC", OperatorName = "Ann", RequireConsent = true },
-            }.ToByteArray(), CancellationToken.None);
-            Assert.Equal("Ann", (await Next("CONSENT_REQUEST")).GetPayload<ConsentRequestPayload>()!.OperatorName);
-            await writer.WriteLineAsync(IpcMessage.Create("CONSENT_RESPONSE", new ConsentResponsePayload { SessionId = "s1", Allowed = true }).Serialize());
-            Assert.Equal("""{"decision":"ALLOWED"}""", Encoding.UTF8.GetString((await cp.WaitFor("/api/v2/remote/agents/a-consent/sessions/s1/consent")).Body));
-            Assert.Equal(CommandStatus.Completed, (await reply).Status);
+                Id = sid, SessionAvailable = new SessionAvailableCommand { SessionId = sid, SessionType = "WEBRTC", OperatorName = "Ann", RequireConsent = true, AgentDispatchJson = "{}" },
+            }, "a-consent");
+            async Task Consent(string sid, bool allowed)
+            {
+                Assert.Equal("Ann", (await Next("CONSENT_REQUEST")).GetPayload<ConsentRequestPayload>()!.OperatorName);
+                await writer.WriteLineAsync(IpcMessage.Create("CONSENT_RESPONSE", new ConsentResponsePayload { SessionId = sid, Allowed = allowed }).Serialize());
+            }
+
+            var denied = Available("s1");
+            await Consent("s1", false);
+            Assert.True((await Next("ACTIVE_SESSION")).GetPayload<ActiveSessionPayload>()!.Ended); // the badge goes
+            Assert.Equal("""{"decision":"DENIED"}""", Encoding.UTF8.GetString((await cp.WaitFor("/api/v2/remote/agents/a-consent/sessions/s1/consent")).Body));
+            Assert.Equal(CommandStatus.Completed, (await denied).Status);
+
+            var allowed = Available("s2");
+            await Consent("s2", true);
+            var launch = (await Next("LAUNCH_REMOTE")).GetPayload<LaunchRemotePayload>()!;
+            helper = Process.Start(launch.ExePath, launch.Args)!;
+            await writer.WriteLineAsync(IpcMessage.Create("REMOTE_LAUNCHED", new RemoteLaunchedPayload { RequestId = launch.RequestId, Success = true, Pid = helper.Id }).Serialize());
+            Assert.Contains("\"originType\":\"agent\"", Encoding.UTF8.GetString((await offers.Msgs.ReadAsync(timeout.Token)).Data!)); // the helper's offer
+            Assert.Equal(CommandStatus.Completed, (await allowed).Status);
+            Assert.Equal("""{"decision":"ALLOWED"}""", Encoding.UTF8.GetString((await cp.WaitFor("/api/v2/remote/agents/a-consent/sessions/s2/consent")).Body));
+
+            var end = await Command(client, new CommandEnvelope { Id = "t", SessionTerminate = new SessionTerminateCommand { SessionId = "s2" } }, "a-consent");
+            Assert.Equal(CommandStatus.Completed, end.Status);
+            Assert.True((await Next("ACTIVE_SESSION")).GetPayload<ActiveSessionPayload>()!.Ended);
+            await helper.WaitForExitAsync(timeout.Token);
         }
         finally
         {
+            try { helper?.Kill(); } catch (InvalidOperationException) { }
             await worker.StopAsync(CancellationToken.None);
             foreach (var file in kept) file.Dispose();
         }

@@ -103,7 +103,7 @@ public sealed class AlriVioRemoteManager : IDisposable
         }
     }
 
-    /// <summary>Asks the helper to stop, waits briefly for it, and ends the session.</summary>
+    /// <summary>Asks the helper to stop, waits briefly for it to end the session (or go), and ends it.</summary>
     public async Task StopAsync(string reason)
     {
         if (Volatile.Read(ref _ended) == 1) return;
@@ -111,7 +111,7 @@ public sealed class AlriVioRemoteManager : IDisposable
         if (await SendToHelperAsync(IpcTypes.RemoteStopSession, new RemoteStopSessionPayload { Reason = reason }) && pipe is not null)
         {
             var deadline = DateTime.UtcNow.AddSeconds(HelperStopWaitSec);
-            while (pipe.IsConnected && DateTime.UtcNow < deadline) await Task.Delay(100);
+            while (pipe.IsConnected && Volatile.Read(ref _ended) == 0 && DateTime.UtcNow < deadline) await Task.Delay(100);
         }
         End(reason);
     }
