@@ -4,6 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using AlriVio.Agent.Common.Ipc;
+using AlriVio.Agent.Tray.ViewModels;
+using AlriVio.Agent.Tray.Views;
 using AlriVio.Agent.Tray.Views.Tabs;
 
 namespace AlriVio.Agent.Tray.Tests;
@@ -26,5 +28,23 @@ public class ServiceMessageTests
         var button = NameScope.GetNameScope(tab)!.Find<Button>("BtnBundle")!;
         Assert.Contains(((Panel)button.Content!).Children.OfType<TextBlock>(), t => t.Text == "diag-1.zip");
         Assert.Equal("/usr/share/AlriVio/diagnostics/diag-1.zip", ToolTip.GetTip(button));
+    }
+
+    [AvaloniaFact]
+    public void The_backup_tab_still_hears_the_service_after_another_tab_was_shown()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var tabs = window.FindControl<TabControl>("Tabs")!;
+        foreach (var item in new[] { "BackupItem", "PrivacyItem", "BackupItem" })
+        {
+            tabs.SelectedItem = window.FindControl<TabItem>(item);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Receive("""{"type":"BACKUP_SNAPSHOTS_LIST_RESP","payload":{"snapshots":[{"jobId":"job-1","fileCount":3}]}}""");
+        Dispatcher.UIThread.RunJobs();
+
+        var vm = (BackupPanelViewModel)window.FindControl<BackupTabView>("BackupTab")!.DataContext!;
+        Assert.Equal("3", vm.ProtectedFilesText);
     }
 }

@@ -49,7 +49,20 @@ public partial class BackupTabView : UserControl
 
         Program.Pipe.OnMessage += OnPipeMessage;
         _pipeAttached = true;
+        AttachedToVisualTree += OnAttached;
         DetachedFromVisualTree += OnDetached;
+    }
+
+    private void OnAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        // The tab control takes a tab that is not selected out of the tree; shown again, the view
+        // listens to the service again and asks for what it missed meanwhile.
+        if (_pipeAttached) return;
+        Program.Pipe.OnMessage += OnPipeMessage;
+        _pipeAttached = true;
+        try { Program.Pipe.Send(IpcMessage.Create("GET_STATUS", null)); }
+        catch { /* pipe may not be connected */ }
+        RequestSnapshotsList();
     }
 
     private void OnDetached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
