@@ -10,12 +10,17 @@
 //          with a session_terminate command.
 //   send:  sends one CommandEnvelope to an agent as a NATS request on tenant.{tid}.agent.{aid}.cmd
 //          and prints the CommandReply as protobuf JSON (exit code 2 when no reply comes).
+//   chat:  the operator writes a line into a running remote session: publishes a chat_message
+//          envelope {from, text} on tenant.{tid}.session.{sid}.coordination.chat, which the service
+//          hands to the session's helper (SIGNALING_RECV) and the helper to the tray's chat window.
 //
 //   dotnet run --project stubs/ControlPlane -- serve [--urls http://127.0.0.1:5080]
 //       [--nats nats://127.0.0.1:4222] [--data /tmp/alrivio-control-plane] [--bootstrap-days 90]
 //   dotnet run --project stubs/ControlPlane -- send [--nats nats://127.0.0.1:4222] --tenant <tid>
 //       --agent <aid> --case <CaseName> [--json '<payload fields as protobuf JSON>']
 //       [--expires-in <seconds, may be negative>] [--timeout <seconds>]
+//   dotnet run --project stubs/ControlPlane -- chat [--nats nats://127.0.0.1:4222] --tenant <tid>
+//       --session <sid> --text "<line>" [--from <operator name, default Technician>]
 using System.Text;
 using Alrivio.Agent.V1;
 using Google.Protobuf;
@@ -35,8 +40,9 @@ public static class Program
         {
             case "serve": await Serve(options); return 0;
             case "send": return await Send(new ConfigurationBuilder().AddCommandLine(options).Build());
+            case "chat": return await Chat(new ConfigurationBuilder().AddCommandLine(options).Build());
             default:
-                Console.Error.WriteLine("usage: serve [--urls URL] [--nats URL] [--data DIR] | send --tenant TID --agent AID --case NAME [--json JSON] [--expires-in S] [--timeout S] [--nats URL]");
+                Console.Error.WriteLine("usage: serve [--urls URL] [--nats URL] [--data DIR] | send --tenant TID --agent AID --case NAME [--json JSON] [--expires-in S] [--timeout S] [--nats URL] | chat --tenant TID --session SID --text TEXT [--from NAME] [--nats URL]");
                 return 1;
         }
     }
@@ -164,6 +170,22 @@ public static class Program
             Console.Error.WriteLine($"no reply on {subject}: {e.Message}");
             return 2;
         }
+    }
+
+    private static async Task<int> Chat(IConfiguration o)
+    {
+        if (o["tenant"] is not { } tenant || o["session"] is not { } session || o["text"] is not { } text)
+        {
+            Console.Error.WriteLine("chat needs --tenant, --session and --text");
+            return 1;
+        }
+        var subject = $"tenant.{tenant}.session.{session}.coordination.chat";
+        var message = System.Text.Json.JsonSerializer.Serialize(new { envelope = new { type = "chat_message", from = o["from"] ?? "Technician", text }, originType = "operator", messageId = Guid.NewGuid().ToString() });
+        await using var nats = new NatsConnection(NatsOpts.Default with { Url = o["nats"] ?? DefaultNats, Name = "control-plane stand-in" });
+        await nats.PublishAsync(subject, Encoding.UTF8.GetBytes(message));
+        await nats.PingAsync();
+        Out($"NATS {subject} {message}");
+        return 0;
     }
 
     private static CommandEnvelope Envelope(string tenant, string agent) => new()

@@ -6,16 +6,22 @@
 //   REMOTE_SESSION_CONFIG  -> REMOTE_AGENT_READY {sessionId}
 //   SIGNALING_CONNECTED    -> SIGNALING_SEND {type:"offer", sdp} (no media: the SDP names the session only)
 //   SIGNALING_RECV answer  -> REMOTE_SESSION_STARTED {sessionId}
+//   SIGNALING_RECV chat_message {from, text} (the operator's line) -> to the tray's chat bridge
+//                             (below): CHAT_HELLO {technicianName: from} when the name is new, then
+//                             CHAT_MESSAGE {text}
 //   REMOTE_STOP_SESSION    -> with recording enabled in the config: writes the recording (the session's
 //                             message log, not video) to recordings/<session>.<format> in the agent's
 //                             data folder, POSTs it to recording.uploadUrl (Bearer uploadToken) and sends
 //                             REMOTE_RECORDING_UPLOAD {filePath, success, error}; then REMOTE_SESSION_ENDED
 //                             {reason} and exits. The pipe closing ends it too.
-// Each message in and out is written to stderr.
+// It also serves the chat pipe AlriVioChat-<its own pid>, the same framing, which the tray connects
+// to once the service tells it this pid (REMOTE_PROCESS_SPAWNED); the user's CHAT_REPLY {text} comes
+// in there. Each message in and out, chat included, is written to stderr.
 using System.IO.Pipes;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Channels;
 
 var session = Arg("--session");
 var pipeName = Arg("--pipe");
@@ -30,6 +36,9 @@ await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.In
 await pipe.ConnectAsync(30_000);
 using var reader = new StreamReader(pipe);
 await using var writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
+var chat = Channel.CreateUnbounded<string>();
+string? technician = null;
+_ = ServeChat();
 
 while (await reader.ReadLineAsync() is { } line)
 {
@@ -48,6 +57,11 @@ while (await reader.ReadLineAsync() is { } line)
         case "SIGNALING_RECV" when (payload?["type"]?.GetValue<string>() is "answer" or "webrtc_answer"):
             await Send("REMOTE_SESSION_STARTED", new { sessionId = session });
             break;
+        case "SIGNALING_RECV" when (payload?["type"]?.GetValue<string>() is "chat_message"):
+            if ((string?)payload["from"] is { } from && from != technician)
+                chat.Writer.TryWrite(JsonSerializer.Serialize(new { type = "CHAT_HELLO", payload = new { technicianName = technician = from } }));
+            chat.Writer.TryWrite(JsonSerializer.Serialize(new { type = "CHAT_MESSAGE", payload = new { text = (string?)payload["text"] ?? "" } }));
+            break;
         case "REMOTE_STOP_SESSION":
             if (config?["recording"]?["enabled"]?.GetValue<bool>() == true) await UploadRecording(config["recording"]!);
             await Send("REMOTE_SESSION_ENDED", new { reason = (string?)payload?["reason"] ?? "stopped" });
@@ -62,6 +76,29 @@ async Task Send(string type, object payload)
     var line = JsonSerializer.Serialize(new { type, payload });
     Log("out", line);
     await writer.WriteLineAsync(line);
+}
+
+// Lines queued before the tray connects are handed on once it does.
+async Task ServeChat()
+{
+    try
+    {
+        await using var server = new NamedPipeServerStream($"AlriVioChat-{Environment.ProcessId}", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await server.WaitForConnectionAsync();
+        Log("chat", "tray connected");
+        _ = Task.Run(async () =>
+        {
+            using var replies = new StreamReader(server, leaveOpen: true);
+            while (await replies.ReadLineAsync() is { } reply) Log("chat in ", reply);
+        });
+        await using var chatWriter = new StreamWriter(server, leaveOpen: true) { AutoFlush = true, NewLine = "\n" };
+        await foreach (var line in chat.Reader.ReadAllAsync())
+        {
+            Log("chat out", line);
+            await chatWriter.WriteLineAsync(line);
+        }
+    }
+    catch (Exception ex) { Log("chat", ex.Message); }
 }
 
 async Task UploadRecording(JsonNode recording)

@@ -189,6 +189,7 @@ public class ServiceRunTests
             var launch = (await Next("LAUNCH_REMOTE")).GetPayload<LaunchRemotePayload>()!;
             helper = Process.Start(launch.ExePath, launch.Args)!;
             await writer.WriteLineAsync(IpcMessage.Create("REMOTE_LAUNCHED", new RemoteLaunchedPayload { RequestId = launch.RequestId, Success = true, Pid = helper.Id }).Serialize());
+            Assert.Equal(helper.Id, (await Next("REMOTE_PROCESS_SPAWNED")).Payload!.Value.GetProperty("pid").GetInt32()); // for the tray's chat bridge
             Assert.Contains("\"originType\":\"agent\"", Encoding.UTF8.GetString((await offers.Msgs.ReadAsync(timeout.Token)).Data!)); // the helper's offer
             Assert.Equal(CommandStatus.Completed, (await allowed).Status);
             Assert.Equal("""{"decision":"ALLOWED"}""", Encoding.UTF8.GetString((await cp.WaitFor("/api/v2/remote/agents/a-consent/sessions/s2/consent")).Body));

@@ -55,7 +55,7 @@ public sealed class AlriVioRemoteManager : IDisposable
     /// <summary>Raised once when the session ends, with the reason.</summary>
     public event Action<string, RemoteStopSessionPayload>? OnSessionEnded;
 
-    /// <summary>Raised when the service itself started the helper (not the tray), with its PID.</summary>
+    /// <summary>Raised when the helper was started, by the service or by the tray, with its PID.</summary>
     public event Action<string, int>? OnProcessSpawned;
 
     public AlriVioRemoteManager(string sessionId, RemoteSessionConfigPayload config, Action<string, IpcMessage> onPeerMessage,
@@ -151,9 +151,10 @@ public sealed class AlriVioRemoteManager : IDisposable
                 _spawned = proc;
                 try { if (old is { HasExited: false }) old.Kill(entireProcessTree: true); } catch { }
                 _onLog(_sessionId, $"Remote helper started by the service (PID {proc.Id})");
-                OnProcessSpawned?.Invoke(_sessionId, proc.Id);
+                pid = proc.Id;
             }
             else _onLog(_sessionId, $"Remote helper started by the tray (PID {pid})");
+            OnProcessSpawned?.Invoke(_sessionId, pid.Value);
 
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             wait.CancelAfter(TimeSpan.FromSeconds(HelperConnectTimeoutSec));
