@@ -20,7 +20,7 @@
 //       --agent <aid> --case <CaseName> [--json '<payload fields as protobuf JSON>']
 //       [--expires-in <seconds, may be negative>] [--timeout <seconds>]
 //   dotnet run --project stubs/ControlPlane -- chat [--nats nats://127.0.0.1:4222] --tenant <tid>
-//       --session <sid> --text "<line>" [--from <operator name, default Technician>]
+//       --session <sid> --text "<line>" [--from <operator name, else the session's operatorName>]
 using System.Text;
 using Alrivio.Agent.V1;
 using Google.Protobuf;
@@ -180,7 +180,7 @@ public static class Program
             return 1;
         }
         var subject = $"tenant.{tenant}.session.{session}.coordination.chat";
-        var message = System.Text.Json.JsonSerializer.Serialize(new { envelope = new { type = "chat_message", from = o["from"] ?? "Technician", text }, originType = "operator", messageId = Guid.NewGuid().ToString() });
+        var message = System.Text.Json.JsonSerializer.Serialize(new { envelope = new { type = "chat_message", from = o["from"], text }, originType = "operator", messageId = Guid.NewGuid().ToString() });
         await using var nats = new NatsConnection(NatsOpts.Default with { Url = o["nats"] ?? DefaultNats, Name = "control-plane stand-in" });
         await nats.PublishAsync(subject, Encoding.UTF8.GetBytes(message));
         await nats.PingAsync();

@@ -7,8 +7,8 @@
 //   SIGNALING_CONNECTED    -> SIGNALING_SEND {type:"offer", sdp} (no media: the SDP names the session only)
 //   SIGNALING_RECV answer  -> REMOTE_SESSION_STARTED {sessionId}
 //   SIGNALING_RECV chat_message {from, text} (the operator's line) -> to the tray's chat bridge
-//                             (below): CHAT_HELLO {technicianName: from} when the name is new, then
-//                             CHAT_MESSAGE {text}
+//                             (below): CHAT_HELLO {technicianName: from, else the config's
+//                             operatorName} when the name is new, then CHAT_MESSAGE {text}
 //   REMOTE_STOP_SESSION    -> with recording enabled in the config: writes the recording (the session's
 //                             message log, not video) to recordings/<session>.<format> in the agent's
 //                             data folder, POSTs it to recording.uploadUrl (Bearer uploadToken) and sends
@@ -58,7 +58,7 @@ while (await reader.ReadLineAsync() is { } line)
             await Send("REMOTE_SESSION_STARTED", new { sessionId = session });
             break;
         case "SIGNALING_RECV" when (payload?["type"]?.GetValue<string>() is "chat_message"):
-            if ((string?)payload["from"] is { } from && from != technician)
+            if (((string?)payload["from"] ?? (string?)config?["operatorName"]) is { } from && from != technician)
                 chat.Writer.TryWrite(JsonSerializer.Serialize(new { type = "CHAT_HELLO", payload = new { technicianName = technician = from } }));
             chat.Writer.TryWrite(JsonSerializer.Serialize(new { type = "CHAT_MESSAGE", payload = new { text = (string?)payload["text"] ?? "" } }));
             break;
