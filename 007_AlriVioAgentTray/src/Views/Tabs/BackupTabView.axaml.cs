@@ -38,6 +38,20 @@ public partial class BackupTabView : UserControl
         FolderList.ItemTemplate = CreateFolderCardTemplate();
         FolderFilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_4.Build_5(null!));
 
+        Listen();
+        AttachedToVisualTree += OnAttached;
+        DetachedFromVisualTree += OnDetached;
+    }
+
+    // The tab control takes a tab that is not selected out of the tree; shown again, the view
+    // listens to the service again and asks for what it missed meanwhile.
+    private void OnAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        if (!_pipeAttached) Listen();
+    }
+
+    private void Listen()
+    {
         // Ask backupmgrd for the latest status so the panel isn't stuck
         // on the BC-derived defaults. Sent before subscribing — we want
         // the response back, but a fire-and-forget Send keeps the
@@ -49,20 +63,6 @@ public partial class BackupTabView : UserControl
 
         Program.Pipe.OnMessage += OnPipeMessage;
         _pipeAttached = true;
-        AttachedToVisualTree += OnAttached;
-        DetachedFromVisualTree += OnDetached;
-    }
-
-    private void OnAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
-    {
-        // The tab control takes a tab that is not selected out of the tree; shown again, the view
-        // listens to the service again and asks for what it missed meanwhile.
-        if (_pipeAttached) return;
-        Program.Pipe.OnMessage += OnPipeMessage;
-        _pipeAttached = true;
-        try { Program.Pipe.Send(IpcMessage.Create("GET_STATUS", null)); }
-        catch { /* pipe may not be connected */ }
-        RequestSnapshotsList();
     }
 
     private void OnDetached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
