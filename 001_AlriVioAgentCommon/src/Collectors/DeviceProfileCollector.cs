@@ -3,6 +3,7 @@ using AlriVio.Agent.Core.Models;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 
 namespace AlriVio.Agent.Common.Collectors;
 
@@ -238,7 +239,8 @@ public static class DeviceProfileCollector
         try
         {
             var domain = Environment.MachineName;
-            var query = $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{domain}',Name='Administrators'\"";
+            var groupName = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value.Split('\\')[^1];
+            var query = $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{domain}',Name='{groupName}'\"";
             using var searcher = new ManagementObjectSearcher(query);
             foreach (var obj in searcher.Get())
             {
