@@ -98,16 +98,28 @@ public static class DiskHealthCollector
 
         try
         {
-            var query = "SELECT FriendlyName, HealthStatus, Temperature FROM MSFT_PhysicalDisk";
+            // Temperature lives on the reliability counter class, keyed by DeviceId.
+            var temps = new Dictionary<string, object?>();
+            try
+            {
+                using var reliSearcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage",
+                    "SELECT DeviceId, Temperature FROM MSFT_StorageReliabilityCounter");
+                foreach (var reli in reliSearcher.Get())
+                    temps[reli["DeviceId"]?.ToString() ?? ""] = reli["Temperature"];
+            }
+            catch { }
+
+            var query = "SELECT DeviceId, FriendlyName, HealthStatus FROM MSFT_PhysicalDisk";
             using var searcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage", query);
             foreach (var obj in searcher.Get())
             {
                 var healthStatus = Convert.ToInt32(obj["HealthStatus"] ?? 0);
                 int? tempCelsius = null;
+                temps.TryGetValue(obj["DeviceId"]?.ToString() ?? "", out var rawTempObj);
                 // Values above 100 are treated as Kelvin and converted to Celsius.
-                if (obj["Temperature"] is not null)
+                if (rawTempObj is not null)
                 {
-                    var rawTemp = Convert.ToInt32(obj["Temperature"]);
+                    var rawTemp = Convert.ToInt32(rawTempObj);
                     // For example, a reading of 313 is taken as Kelvin and becomes 40 °C, while 45
                     // is kept as Celsius.
                     tempCelsius = rawTemp > 100 ? rawTemp - 273 : rawTemp;
@@ -159,17 +171,14 @@ public static class DiskHealthCollector
     {
         try
         {
-            // Query static design capacity and cycle count from BatteryStaticData (WMI battery class)
-            const string staticQuery = "SELECT DesignedCapacity, CycleCount FROM BatteryStaticData";
+            // Query static design capacity from BatteryStaticData (WMI battery class)
+            const string staticQuery = "SELECT DesignedCapacity FROM BatteryStaticData";
             long designCapacityMwh = 0;
             using (var staticSearcher = new ManagementObjectSearcher(@"root\WMI", staticQuery))
             {
                 foreach (var obj in staticSearcher.Get())
                 {
                     designCapacityMwh = Convert.ToInt64(obj["DesignedCapacity"] ?? 0);
-                    var cycleObj = obj["CycleCount"];
-                    if (cycleObj is not null)
-                        info.CycleCount = Convert.ToInt32(cycleObj);
                     break;
                 }
             }
@@ -194,6 +203,18 @@ public static class DiskHealthCollector
                 info.HealthPercent = (int)((fullChargeCapacityMwh * 100) / designCapacityMwh);
                 info.DesignCapacityMwh = designCapacityMwh;
                 info.FullChargeCapacityMwh = fullChargeCapacityMwh;
+            }
+
+            // Query cycle count from BatteryCycleCount
+            using (var cycleSearcher = new ManagementObjectSearcher(@"root\WMI", "SELECT CycleCount FROM BatteryCycleCount"))
+            {
+                foreach (var obj in cycleSearcher.Get())
+                {
+                    var cycleObj = obj["CycleCount"];
+                    if (cycleObj is not null)
+                        info.CycleCount = Convert.ToInt32(cycleObj);
+                    break;
+                }
             }
         }
         catch
