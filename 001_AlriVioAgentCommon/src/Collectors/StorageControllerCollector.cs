@@ -176,15 +176,16 @@ public static class StorageControllerCollector
                 CreateNoWindow = true,
             });
             if (p is null) return null;
-            // Stderr is redirected but never read, so a tool writing a large amount to stderr
-            // could block until the 5-second timeout kills it.
-            var stdout = p.StandardOutput.ReadToEnd();
+            // Stdout and stderr are both read in the background, so a stalled tool or one writing
+            // a large amount to stderr is still killed by the 5-second timeout.
+            var stdoutTask = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(5000))
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
                 return null;
             }
-            return stdout;
+            return stdoutTask.GetAwaiter().GetResult();
         }
         catch { return null; }
     }
