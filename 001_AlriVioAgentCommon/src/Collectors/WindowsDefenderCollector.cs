@@ -50,19 +50,19 @@ public static class WindowsDefenderCollector
             var policyManaged = policy.Source != WindowsAutoUpdatePolicySource.None;
 
             // When a policy source exists, the policy key values override the local ones read
-            // above, but only for values present; absent ones fall back to "0" and clear the flag.
+            // above, but only for values present; absent ones keep the local value.
             if (policyManaged)
             {
                 using var policyKey = Registry.LocalMachine.OpenSubKey(RealtimePolicyKeyPath);
                 if (policyKey is not null)
                 {
-                    if (int.TryParse(policyKey.GetValue("DisableRealtimeMonitoring")?.ToString() ?? "0", out var drt))
+                    if (int.TryParse(policyKey.GetValue("DisableRealtimeMonitoring")?.ToString() ?? string.Empty, out var drt))
                         disableRealtime = drt == 1;
-                    if (int.TryParse(policyKey.GetValue("DisableBehaviorMonitoring")?.ToString() ?? "0", out var dbm))
+                    if (int.TryParse(policyKey.GetValue("DisableBehaviorMonitoring")?.ToString() ?? string.Empty, out var dbm))
                         disableBehavior = dbm == 1;
-                    if (int.TryParse(policyKey.GetValue("DisableOnAccessProtection")?.ToString() ?? "0", out var doa))
+                    if (int.TryParse(policyKey.GetValue("DisableOnAccessProtection")?.ToString() ?? string.Empty, out var doa))
                         disableOnAccess = doa == 1;
-                    if (int.TryParse(policyKey.GetValue("DisableScanOnRealtimeEnable")?.ToString() ?? "0", out var dsr))
+                    if (int.TryParse(policyKey.GetValue("DisableScanOnRealtimeEnable")?.ToString() ?? string.Empty, out var dsr))
                         disableScanOnEnable = dsr == 1;
                 }
             }
