@@ -42,13 +42,24 @@ public static class CanaryDiscriminator
     {
         // Unknown path => cannot corroborate a shell's location => default-deny to Threat.
         if (string.IsNullOrEmpty(path)) return false;
+        string fullPath;
+        try { fullPath = Path.GetFullPath(path); }
+        catch (Exception) { return false; }
         foreach (var root in roots)
         {
             if (!string.IsNullOrEmpty(root) &&
-                path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                fullPath.StartsWith(WithTrailingSeparator(root), StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
+    }
+
+    private static string WithTrailingSeparator(string root)
+    {
+        string full;
+        try { full = Path.GetFullPath(root); }
+        catch (Exception) { full = root; }
+        return Path.EndsInDirectorySeparator(full) ? full : full + Path.DirectorySeparatorChar;
     }
 
     /// <summary>
