@@ -572,11 +572,19 @@ public sealed class CanaryManager : IDisposable
             if (parentDir != null && !Directory.Exists(parentDir))
             {
                 // Only re-create the missing folder for decoy canaries; a scatter canary whose
-                // folder is gone is skipped silently.
+                // folder is gone is dropped from tracking silently.
                 if (kind == CanaryKind.Decoy)
                     Directory.CreateDirectory(parentDir);
                 else
+                {
+                    lock (_lock)
+                    {
+                        _canaries.RemoveAll(c => c.Path.Equals(canary.Path, StringComparison.OrdinalIgnoreCase));
+                        _attributeStrippedPaths.Remove(canary.Path);
+                        RebuildNameIndexLocked();
+                    }
                     return;
+                }
             }
 
             lock (_lock)
