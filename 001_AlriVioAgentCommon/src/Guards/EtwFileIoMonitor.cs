@@ -44,8 +44,8 @@ namespace AlriVio.Agent.Common.Guards
         // PID → (path, signerTrusted, session). Begrenzt gegen PID-Recycling.
         private const int PidCacheMax = 512;
         /// <summary>
-        /// Entries are never refreshed, so a recycled PID reports the earlier process's data until
-        /// the cache is cleared.
+        /// An entry is dropped when a process starts with its PID, so a recycled PID is resolved
+        /// again.
         /// </summary>
         private readonly ConcurrentDictionary<int, (string? Path, bool? Signed, int Session)>
             _pidCache = new();
@@ -91,7 +91,7 @@ namespace AlriVio.Agent.Common.Guards
                 { StopOnDispose = true };
                 _session.EnableKernelProvider(
                     KernelTraceEventParser.Keywords.FileIO | KernelTraceEventParser.Keywords.FileIOInit
-                    | KernelTraceEventParser.Keywords.NetworkTCPIP);
+                    | KernelTraceEventParser.Keywords.NetworkTCPIP | KernelTraceEventParser.Keywords.Process);
                 var kernel = _session.Source.Kernel;
                 kernel.FileIOWrite += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Modify, null);
                 kernel.FileIOCreate += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Create, null);
@@ -99,6 +99,7 @@ namespace AlriVio.Agent.Common.Guards
                     Path.GetExtension(d.FileName ?? string.Empty));
                 kernel.TcpIpSend += d => OnTcpSend?.Invoke(d.ProcessID, d.daddr.ToString(), d.size, d.dport);
                 kernel.TcpIpSendIPV6 += d => OnTcpSend?.Invoke(d.ProcessID, d.daddr.ToString(), d.size, d.dport);
+                kernel.ProcessStart += d => _pidCache.TryRemove(d.ProcessID, out _);
                 // Source.Process blocks until the session stops, so it runs on its own background
                 // thread that cannot keep the process alive.
                 _thread = new Thread(() =>
