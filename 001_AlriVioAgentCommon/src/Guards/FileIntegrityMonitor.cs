@@ -283,17 +283,28 @@ public sealed class FileIntegrityMonitor : IDisposable
             try
             {
                 var current = new HashSet<string>();
+                var unvetted = new HashSet<string>();
                 using (var rk = Registry.LocalMachine.OpenSubKey(keyPath))
                 {
                     if (rk != null)
                         foreach (var name in rk.GetValueNames())
-                            current.Add($"HKLM\\{keyPath}\\{name}={rk.GetValue(name)}");
+                        {
+                            var value = rk.GetValue(name);
+                            var entry = $"HKLM\\{keyPath}\\{name}={value}";
+                            current.Add(entry);
+                            if (!HasKnownGoodMarker(value)) unvetted.Add(entry);
+                        }
                 }
                 using (var rk = Registry.CurrentUser.OpenSubKey(keyPath))
                 {
                     if (rk != null)
                         foreach (var name in rk.GetValueNames())
-                            current.Add($"HKCU\\{keyPath}\\{name}={rk.GetValue(name)}");
+                        {
+                            var value = rk.GetValue(name);
+                            var entry = $"HKCU\\{keyPath}\\{name}={value}";
+                            current.Add(entry);
+                            if (!HasKnownGoodMarker(value)) unvetted.Add(entry);
+                        }
                 }
 
                 // Only additions are reported; removed autorun entries drop out silently when the
@@ -301,10 +312,9 @@ public sealed class FileIntegrityMonitor : IDisposable
                 foreach (var entry in current)
                 {
                     if (baselineEntries.Contains(entry)) continue;
-                    // Markers are compared against the whole "HIVE\key\name=value" string,
-                    // case-insensitively, so a marker can match in the value name as well as the
-                    // command.
-                    if (KnownGoodAutorunMarkers.Any(m => entry.Contains(m, StringComparison.OrdinalIgnoreCase)))
+                    // Markers are compared against the command (the value data) only,
+                    // case-insensitively, never against the value name.
+                    if (!unvetted.Contains(entry))
                     {
                         Log.Agent($"FIM: suppressed known-good autorun: {entry}");
                         continue;
@@ -374,6 +384,12 @@ public sealed class FileIntegrityMonitor : IDisposable
             }
             catch { _selfNextCheck[path] = now + IntervalFor(tier); }
         }
+    }
+
+    private static bool HasKnownGoodMarker(object? value)
+    {
+        var command = $"{value}";
+        return KnownGoodAutorunMarkers.Any(m => command.Contains(m, StringComparison.OrdinalIgnoreCase));
     }
 
     private static (string evt, int score, string detail) MapSelfDrift(SelfTier tier, string path, bool deleted) => tier switch
