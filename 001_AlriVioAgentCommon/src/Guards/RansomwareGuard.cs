@@ -294,7 +294,8 @@ public sealed class RansomwareGuard : IDisposable
                 Stop();
                 // Start creates new instances without disposing the stopped ones. Their Dispose
                 // only runs on the instances left at final Dispose.
-                Start();
+                if (_config.Enabled)
+                    Start();
             }
         }
     }
