@@ -250,6 +250,12 @@ public sealed class ResponseEngine : IDisposable
     {
         try
         {
+            if (_suspended.ContainsKey(score.Pid))
+            {
+                Log.Agent($"ResponseEngine: PID {score.Pid} already suspended, skipping suspend");
+                return;
+            }
+
             using var proc = global::System.Diagnostics.Process.GetProcessById(score.Pid);
             var status = NtSuspendProcess(proc.Handle);
             // An NTSTATUS of 0 is success. Any other value means the process was not suspended, so
