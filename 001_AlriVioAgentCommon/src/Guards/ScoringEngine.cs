@@ -810,7 +810,7 @@ public sealed class ScoringEngine : IDisposable
                 }
 
                 // Clean up PIDs with no active events.
-                if (score.Events.Count == 0 && score.LastAction is null or "log")
+                if (score.Events.Count == 0)
                     toRemove.Add(kvp.Key);
             }
         }
