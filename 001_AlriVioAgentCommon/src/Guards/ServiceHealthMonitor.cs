@@ -65,10 +65,10 @@ public sealed class ServiceHealthMonitor : IDisposable
                     var current = svc.Status;
                     if (_lastState.TryGetValue(name, out var previous))
                     {
-                        // Only a direct Running to Stopped change between two polls fires. Running
+                        // A direct Running to Stopped change between two polls fires. Running
                         // to StopPending, seen as the last sample, fires on the next poll once the
                         // service reaches Stopped.
-                        if (previous == ServiceControllerStatus.Running && current == ServiceControllerStatus.Stopped)
+                        if ((previous == ServiceControllerStatus.Running || previous == ServiceControllerStatus.StopPending) && current == ServiceControllerStatus.Stopped)
                         {
                             Log.Agent($"ServiceHealthMonitor: critical service {name} stopped unexpectedly");
                             _eventBus.Publish(new GuardEvent
