@@ -80,8 +80,8 @@ public sealed class Logger : IDisposable
         {
             var ex = args.ExceptionObject as Exception;
             var msg = $"UNHANDLED EXCEPTION (terminating={args.IsTerminating}): {ex?.ToString() ?? args.ExceptionObject?.ToString()}";
-            Error(msg);
-            try { WriteEventLog(msg, EventLogEntryType.Error); } catch { }
+            Log("error", msg, "error");
+            try { WriteEventLog(Redact(msg), EventLogEntryType.Error); } catch { }
         };
 
         TaskScheduler.UnobservedTaskException += (_, args) =>
