@@ -295,9 +295,10 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
             bool truncated = false;
 
             // An empty unranged read means either a group with no members or one large enough that
-            // the server withholds the plain attribute. The ranged loop handles both; for an empty
-            // group it stops on the first empty chunk.
-            if (memberValues.Count == 0)
+            // the server withholds the plain attribute, and a read of Page or more values may be
+            // capped by the server. The ranged loop handles all of these; for an empty group it
+            // stops on the first empty chunk.
+            if (memberValues.Count == 0 || memberValues.Count >= Page)
             {
                 // Range-aware retrieval for the >1500 case (AD caps a multi-valued attribute at
                 // 1500 per query; ranged retrieval bypasses that).
@@ -541,7 +542,7 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
     }
 
     /// <summary>create_user: create a user under the given OU, set its password and account flags.
-    /// A half-created object is removed again if the name is taken or the password is rejected.</summary>
+    /// A half-created object is removed again if the password is rejected.</summary>
     private HandlerOutcome CreateUser(JsonElement args)
     {
         string sam = JsonArgs.GetString(args, "sam");
@@ -612,12 +613,11 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
 
                     // The object must be committed before SetPassword, because the password can
                     // only be set on an object that exists in the directory. From this point on, a
-                    // failure can leave a real account behind. That is why the two rejection paths
-                    // below delete it again.
+                    // failure can leave a real account behind. That is why the password rejection
+                    // paths below delete it again.
                     try { user.CommitChanges(); }
                     catch (DirectoryServicesCOMException ex) when (IsAlreadyExists(ex))
                     {
-                        TryDeleteTreeBestEffort(user);
                         return HandlerOutcome.Fail("SAM_TAKEN", "An account with that sAMAccountName already exists.", retryable: false);
                     }
 
@@ -785,9 +785,9 @@ public sealed class ActiveDirectoryOpHandler : ICommandHandler
         if (objClasses.Count > 0)
         {
             var classes = Enumerable.Range(0, objClasses.Count).Select(i => objClasses[i]?.ToString()?.ToLowerInvariant() ?? "").ToHashSet();
-            // Both classes are required because computer objects also list user. The remaining
-            // classes are tested in this order, and hintType is kept when none match.
-            if (classes.Contains("user") && classes.Contains("person")) type = "user";
+            // Computer objects also list user and person, so they are excluded from the user test.
+            // The remaining classes are tested in this order, and hintType is kept when none match.
+            if (classes.Contains("user") && classes.Contains("person") && !classes.Contains("computer")) type = "user";
             else if (classes.Contains("computer")) type = "computer";
             else if (classes.Contains("group")) type = "group";
             else if (classes.Contains("organizationalunit")) type = "ou";
