@@ -39,12 +39,12 @@ public class AlertEvaluator
 
         if (bridge?.Disks != null)
         {
-            foreach (var disk in bridge.Disks)
+            foreach (var disk in bridge.Disks.Where(d => d.TemperatureCelsius.HasValue).GroupBy(d => d.Model).Select(g => g.MaxBy(d => d.TemperatureCelsius)!))
             {
                 if (disk.TemperatureCelsius.HasValue && _thresholds.TempCelsius > 0)
                 {
                     // Each disk model gets its own state key. Disks that share a model share one
-                    // state, and the reading is truncated to whole degrees.
+                    // state, judged on the hottest of them, and the reading is truncated to whole degrees.
                     EvaluateThreshold($"TEMP_HIGH_{disk.Model}", (int)disk.TemperatureCelsius.Value, _thresholds.TempCelsius, 0, now, alerts,
                         $"Disk {disk.Model} temperature at {disk.TemperatureCelsius}°C (threshold: {_thresholds.TempCelsius}°C)");
                 }
