@@ -286,6 +286,10 @@ public class AutoUpdateManager
         // launches. The bridge is the only signal the next agent process
         // gets to reconcile the outcome of the install.
         WritePendingInstallState(info.LatestVersion!, info.Sha256, info.UpdateId, priorAttemptCount);
+        // Count this attempt up front so a later heartbeat in this same process sees it. A
+        // successful install clears the record on the next startup.
+        PersistFailureState(info.LatestVersion!, info.Sha256, priorAttemptCount + 1,
+            "install_not_confirmed");
 
         try
         {
@@ -432,8 +436,8 @@ public class AutoUpdateManager
     }
 
     /// <summary>
-    /// Persist a failure record. Called from PerformUpdate's launch-time
-    /// exception path.
+    /// Persist a failure record. Called from PerformUpdate before the
+    /// installer launches and on its launch-time exception path.
     /// </summary>
     internal void PersistFailureState(string failedVersion, string failedSha256, int attemptCount, string reason)
     {
