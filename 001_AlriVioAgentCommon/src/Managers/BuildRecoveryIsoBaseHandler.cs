@@ -88,12 +88,13 @@ public sealed class BuildRecoveryIsoBaseHandler : ICommandHandler
             // and the wait would never finish.
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
-            // Cancellation throws here and is reported as SCRIPT_LAUNCH_FAILED; the process itself
-            // is not killed by this code.
+            // Cancellation throws here and is reported as SCRIPT_LAUNCH_FAILED; the process tree
+            // is killed in the catch below.
             await proc.WaitForExitAsync(ct);
         }
         catch (Exception e)
         {
+            try { if (!proc.HasExited) { proc.Kill(entireProcessTree: true); proc.WaitForExit(); } } catch { }
             return HandlerOutcome.Fail("SCRIPT_LAUNCH_FAILED", e.Message, false);
         }
 
