@@ -195,10 +195,10 @@ public sealed class LocalUsersOpHandler : ICommandHandler
         var memberOf = new List<string>();
         try
         {
-            // The association path uses '.' for the local machine and the same escaped name as the
+            // The association path uses the local machine name and the same escaped name as the
             // lookup above.
             using var gs = new ManagementObjectSearcher(
-                "ASSOCIATORS OF {Win32_UserAccount.Domain='.', Name='" + safeName + "'} " +
+                "ASSOCIATORS OF {Win32_UserAccount.Domain='" + Environment.MachineName.Replace("'", "''") + "', Name='" + safeName + "'} " +
                 "WHERE ResultClass=Win32_Group");
             foreach (ManagementObject obj in gs.Get())
             {
