@@ -393,19 +393,59 @@ public sealed class NatsHeartbeatPublisher : IDisposable
     }
 
     /// <summary>
-    /// This is CPU time used by this process over its wall-clock lifetime times the core count. For
-    /// example, 60 s CPU over 100 s on 4 cores gives 60*100/400 = 15. Math.Max(1, ...) avoids
+    /// System-wide busy share of CPU time since the previous call (since boot on the first call),
+    /// read from GetSystemTimes on Windows or /proc/stat on Linux. Where neither is available, this
+    /// falls back to CPU time used by this process over its wall-clock lifetime times the core count.
+    /// For example, 60 s CPU over 100 s on 4 cores gives 60*100/400 = 15. Math.Max(1, ...) avoids
     /// dividing by zero in the first second. Any failure reads as 0.
     /// </summary>
     private static double GetCurrentCpuPct()
     {
         try
         {
+            if (TryReadSystemCpuTimes(out var idle, out var total))
+            {
+                lock (_cpuLock)
+                {
+                    var dIdle = idle - _prevCpuIdle;
+                    var dTotal = total - _prevCpuTotal;
+                    _prevCpuIdle = idle;
+                    _prevCpuTotal = total;
+                    return dTotal <= 0 ? 0 : Math.Clamp(100.0 * (dTotal - dIdle) / dTotal, 0, 100);
+                }
+            }
             var proc = System.Diagnostics.Process.GetCurrentProcess();
             return proc.TotalProcessorTime.TotalSeconds * 100
                 / Math.Max(1, (DateTime.Now - proc.StartTime).TotalSeconds * Environment.ProcessorCount);
         }
         catch { return 0; }
+    }
+
+    private static readonly object _cpuLock = new();
+    private static long _prevCpuIdle;
+    private static long _prevCpuTotal;
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetSystemTimes(out long idleTime, out long kernelTime, out long userTime);
+
+    private static bool TryReadSystemCpuTimes(out long idle, out long total)
+    {
+        idle = 0; total = 0;
+        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+        {
+            if (!GetSystemTimes(out var i, out var k, out var u)) return false;
+            idle = i;
+            total = k + u; // kernel time includes idle time
+            return true;
+        }
+        if (!File.Exists("/proc/stat")) return false;
+        var line = File.ReadLines("/proc/stat").FirstOrDefault();
+        if (line is null || !line.StartsWith("cpu ")) return false;
+        var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length < 6) return false;
+        for (var n = 1; n < parts.Length && n <= 8; n++) total += long.Parse(parts[n]);
+        idle = long.Parse(parts[4]) + long.Parse(parts[5]);
+        return true;
     }
 
     /// <summary>
