@@ -33,6 +33,7 @@ public sealed class PatchManager : IDisposable
     private PatchPolicyConfig _policy = new() { Enabled = true };
     private volatile PatchState _state = PatchState.Idle;
     private volatile bool _cancelRequested;
+    private int _resumeRunning;
     private PatchInstallState? _installState; // for crash resume
     private readonly object _lock = new();
 
@@ -82,7 +83,8 @@ public sealed class PatchManager : IDisposable
     /// <summary>
     /// Reboot scheduling survives an agent/service restart. If an install chain is
     /// pending and its persisted RebootScheduledAt deadline is still in the future,
-    /// re-arm the reboot timer for the remainder; if it has lapsed, reboot now.
+    /// re-arm the reboot timer for the remainder; if it has lapsed, reboot now unless the
+    /// machine has already restarted since.
     /// </summary>
     private void ResumeScheduledRebootIfAny()
     {
@@ -99,6 +101,16 @@ public sealed class PatchManager : IDisposable
         // Rebooting immediately keeps the chain from being left pending forever.
         if (remaining <= TimeSpan.Zero)
         {
+            // The machine has already restarted since the deadline, so the scheduled reboot
+            // took place and the chain resumes through ApplyPolicy instead.
+            var bootedAt = DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
+            if (bootedAt > scheduled)
+            {
+                Log.Agent($"Scheduled reboot at {scheduled:o} already took place — awaiting chain resume");
+                _installState.RebootScheduledAt = string.Empty;
+                SaveState(_installState);
+                return;
+            }
             Log.Agent($"Scheduled reboot deadline {scheduled:o} already passed — executing immediately");
             lock (_lock) { _state = PatchState.RebootDecision; }
             ExecuteReboot();
@@ -142,11 +154,17 @@ public sealed class PatchManager : IDisposable
         var state = _installState;
         // The resume waits for the first policy, so ApprovalMode, Reboot and Window reflect the
         // server's settings and not the built-in default. The Idle check stops a second resume
-        // while a chain is running. ApplyPolicy can be called more than once, so this fires each
-        // time until the state changes.
-        if (state is { RebootPending: true } && _state == PatchState.Idle)
+        // while a chain is running, and _resumeRunning while a resume is still scanning.
+        // ApplyPolicy can be called more than once, so this fires each time until the state
+        // changes.
+        if (state is { RebootPending: true } && _state == PatchState.Idle
+            && Interlocked.CompareExchange(ref _resumeRunning, 1, 0) == 0)
         {
-            _ = Task.Run(ResumeAfterReboot);
+            _ = Task.Run(async () =>
+            {
+                try { await ResumeAfterReboot(); }
+                finally { Interlocked.Exchange(ref _resumeRunning, 0); }
+            });
         }
     }
 
@@ -285,6 +303,7 @@ public sealed class PatchManager : IDisposable
             _state = PatchState.Installing;
         }
 
+        _cancelRequested = false;
         _totalKbs = kbs.Count;
         _completedKbs = 0;
         OnSendIpc?.Invoke("PATCH_INSTALL_STARTED", new PatchInstallStartedPayload { TotalKbs = kbs.Count, Kbs = kbs });
