@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 
 namespace AlriVio.Agent.Common.Platform;
@@ -25,7 +26,7 @@ public sealed class LsaDomainMembershipQuery : IDomainMembershipQuery
                 && buffer != nint.Zero)
             {
                 IsDomainJoined = true;
-                DnsDomain = Marshal.PtrToStringUni(buffer);
+                DnsDomain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
             }
         }
         catch
