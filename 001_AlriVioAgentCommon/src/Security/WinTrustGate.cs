@@ -231,9 +231,10 @@ internal sealed class WinTrustGate : IWinTrustGate
             int rc = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
 
             // Always close state - WinVerifyTrust keeps WVT state alive otherwise.
+            data.hWVTStateData = Marshal.PtrToStructure<WINTRUST_DATA>(pData).hWVTStateData;
             data.dwStateAction = WTD_STATEACTION_CLOSE;
             // fDeleteOld is true so the earlier marshalled copy is released before it is
-            // overwritten; hWVTStateData is not copied back from native memory into data.
+            // overwritten; hWVTStateData is copied back from native memory into data above.
             Marshal.StructureToPtr(data, pData, fDeleteOld: true);
             WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
 
@@ -311,6 +312,7 @@ internal sealed class WinTrustGate : IWinTrustGate
             // returned code.
             int rc = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
 
+            data.hWVTStateData = Marshal.PtrToStructure<WINTRUST_DATA>(pData).hWVTStateData;
             data.dwStateAction = WTD_STATEACTION_CLOSE;
             Marshal.StructureToPtr(data, pData, fDeleteOld: true);
             WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
