@@ -70,9 +70,9 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 // Service self-exits — the Windows Service Recovery action
                 // (configured by the installer) restarts it cleanly.
                 _log.Agent("Restart command received via WS");
-                // Exit code 0 with no graceful host shutdown. The restart depends on the service
-                // recovery action named above.
-                Environment.Exit(0);
+                // Non-zero exit code with no graceful host shutdown, so the service recovery
+                // action named above treats it as a failure and restarts it.
+                Environment.Exit(1);
                 break;
             case "cmd_uninstall":
                 // Invoke the elevated NSIS Uninstall.exe silently. It kills the
