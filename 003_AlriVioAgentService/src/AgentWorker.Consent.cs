@@ -103,9 +103,14 @@ public sealed partial class AgentWorker
         {
             // Cleanup always runs, including when launch throws, so no stale pending entry or
             // dialog outlives the request.
-            _pendingConsents.TryRemove(sessionId, out _);
-            consent.ClearActive(sessionId);
-            ConsentDialogManager.Dismiss();
+            // Only this request's own entry is removed; a newer request for the same session
+            // keeps its entry and its dialog.
+            _pendingConsents.TryRemove(KeyValuePair.Create(sessionId, tcs));
+            if (!_pendingConsents.ContainsKey(sessionId))
+            {
+                consent.ClearActive(sessionId);
+                ConsentDialogManager.Dismiss();
+            }
         }
     }
 
