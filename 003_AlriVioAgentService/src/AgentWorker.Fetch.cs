@@ -27,7 +27,7 @@ public sealed partial class AgentWorker
 
         try
         {
-            var baseUrl = CredentialStore.GetControlPlaneUrl();
+            var baseUrl = CredentialStore.GetControlPlaneUrl().TrimEnd('/');
             if (!baseUrl.EndsWith("/api/v2")) baseUrl = baseUrl.TrimEnd('/') + "/api/v2";
 
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
@@ -83,7 +83,7 @@ public sealed partial class AgentWorker
                 return;
             }
 
-            var baseUrl = CredentialStore.GetControlPlaneUrl();
+            var baseUrl = CredentialStore.GetControlPlaneUrl().TrimEnd('/');
             if (!baseUrl.EndsWith("/api/v2")) baseUrl = baseUrl.TrimEnd('/') + "/api/v2";
 
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -144,7 +144,7 @@ public sealed partial class AgentWorker
                 return;
             }
 
-            var baseUrl = CredentialStore.GetControlPlaneUrl();
+            var baseUrl = CredentialStore.GetControlPlaneUrl().TrimEnd('/');
             if (!baseUrl.EndsWith("/api/v2")) baseUrl = baseUrl.TrimEnd('/') + "/api/v2";
 
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
