@@ -29,6 +29,7 @@ namespace AlriVio.Agent.Service.Remote
         private ClientWebSocket? _ws;
         private Task? _readLoopTask;
         private readonly CancellationTokenSource _cts = new();
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
 
         public event Action<string>? OnMessage;
         public event Action? OnConnected;
@@ -116,10 +117,17 @@ namespace AlriVio.Agent.Service.Remote
         private async Task SendRawAsync(string json)
         {
             var bytes = Encoding.UTF8.GetBytes(json);
-            // ClientWebSocket permits one outstanding send, so replying to a ping while a caller
-            // sends at the same time can fail.
-            await _ws!.SendAsync(new ArraySegment<byte>(bytes),
-                WebSocketMessageType.Text, true, _cts.Token);
+            // ClientWebSocket permits one outstanding send, so sends are serialized here.
+            await _sendLock.WaitAsync(_cts.Token);
+            try
+            {
+                await _ws!.SendAsync(new ArraySegment<byte>(bytes),
+                    WebSocketMessageType.Text, true, _cts.Token);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         private async Task ReadLoopAsync(CancellationToken ct)
