@@ -46,7 +46,11 @@ public static class AtomicSwapper
         // null dereference.
         using (var p = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start cmd.exe for mklink"))
         {
-            p.WaitForExit(5000);
+            if (!p.WaitForExit(5000))
+            {
+                try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                throw new IOException("mklink did not finish in time for junction: " + junctionPath);
+            }
             // ExitCode is read right after a bounded wait; the redirected error and output are
             // read only on failure, to build the message.
             if (p.ExitCode != 0)
