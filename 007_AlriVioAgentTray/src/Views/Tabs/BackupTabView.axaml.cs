@@ -211,7 +211,6 @@ public partial class BackupTabView : UserControl
         {
             TrackedJobId = restoreJobId,
             TargetPath = targetPath,
-            CloseRequested = () => _progressWindow?.Close(),
         };
 
         _progressWindow = new Window
@@ -228,12 +227,19 @@ public partial class BackupTabView : UserControl
         };
 
         // Nulling the fields on close lets the next progress request create a new window.
+        var closedWindow = _progressWindow;
+        var closedView = _progressView;
         _progressWindow.Closed += (_, _) =>
         {
-            _progressView?.Cleanup();
-            _progressWindow = null;
-            _progressView = null;
+            closedView?.Cleanup();
+            if (ReferenceEquals(_progressWindow, closedWindow))
+            {
+                _progressWindow = null;
+                _progressView = null;
+            }
         };
+        // Each view closes its own window, which need not be the newest progress window.
+        closedView.CloseRequested = () => closedWindow.Close();
 
         var owner = this.GetVisualRoot() as Window;
         if (owner is not null)
