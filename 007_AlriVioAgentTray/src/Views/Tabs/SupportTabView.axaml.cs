@@ -200,7 +200,7 @@ public partial class SupportTabView : UserControl
 
         // v0.58.1 — "+N more" hint when the server reports more active tickets
         // than we're rendering.
-        var overflow = Math.Max(0, _lastTotalActive - rendered.Count);
+        var overflow = Math.Max(0, _lastTotalActive - Math.Min(rendered.Count, 3));
         if (overflow > 0)
         {
             // A count of 1 uses the singular key and anything larger uses the plural key; the
