@@ -105,14 +105,17 @@ public sealed class SqlServerDumper
     private string BuildConnectionString()
     {
         // For "localhost" the first listed instance is used as a named instance; any other host is
-        // used as given. A null Username selects Windows integrated authentication.
+        // used as given. A null Username selects Windows integrated authentication. Only a server on
+        // this machine (with or without ",port" or "\instance") keeps an unvalidated certificate.
+        var server = _creds.Host?.Split(',', '\\')[0].ToLowerInvariant();
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = _creds.Host == "localhost" && _creds.Instances?.Count > 0
                 ? $"localhost\\{_creds.Instances[0]}"
                 : _creds.Host,
             IntegratedSecurity = _creds.Username == null,
-            TrustServerCertificate = true,
+            TrustServerCertificate = server is "localhost" or "." or "(local)" or "127.0.0.1" or "::1"
+                || server == Environment.MachineName.ToLowerInvariant(),
         };
 
         if (_creds.Username != null)
