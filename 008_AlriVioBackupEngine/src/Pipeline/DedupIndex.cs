@@ -84,13 +84,13 @@ public sealed class DedupIndex : IDisposable
     {
         // A Bloom filter never reports a false negative, so a "no" here is final; a "yes" may be a
         // false positive and must be confirmed by the row lookup below.
-        if (!_bloom.MayContain(hash))
-            return false;
-
         // All cached commands share one connection and mutable parameter objects, so binding and
         // executing must happen under the same lock.
         lock (_lock)
         {
+            if (!_bloom.MayContain(hash))
+                return false;
+
             _cmdLookup.Parameters["$hash"].Value = hash;
             return _cmdLookup.ExecuteScalar() is not null;
         }
@@ -108,11 +108,11 @@ public sealed class DedupIndex : IDisposable
             // INSERT OR IGNORE makes a duplicate hash a no-op: size, first_seen and ref_count of
             // the existing row stay unchanged.
             _cmdInsert.ExecuteNonQuery();
-        }
 
-        // Added after the row is committed, so a concurrent Exists cannot see the hash in the
-        // filter before the database can confirm it.
-        _bloom.Add(hash);
+            // Added after the row is committed, so a concurrent Exists cannot see the hash in the
+            // filter before the database can confirm it.
+            _bloom.Add(hash);
+        }
 
         // Periodic FPR check — every FprCheckInterval inserts. Interlocked because
         // inserts may come from several threads.
@@ -131,8 +131,8 @@ public sealed class DedupIndex : IDisposable
     /// </summary>
     private void MaybeGrowBloom()
     {
-        // Runs outside _lock, so the resize and reload below can overlap with Add calls from other
-        // threads.
+        // The resize and reload below run under _lock, so they cannot overlap with lookups or Add
+        // calls from other threads.
         var fpr = _bloom.EstimatedFalsePositiveRate;
         if (fpr < FprGrowThreshold) return;
 
@@ -145,9 +145,12 @@ public sealed class DedupIndex : IDisposable
         // Example: a 48 MB filter would double to 96 MB but is clamped to the 80 MB cap.
         var newSize = Math.Min(_bloom.SizeBytes * 2, MaxBloomSizeBytes);
         _log.Agent($"[DedupIndex] Bloom FPR {fpr:P4} >= {FprGrowThreshold:P2}; growing {_bloom.SizeBytes / 1048576}MB → {newSize / 1048576}MB and rebuilding");
-        _bloom.Resize(newSize);
-        // Resize does not carry the old bits, so every hash is re-added from the blocks table.
-        LoadBloomFromDb();
+        lock (_lock)
+        {
+            _bloom.Resize(newSize);
+            // Resize does not carry the old bits, so every hash is re-added from the blocks table.
+            LoadBloomFromDb();
+        }
     }
 
     /// <summary>
