@@ -103,8 +103,8 @@ public sealed class AlertEvaluator
         // --- Security state (evaluated at lower frequency via full payload) ---
         if (security is not null)
         {
-            // The condition is alerted only when antivirus is both not enabled and not installed.
-            var avIsAlerted = !security.AntivirusEnabled && !security.AntivirusInstalled;
+            // The condition is alerted whenever antivirus is not enabled, whether or not it is installed.
+            var avIsAlerted = !security.AntivirusEnabled;
             EvaluateBool("AV_DISABLED", avIsAlerted, now, alerts, "No active antivirus / endpoint protection detected");
             EvaluateBool("FIREWALL_OFF", !security.FirewallEnabled, now, alerts, "System firewall is disabled");
         }
