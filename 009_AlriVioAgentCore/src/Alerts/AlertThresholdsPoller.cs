@@ -122,7 +122,7 @@ public sealed class AlertThresholdsPoller : IAsyncDisposable
             // their defaults, and an explicit 0 turns that check off in the evaluator.
             if (thresholds is not null) _evaluator.SetThresholds(thresholds);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             _logger.Debug("alerts", $"thresholds fetch threw: {ex.Message}");
