@@ -104,7 +104,7 @@ public sealed class GuardConfigPoller : IAsyncDisposable
 
     private async Task FetchOnceAsync(CancellationToken ct)
     {
-        // Cancellation is rethrown, and RunAsync does not catch it, so the loop ends. Any other
+        // Cancellation of ct is rethrown, and RunAsync does not catch it, so the loop ends. Any other
         // exception is logged at Debug and the next interval tries again.
         try
         {
@@ -167,7 +167,7 @@ public sealed class GuardConfigPoller : IAsyncDisposable
 
             await _onConfigChanged(settings).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             _logger.Debug("guard", $"config fetch threw: {ex.Message}");
