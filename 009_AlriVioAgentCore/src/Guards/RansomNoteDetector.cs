@@ -43,6 +43,10 @@ public sealed class RansomNoteDetector
         var ext = Path.GetExtension(name);
         if (!string.IsNullOrEmpty(ext) && SuspiciousExtensions.Contains(ext))
             return true;
+        // Entries spanning more than one dot are matched against the end of the name.
+        foreach (var multi in SuspiciousExtensions)
+            if (name.EndsWith(multi, StringComparison.OrdinalIgnoreCase))
+                return true;
         foreach (var suffix in SuspiciousNameSuffixes)
         {
             // Fragments match anywhere in the name, not only at its end, e.g.
