@@ -100,11 +100,12 @@ public sealed class AutoUpdater : IDisposable
             return false;
         }
 
-        var tempPath = Path.Combine(Path.GetTempPath(), $"alrivio-agent-{manifest.Version}.{manifest.InstallerExtension}");
+        var tempPath = Path.Combine(Path.GetTempPath(), $"alrivio-agent-{manifest.Version}-{Guid.NewGuid():N}.{manifest.InstallerExtension}");
+        var launched = false;
         try
         {
             await using (var resp = await _downloadHttp.GetStreamAsync(manifest.DownloadUrl, ct).ConfigureAwait(false))
-            await using (var file = File.Create(tempPath))
+            await using (var file = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 await resp.CopyToAsync(file, ct).ConfigureAwait(false);
             }
@@ -117,7 +118,8 @@ public sealed class AutoUpdater : IDisposable
             }
 
             _logger.Info("update", $"installer verified, launching ({tempPath})");
-            return await _launcher.LaunchAsync(tempPath, manifest, ct).ConfigureAwait(false);
+            launched = await _launcher.LaunchAsync(tempPath, manifest, ct).ConfigureAwait(false);
+            return launched;
         }
         catch (Exception ex)
         {
@@ -126,8 +128,11 @@ public sealed class AutoUpdater : IDisposable
         }
         finally
         {
-            // best effort — the installer may still hold the file while running
-            try { File.Delete(tempPath); } catch { /* ignore */ }
+            // best effort — a launched installer still needs the file, so keep it then
+            if (!launched)
+            {
+                try { File.Delete(tempPath); } catch { /* ignore */ }
+            }
         }
     }
 
