@@ -96,7 +96,7 @@ public sealed class AutoUpdatePoller : IAsyncDisposable
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
