@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Management;
+using System.Security.Principal;
 using Microsoft.Win32;
 
 namespace AlriVio.Agent.Common.Collectors;
@@ -359,8 +360,9 @@ public static class SecurityCollector
     {
         try
         {
+            var groupName = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value.Split('\\')[^1];
             using var searcher = new ManagementObjectSearcher(
-                $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{Environment.MachineName}',Name='Administrators'\"");
+                $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{Environment.MachineName}',Name='{groupName}'\"");
             int count = 0;
             foreach (ManagementObject obj in searcher.Get()) count++;
             return count;
