@@ -81,4 +81,30 @@ public class GuardTests
         }
         finally { engine.Dispose(); bus.Dispose(); }
     }
+
+    [Fact]
+    public void A_reused_pid_alerts_again_once_the_earlier_process_evidence_has_expired()
+    {
+        var (bus, engine, actions) = StartScoring();
+        try
+        {
+            GuardEvent Bulk(string type, DateTime at) => new() { Source = "bulk", EventType = type, Pid = FakePid, ProcessName = "tool.exe", IsSigned = false, BaseScore = 3, Timestamp = at };
+            string? action;
+            // The earlier process's evidence is stamped just inside the 180 s window, so it expires
+            // within a few decay passes.
+            var old = DateTime.UtcNow.AddSeconds(-178);
+            bus.Publish(Bulk("extension_flood", old));
+            bus.Publish(Bulk("directory_sweep", old));
+            do action = Next(actions); while (action is "log");
+            Assert.Equal("alert", action);
+            Thread.Sleep(TimeSpan.FromSeconds(5));
+
+            // A new process that got the same PID does the same.
+            bus.Publish(Bulk("extension_flood", DateTime.UtcNow));
+            bus.Publish(Bulk("directory_sweep", DateTime.UtcNow));
+            do action = Next(actions); while (action is "log");
+            Assert.Equal("alert", action);
+        }
+        finally { engine.Dispose(); bus.Dispose(); }
+    }
 }
