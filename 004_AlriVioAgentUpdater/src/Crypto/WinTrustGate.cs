@@ -123,6 +123,7 @@ internal sealed class WinTrustGate : IWinTrustGate
 
             // A second call with CLOSE releases the state handle that the VERIFY call stored in
             // hWVTStateData; its result is ignored.
+            data.hWVTStateData = Marshal.PtrToStructure<WINTRUST_DATA>(dataPtr).hWVTStateData;
             data.dwStateAction = WTD_STATEACTION_CLOSE;
             // fDeleteOld is true here so the previous marshaled copy is freed before being
             // overwritten.
