@@ -1,3 +1,4 @@
+using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Common.Managers;
 using Xunit;
 
@@ -21,5 +22,19 @@ public class ManagerTests
 
         var alert = Assert.Single(alerts, a => a.Type == "TEMP_HIGH_Disk A");
         Assert.Equal(95, alert.Value);
+    }
+
+    [Fact]
+    public async Task Uninstall_runs_after_an_earlier_cancel()
+    {
+        var patches = new PatchManager(new ApiClient());
+        var progress = new List<object>();
+        patches.OnSendIpc = (type, payload) => { if (type == "PATCH_INSTALL_PROGRESS") progress.Add(payload); };
+        patches.CancelInstall();
+
+        // Without Windows Update the uninstall fails, but the KB is still attempted.
+        await patches.TriggerUninstall(new List<string> { "KB5000001" });
+
+        Assert.Contains(progress, p => p is PatchInstallProgressPayload { CurrentKb: "KB5000001", Status: "uninstalling" });
     }
 }
