@@ -58,7 +58,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         _ = Task.Run(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(cmd.GracePeriodS));
-            Environment.Exit(0);
+            Environment.Exit(1);
         });
         return Task.FromResult(true);
     }
