@@ -140,6 +140,27 @@ public class ServiceRunTests
     }
 
     [Fact]
+    public async Task BrandingIsFetchedFromTheApiWhenTheStoredUrlEndsInASlash()
+    {
+        using var cp = new TestControlPlane();
+        cp.Answer = r => Answer(r, "a-slash", null);
+        File.AppendAllText(Constants.ControlPlaneUrlPath, "/");
+        var kept = KeepAgentState();
+        File.WriteAllText(Constants.PendingEnrollmentCodePath, "CODE-4");
+        var worker = new AgentWorker();
+        try
+        {
+            await worker.StartAsync(CancellationToken.None);
+            await cp.WaitFor("/api/v2/remote/agents/a-slash/branding");
+        }
+        finally
+        {
+            await worker.StopAsync(CancellationToken.None);
+            foreach (var file in kept) file.Dispose();
+        }
+    }
+
+    [Fact]
     public async Task SessionsNeedingConsentAreDeniedOrAllowedFromTheTrayAndAnAllowedOneRunsTheHelperUntilTerminated()
     {
         using var nats = TestNatsServer.Start();
