@@ -3,6 +3,7 @@ using Xunit;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using AlriVio.Agent.Common;
 using AlriVio.Agent.Common.Ipc;
 using AlriVio.Agent.Tray.ViewModels;
 using AlriVio.Agent.Tray.Views;
@@ -28,6 +29,30 @@ public class ServiceMessageTests
         var button = NameScope.GetNameScope(tab)!.Find<Button>("BtnBundle")!;
         Assert.Contains(((Panel)button.Content!).Children.OfType<TextBlock>(), t => t.Text == "diag-1.zip");
         Assert.Equal("/usr/share/AlriVio/diagnostics/diag-1.zip", ToolTip.GetTip(button));
+    }
+
+    [AvaloniaFact]
+    public void Five_active_tickets_show_three_cards_and_a_hint_for_the_other_two()
+    {
+        var saved = File.Exists(Constants.SupportTicketsStatePath) ? File.ReadAllBytes(Constants.SupportTicketsStatePath) : null;
+        try
+        {
+            var tab = new SupportTabView();
+            new Window { Content = tab }.Show();
+            var tickets = string.Join(",", Enumerable.Range(1, 5).Select(i => $$$"""{"ticketId":"t{{{i}}}","ticketSeq":{{{i}}},"status":"new"}"""));
+            Receive($$$"""{"type":"SUPPORT_TICKETS_SYNC","payload":{"totalActive":5,"tickets":[{{{tickets}}}]}}""");
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(3, tab.FindControl<ItemsControl>("TicketCardsList")!.ItemCount);
+            var hint = tab.FindControl<TextBlock>("OverflowLabel")!;
+            Assert.True(hint.IsVisible);
+            Assert.Equal("+2 more tickets", hint.Text);
+        }
+        finally
+        {
+            if (saved is null) File.Delete(Constants.SupportTicketsStatePath);
+            else File.WriteAllBytes(Constants.SupportTicketsStatePath, saved);
+        }
     }
 
     [AvaloniaFact]
