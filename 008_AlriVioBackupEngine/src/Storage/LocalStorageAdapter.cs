@@ -46,8 +46,20 @@ public sealed class LocalStorageAdapter : IStorageAdapter
     {
         var localPath = StoragePathBuilder.ToLocalPath(_root, _paths.BlockKey(blockHash));
         Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
-        await using var fs = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
-        await data.CopyToAsync(fs, 81920, ct);
+        // Written to a temporary file and then moved over the block, so a failed copy never leaves a
+        // cut-off block under its name.
+        var tmpPath = localPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            await using (var fs = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                await data.CopyToAsync(fs, 81920, ct);
+            File.Move(tmpPath, localPath, overwrite: true);
+        }
+        catch
+        {
+            try { File.Delete(tmpPath); } catch { }
+            throw;
+        }
     }
 
     public Task<bool> BlockExistsAsync(string blockHash, CancellationToken ct) =>
