@@ -115,7 +115,7 @@ public sealed class HeartbeatManager : IAsyncDisposable
 
         while (!ct.IsCancellationRequested)
         {
-            // SendOnceAsync rethrows only cancellation. That ends this loop as a canceled task,
+            // SendOnceAsync rethrows only the cancellation of ct. That ends this loop as a canceled task,
             // which StopAsync absorbs.
             await SendOnceAsync(level, ct).ConfigureAwait(false);
 
@@ -150,7 +150,7 @@ public sealed class HeartbeatManager : IAsyncDisposable
             }
             finally { _uploadGate.Release(); }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             _logger.Warning("heartbeat", $"level={level} upload failed", ex);
