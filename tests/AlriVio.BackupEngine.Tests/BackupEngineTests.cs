@@ -108,6 +108,19 @@ public sealed partial class BackupEngineTests : IDisposable
     }
 
     [Fact]
+    public async Task CancelledUploadOfAStoredBlockLeavesItWhole()
+    {
+        await using var storage = Storage();
+        var hash = new string('a', 64);
+        await storage.UploadBlockAsync(hash, new MemoryStream("stored block"u8.ToArray()), 12, default);
+        // The same block sent again (as after a lost index), cancelled during the copy.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            storage.UploadBlockAsync(hash, new MemoryStream("stored block"u8.ToArray()), 12, new CancellationToken(true)));
+        using var reader = new StreamReader(await storage.DownloadBlockAsync(hash, default));
+        Assert.Equal("stored block", await reader.ReadToEndAsync());
+    }
+
+    [Fact]
     public async Task ListFilesStdinPrintsTheManifestEntries()
     {
         var files = WriteSourceFiles();
