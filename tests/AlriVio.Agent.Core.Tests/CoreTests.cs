@@ -84,9 +84,11 @@ public sealed class CoreTests : IDisposable
     private sealed class Launcher : IInstallerLauncher
     {
         public readonly List<string> Launched = new();
+        public readonly List<string> Paths = new();
         public Task<bool> LaunchAsync(string installerPath, UpdateManifest manifest, CancellationToken ct)
         {
             Launched.Add(File.ReadAllText(installerPath));
+            Paths.Add(installerPath);
             return Task.FromResult(true);
         }
     }
@@ -112,6 +114,25 @@ public sealed class CoreTests : IDisposable
 
         Assert.Equal("/remote/agents/version?platform=linux&channel=stable", cp.Requests.First().Path);
         Assert.Equal(["installer-bytes"], launcher.Launched);
+    }
+
+    [Fact]
+    public async Task AutoUpdaterLeavesTheLaunchedInstallerInPlace()
+    {
+        using var cp = new ControlPlane((_, _) => (200, "installer-bytes"));
+        using var api = new ApiClient(cp.Url, "1.5.0", _platform);
+        using var http = new HttpClient();
+        var launcher = new Launcher();
+        using var updater = new AutoUpdater(api, _platform, launcher, "1.5.0", "linux", http);
+        var sha = Convert.ToHexString(SHA256.HashData("installer-bytes"u8)).ToLowerInvariant();
+
+        Assert.True(await updater.ApplyAsync(new UpdateManifest
+            { Version = "2.0.0", DownloadUrl = cp.Url + "installer", Sha256 = sha, InstallerExtension = "exe" }, default));
+
+        // The launched installer runs on after LaunchAsync returns and still reads its file.
+        var installer = Assert.Single(launcher.Paths);
+        Assert.True(File.Exists(installer));
+        File.Delete(installer);
     }
 
     [Fact]
