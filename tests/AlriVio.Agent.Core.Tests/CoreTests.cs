@@ -7,6 +7,7 @@ using AlriVio.Agent.Core.Alerts;
 using AlriVio.Agent.Core.Diagnostics;
 using AlriVio.Agent.Core.Enrollment;
 using AlriVio.Agent.Core.Guards;
+using AlriVio.Agent.Core.Heartbeat;
 using AlriVio.Agent.Core.Http;
 using AlriVio.Agent.Core.Ipc;
 using AlriVio.Agent.Core.Models;
@@ -133,6 +134,18 @@ public sealed class CoreTests : IDisposable
         var installer = Assert.Single(launcher.Paths);
         Assert.True(File.Exists(installer));
         File.Delete(installer);
+    }
+
+    [Fact]
+    public async Task HeartbeatUploadThatTimesOutIsLoggedNotThrown()
+    {
+        using var cp = new ControlPlane((_, _) => { Thread.Sleep(1000); return (200, "{}"); });
+        using var api = new ApiClient(cp.Url, "1.0", _platform, new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) });
+        api.SetBearer("t1");
+        await using var heartbeat = new HeartbeatManager(api, _platform, _platform, "1.0", () => "agent-1");
+
+        // A timeout thrown from here would end that heartbeat loop for good.
+        await heartbeat.SendOnceAsync(HeartbeatLevel.Light, default);
     }
 
     [Fact]
