@@ -10,9 +10,9 @@ namespace AlriVio.Agent.Tray.Views.Tabs;
 
 public partial class BackupTabView : UserControl
 {
-    private partial class XamlClosure_4
+    private partial class FolderFileTemplate
     {
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // The Auto column sizes to the fixed 28-wide icon square plus its 10 right margin, so
             // every entry's text starts at the same offset, 38.

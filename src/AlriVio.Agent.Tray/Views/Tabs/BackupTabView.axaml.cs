@@ -36,7 +36,7 @@ public partial class BackupTabView : UserControl
         HistoryGrid.ItemTemplate = CreateHistoryCellTemplate();
         FolderList.ItemsPanel = CreateFolderListPanel();
         FolderList.ItemTemplate = CreateFolderCardTemplate();
-        FolderFilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_4.Build_5(null!));
+        FolderFilesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)FolderFileTemplate.Build(null!));
 
         Listen();
         AttachedToVisualTree += OnAttached;
