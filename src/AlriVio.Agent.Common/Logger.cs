@@ -355,12 +355,12 @@ public sealed class Logger : IDisposable
             var info = new FileInfo(filePath);
             // The threshold is 10 * 1024 * 1024 = 10,485,760 bytes. The file rotates only once it
             // is larger than that.
-            if (!info.Exists || info.Length <= 10 * 1024 * 1024) return;
+            if (!info.Exists || info.Length <= Constants.MaxLogSizeBytes) return;
 
             // The loop counts down so each slot is emptied before it receives a file. With i=3,
             // agent.3.log is deleted and agent.2.log moves into its place; finally the live file
             // becomes agent.1.log. At most three archives are kept.
-            for (int i = 3; i >= 1; i--)
+            for (int i = Constants.MaxLogBackups; i >= 1; i--)
             {
                 // At i == 1 the source is the live log file itself rather than a numbered archive.
                 var oldFile = i == 1 ? filePath : Path.Combine(_logDir, $"{baseName}.{i - 1}.log");

@@ -319,9 +319,9 @@ public sealed class CanaryManager : IDisposable
         // The quick check runs every 30 s and the full check every 300 s, each first firing after
         // one full interval.
         _quickCheckTimer = new System.Threading.Timer(_ => QuickIntegrityCheck(), null,
-            TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+            TimeSpan.FromSeconds(Constants.GuardCanaryQuickCheckSec), TimeSpan.FromSeconds(Constants.GuardCanaryQuickCheckSec));
         _fullCheckTimer = new System.Threading.Timer(_ => FullIntegrityCheck(), null,
-            TimeSpan.FromSeconds(300), TimeSpan.FromSeconds(300));
+            TimeSpan.FromSeconds(Constants.GuardCanaryFullCheckSec), TimeSpan.FromSeconds(Constants.GuardCanaryFullCheckSec));
 
         Log.Agent($"CanaryManager: watching {_watchers.Count} directories, {canaries.Count} canaries");
     }

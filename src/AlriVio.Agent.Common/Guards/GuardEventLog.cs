@@ -100,7 +100,7 @@ public sealed class GuardEventLog
     {
         lock (_lock)
         {
-            if ((DateTime.UtcNow - _lastPersist).TotalSeconds < 300)
+            if ((DateTime.UtcNow - _lastPersist).TotalSeconds < Constants.GuardEventLogPersistIntervalSec)
                 return;
         }
         // This runs outside the lock, so two callers can both pass the check and persist twice,

@@ -198,7 +198,7 @@ public sealed class RansomwareGuard : IDisposable
 
         // 7. Start tamper detection timer
         _tamperTimer = new System.Threading.Timer(_ => TamperCheck(), null,
-            TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+            TimeSpan.FromSeconds(Constants.GuardTamperCheckIntervalSec), TimeSpan.FromSeconds(Constants.GuardTamperCheckIntervalSec));
 
         // Set last. If any step above throws, _running stays false and a later Start rebuilds the
         // subsystems.
@@ -323,7 +323,7 @@ public sealed class RansomwareGuard : IDisposable
         var now = DateTime.UtcNow;
         // Capped at 500 entries. Counts and alerts cover at most these, even if more events
         // occurred in the window.
-        var recent = _eventLog?.GetRecent(500);
+        var recent = _eventLog?.GetRecent(Constants.GuardEventLogMaxEntries);
         return new GuardStatusData
         {
             Enabled = _config.Enabled,

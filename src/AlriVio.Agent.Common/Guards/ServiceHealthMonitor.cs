@@ -47,7 +47,7 @@ public sealed class ServiceHealthMonitor : IDisposable
 
         // Checks run every 15 seconds, so a stop followed by a restart within one interval is
         // never seen.
-        _timer = new Timer(_ => Check(), null, TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(15));
+        _timer = new Timer(_ => Check(), null, TimeSpan.FromSeconds(Constants.GuardServiceHealthCheckSec), TimeSpan.FromSeconds(Constants.GuardServiceHealthCheckSec));
         Log.Agent("ServiceHealthMonitor: started, monitoring " + (_monitored.Count > 0 ? string.Join("/", _monitored) : "none"));
     }
 

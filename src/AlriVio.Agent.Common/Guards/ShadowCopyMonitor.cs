@@ -41,7 +41,7 @@ public sealed class ShadowCopyMonitor : IDisposable
 
         // The first check runs 30 seconds after Start and then every 30 seconds, so a deletion can
         // go unseen for up to about 30 seconds.
-        _timer = new Timer(_ => Check(), null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+        _timer = new Timer(_ => Check(), null, TimeSpan.FromSeconds(Constants.GuardShadowCountCheckSec), TimeSpan.FromSeconds(Constants.GuardShadowCountCheckSec));
     }
 
     private void Check()

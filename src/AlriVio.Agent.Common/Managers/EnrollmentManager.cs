@@ -80,7 +80,7 @@ public class EnrollmentManager
     /// Saves credentials on APPROVED status.</summary>
     public async Task<bool> WaitForApproval(string enrollmentId, CancellationToken ct, string? customServerUrl = null)
     {
-        var deadline = DateTime.UtcNow.AddMinutes(30);
+        var deadline = DateTime.UtcNow.AddMinutes(Constants.EnrollmentTimeoutMin);
 
         // The 30-minute limit is wall clock time from the call, polled every 5s, roughly 360
         // polls.

@@ -30,14 +30,14 @@ public sealed class RetentionManager
     {
         // If the backup root is missing, none of its subdirectories are checked.
         if (!Directory.Exists(Constants.BackupDir)) return;
-        CleanOldFiles(Constants.BackupJobsDir, "*.json*", TimeSpan.FromDays(7));
-        CleanOldFiles(Constants.BackupStagingDir, "*.block", TimeSpan.FromHours(48));
-        CleanOldFiles(Constants.BackupStagingDir, "*.uploading", TimeSpan.FromHours(24));
+        CleanOldFiles(Constants.BackupJobsDir, "*.json*", TimeSpan.FromDays(Constants.BackupRetentionJobFileDays));
+        CleanOldFiles(Constants.BackupStagingDir, "*.block", TimeSpan.FromHours(Constants.BackupRetentionStagingHours));
+        CleanOldFiles(Constants.BackupStagingDir, "*.uploading", TimeSpan.FromHours(Constants.BackupRetentionUploadMarkerHours));
         // VSS temp directories are removed recursively, and age is taken from the directory's own
         // write time, not its contents.
-        CleanOldDirectories(Constants.BackupTempDir, "vss-*", TimeSpan.FromHours(24));
-        CleanOldFiles(Constants.BackupTempDir, "dbdump-*", TimeSpan.FromHours(24));
-        CleanOldFiles(Constants.BackupLogsDir, "*.log", TimeSpan.FromDays(30));
+        CleanOldDirectories(Constants.BackupTempDir, "vss-*", TimeSpan.FromHours(Constants.BackupRetentionVssTempHours));
+        CleanOldFiles(Constants.BackupTempDir, "dbdump-*", TimeSpan.FromHours(Constants.BackupRetentionDbDumpHours));
+        CleanOldFiles(Constants.BackupLogsDir, "*.log", TimeSpan.FromDays(Constants.BackupRetentionEngineLogDays));
     }
 
     private void CleanOldFiles(string dir, string pattern, TimeSpan maxAge)
@@ -79,7 +79,7 @@ public sealed class RetentionManager
     private void CleanLogs()
     {
         if (!Directory.Exists(Constants.LogDir)) return;
-        var cutoff = DateTime.UtcNow.AddDays(-30);
+        var cutoff = DateTime.UtcNow.AddDays(-Constants.RetentionLogDays);
         var deleted = 0;
         var bytes = 0L;
         foreach (var file in Directory.EnumerateFiles(Constants.LogDir))
@@ -103,8 +103,8 @@ public sealed class RetentionManager
     private void CleanRecordings()
     {
         if (!Directory.Exists(Constants.RecordingsDir)) return;
-        var hCutoff = DateTime.UtcNow.AddHours(-2);
-        var mp4Cutoff = DateTime.UtcNow.AddDays(-30);
+        var hCutoff = DateTime.UtcNow.AddHours(-Constants.RetentionOrphanRecordingHours);
+        var mp4Cutoff = DateTime.UtcNow.AddDays(-Constants.RetentionRecordingDays);
         var delH264 = 0;
         var delMp4 = 0;
         long bytes = 0;
