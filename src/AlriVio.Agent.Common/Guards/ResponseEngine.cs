@@ -104,7 +104,7 @@ public sealed class ResponseEngine : IDisposable
         // After disposal the queue may already be disposed, so new actions are dropped.
         if (_disposed) return;
 
-        // Kill Chain Hardening Step 2 — own-process refusal. Never
+        // Own-process refusal. Never
         // enqueue a suspend/kill action whose target is our own service or a
         // process under our install dir, EVEN IN LEARNING MODE (logging a
         // would-kill of ourselves is noise).
@@ -171,7 +171,7 @@ public sealed class ResponseEngine : IDisposable
         }
     }
 
-    /// <summary>Kill Chain Hardening Step 2: true when a suspend/kill action targets the
+    /// <summary>True when a suspend/kill action targets the
     /// agent service itself or a process under its own install dir.</summary>
     internal bool ShouldRefuseSelfAction(string action, int pid, string processPath)
     {
@@ -396,7 +396,7 @@ public sealed class ResponseEngine : IDisposable
                 || ProtectedProcesses.Contains(process.ProcessName + ".exe"))
                 return;
 
-            // Kill Chain Hardening Step 2 — also via FS path: an in-tree child of the agent
+            // Also via FS path: an in-tree child of the agent
             // could be the helper/updater with a different PID.
             string? childPath = null;
             // MainModule can throw for protected or exiting processes. The path then stays null,

@@ -350,7 +350,7 @@ public class AutoUpdateManager
             // means the installer replaced the binaries.
             var failure = ReconcileResult(Constants.AgentVersion, pending);
 
-            // LOW-6: stash a report for the next UpdateAsync tick to flush. We do
+            // Stash a report for the next UpdateAsync tick to flush. We do
             // NOT call ReportStatus here because _cmdWs is unset until the
             // runtime constructs its loops, which happens after ReconcilePendingUpdate.
             if (failure == null)
@@ -386,7 +386,7 @@ public class AutoUpdateManager
 
     /// <summary>
     /// Flush any deferred post-install status report. Called from UpdateAsync
-    /// immediately after starting the WS loops (LOW-6). Idempotent.
+    /// immediately after starting the WS loops. Idempotent.
     /// </summary>
     public async Task FlushPostInstallReportAsync()
     {
@@ -613,7 +613,7 @@ public class AutoUpdateManager
         // Without an updateId nothing is published on either channel.
         if (string.IsNullOrEmpty(updateId)) return;
 
-        // Map REST status to UpdateProgressStatus enum for NATS publish (Wave 2 parallel)
+        // Map REST status to UpdateProgressStatus enum for NATS publish
         var natsStatus = status switch
         {
             "downloading" => Alrivio.Agent.V1.UpdateProgressStatus.Downloading,
@@ -906,7 +906,7 @@ public sealed class BackupConfigPoller : IDisposable
 
             if (NatsRequestReplyClient.IsReady)
             {
-                // Primary path: NATS request_reply (Wave 2)
+                // Primary path: NATS request_reply
                 var natsResponse = await NatsRequestReplyClient.GetBackupConfigAsync();
                 if (string.IsNullOrEmpty(natsResponse))
                 {

@@ -317,7 +317,7 @@ public class CommandWebSocketManager : IDisposable
                 // OnCommand.
                 case "heartbeat_response":
 
-                // ── Conversational Backup commands (Plan 14) ──
+                // ── Conversational Backup commands ──
                 case "cmd_backup_start":
                 case "cmd_backup_restore":
                 case "cmd_backup_restore_denied":

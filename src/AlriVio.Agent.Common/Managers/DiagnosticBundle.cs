@@ -4,7 +4,7 @@ using AlriVio.Agent.Common.Collectors;
 
 namespace AlriVio.Agent.Common.Managers;
 
-/// <summary>Generates a zip archive with agent state for remote debugging (RM-09-2).</summary>
+/// <summary>Generates a zip archive with agent state for remote debugging.</summary>
 public static class DiagnosticBundle
 {
     private static readonly Logger Log = Logger.Instance;

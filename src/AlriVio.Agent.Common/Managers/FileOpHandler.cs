@@ -7,7 +7,7 @@ using Alrivio.Agent.V1;
 namespace AlriVio.Agent.Common.Managers;
 
 /// <summary>
-/// File-explorer command handler (design §12.8, onboarding §L47).
+/// File-explorer command handler.
 ///
 /// Every op returns a single NATS HandlerOutcome.OkWithResult(result_json) /
 /// Fail(code, msg) shape.
@@ -139,7 +139,7 @@ public sealed class FileOpHandler : ICommandHandler
         // are zero or empty for drives that are not ready, because reading them would throw.
         if (string.IsNullOrEmpty(path))
         {
-            // Drives listing — design §12.8: path is "root: list drives".
+            // Drives listing: path is "root: list drives".
             var drives = DriveInfo.GetDrives().Select(d => new DriveDto(
                 d.Name,
                 d.DriveType.ToString(),

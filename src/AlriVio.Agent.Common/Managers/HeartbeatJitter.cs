@@ -3,7 +3,7 @@ using AlriVio.Agent.Common.Collectors;
 namespace AlriVio.Agent.Common.Managers;
 
 /// <summary>
-/// Deterministic, period-varying heartbeat delay (Design §8).
+/// Deterministic, period-varying heartbeat delay.
 ///
 /// A fixed interval sent continuously at exactly 30s/60s/10s is a trivial
 /// periodicity signature. Jittering each delay by ±10% of its base interval

@@ -103,9 +103,9 @@ public class HeartbeatManager : IDisposable
             ["isServer"] = false,
         };
 
-        // Consent state (design §6.4) — always emitted.
+        // Consent state — always emitted.
         // policyOverride valid ⇒ present; absent or revoked ⇒ explicit {"valid":false}.
-        // consentPreferences = the Consent Board's read-only view (§10.4).
+        // consentPreferences = the Consent Board's read-only view.
         try
         {
             var localPol = LocalPolicyOverride.Load();
@@ -254,7 +254,7 @@ public class HeartbeatManager : IDisposable
             catch (Exception ex) { _log.Error($"SystemInfo failed: {ex.Message}"); }
         }
 
-        // --- Guard posture (light+; design §12.2 v2) ---
+        // --- Guard posture (light+) ---
         // null/throw ⇒ omit the guardStatus block.
         if (level >= HeartbeatLevel.Light && GuardStatusProvider != null)
         {
@@ -262,7 +262,7 @@ public class HeartbeatManager : IDisposable
             catch { }
         }
 
-        // --- Patch posture (full+; design §12.2 v2) ---
+        // --- Patch posture (full+) ---
         // null/throw ⇒ omit the patchStatus block.
         if (level >= HeartbeatLevel.Full && PatchStatusProvider != null)
         {
@@ -295,7 +295,7 @@ public class HeartbeatManager : IDisposable
             }
         }
 
-        // Evaluate anomaly alerts against current thresholds + latest security/bridge (§10.7).
+        // Evaluate anomaly alerts against current thresholds + latest security/bridge.
         if (metrics != null)
         {
             try

@@ -7,7 +7,7 @@ using System.ServiceProcess;
 namespace AlriVio.Agent.Common.Managers;
 
 /// <summary>
-/// Per-agent 4-tier heartbeat publisher (Phase 4.4):
+/// Per-agent 4-tier heartbeat publisher:
 ///   • light    (default 30s)  → uptime + WS + sessions
 ///   • full     (default 5min) → metrics (CPU/RAM/disks)
 ///   • extended (default 30min) → services + top processes
@@ -306,7 +306,7 @@ public sealed class NatsHeartbeatPublisher : IDisposable
         }
         catch { }
 
-        // Phase 4.36 Predictive Disk Failure — disk reliability (SMART+wear+hours).
+        // Predictive disk failure — disk reliability (SMART+wear+hours).
         try
         {
             var diskReliability = AlriVio.Agent.Common.Collectors.DiskHealthCollector.CollectDiskReliability();

@@ -5,7 +5,7 @@ using NATS.Client.Core;
 namespace AlriVio.Agent.Common.Managers;
 
 /// <summary>
-/// NATS request-reply transport for management provisioning (Opopsg 5.20).
+/// NATS request-reply transport for management provisioning.
 /// Lets the agent pull alert/backup configuration and tunnel tokens over NATS
 /// instead of waiting for the next heartbeat. Each request:
 ///

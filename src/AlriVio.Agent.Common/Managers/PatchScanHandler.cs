@@ -3,7 +3,7 @@ using Alrivio.Agent.V1;
 namespace AlriVio.Agent.Common.Managers;
 
 /// <summary>
-/// Phase 4.33 (Opopsg 5.50): patch.scan — синхронный запуск Patch-сканирования по NATS-команде
+/// patch.scan — синхронный запуск Patch-сканирования по NATS-команде
 /// через IAgentCommandCallbacks.OnPatchScanAsync. Без callbacks handler отвечает OK.
 /// </summary>
 public sealed class PatchScanHandler : ICommandHandler

@@ -44,7 +44,7 @@ public static class ConfigMigrationRegistry
     /// The v2 (cross-platform) migration set, in ascending <see cref="IConfigMigration.Id"/>
     /// order. Empty at harness creation: the runner + marker are plumbed but no migration ships
     /// yet. The old-shape-install one-shot migrations land later under the restart-daily /
-    /// single-migration-per-release sub-plan (WS5).
+    /// single-migration-per-release scheme.
     /// </summary>
     public static readonly IReadOnlyList<IConfigMigration> Migrations = new IConfigMigration[0];
 }

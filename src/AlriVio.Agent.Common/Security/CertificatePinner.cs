@@ -11,7 +11,7 @@ namespace AlriVio.Agent.Common.Security;
 /// </summary>
 /// <remarks>
 /// <para>
-/// Goal (issue <c>#94</c>): prevent MITM via rogue CA for the configured service hosts.
+/// Goal: prevent MITM via rogue CA for the configured service hosts.
 /// When a custom validation callback runs, the default OS chain validation is
 /// preserved: it MUST return <c>true</c> on a clean chain first or the callback short-circuits
 /// to <c>false</c>. Only after a clean chain do we check the leaf and each chain element's
