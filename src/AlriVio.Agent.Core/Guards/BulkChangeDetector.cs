@@ -4,17 +4,16 @@ using System.Collections.Concurrent;
 namespace AlriVio.Agent.Core.Guards;
 
 /// <summary>
-/// Per-process zero-prior baseline detector — behaviour #7 in the plan. No
+/// Per-process zero-prior baseline detector. No
 /// signatures, no known-good list, no auto-learn: any process whose write
 /// volume crosses the policy threshold (default 50 writes in 10 s) emits a
 /// scoring signal. Pure C#, no crypto-ML, deterministic: same input, same
-/// verdict — by design (plan §"Design Principles" → Deterministic &
-/// auditable).
+/// verdict — by design (deterministic and auditable).
 ///
 /// <para>
 /// Honest about what it does NOT detect: a slow encryption drip (&lt;5 writes/s)
-/// is left below this detector's threshold. That's behaviour #9 (the canary)
-/// and #2 (the entropy check on touched files); a process can't hide the
+/// is left below this detector's threshold. That's the canary and the
+/// entropy check on touched files; a process can't hide the
 /// entropy of its output.
 /// </para>
 /// </summary>
@@ -34,7 +33,7 @@ public sealed class BulkChangeDetector
     /// <summary>
     /// Records a write event and returns a signal when the trailing
     /// <see cref="_window"/> contains at least <see cref="_threshold"/>
-    /// events. The plan caps the score contribution at 50 (behaviour #7),
+    /// events. The score contribution is capped at 50,
     /// which is the reason sustained encryption with a single extra signal
     /// doesn't trip the scoring threshold by itself — that's what
     /// <see cref="ScoringResponse"/> exists for.

@@ -7,8 +7,8 @@ using System.Text;
 namespace AlriVio.Agent.Core.Guards;
 
 /// <summary>
-/// Behaviour #9 helper — the agent-side bookkeeper for the canary files
-/// deployed under monitored roots. Plan §"Canary (Honeypot) Files":
+/// The agent-side bookkeeper for the canary files
+/// deployed under monitored roots:
 /// deterministic, well-known content, persisted to a location outside the
 /// monitored roots so a ransomware process can't tamper with the state file
 /// to "forget" the canaries.
@@ -23,11 +23,11 @@ namespace AlriVio.Agent.Core.Guards;
 /// </summary>
 public sealed class CanaryManager
 {
-    // Canary file names — plan: "deterministic, well-known files with
-    // predictable names (e.g. `!___aaa_DO_NOT_TOUCH.docx`)". The same
+    // Canary file names: deterministic, well-known files with
+    // predictable names (e.g. `!___aaa_DO_NOT_TOUCH.docx`). The same
     // well-known string lands on every fleet device by design — the detection
-    // is the write, not the content (plan: "Detection is the *write*, not the
-    // filename, so use a larger *decoy* set distributed across the Estate").
+    // is the write, not the content (detection is the *write*, not the
+    // filename, so use a larger *decoy* set distributed across the Estate).
     private static readonly string[] DefaultTemplates =
     {
         "invoice_{0}_final.docx",
@@ -76,7 +76,7 @@ public sealed class CanaryManager
 
     /// <summary>
     /// Drops canary files into <paramref name="roots"/> — 2 per root by
-    /// default per plan ("2 per monitored root by default"). Idempotent:
+    /// default. Idempotent:
     /// if a canary already exists at the expected path, it's left alone
     /// (the agent shouldn't *re-create* a canary file on every tick).
     /// </summary>

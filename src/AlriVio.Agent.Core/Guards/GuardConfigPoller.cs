@@ -15,8 +15,8 @@ namespace AlriVio.Agent.Core.Guards;
 
 /// <summary>
 /// Polls <c>/remote/agents/{id}/guard-config</c> every
-/// <see cref="PollInterval"/> (10 minutes per plan §"Transport & Config
-/// Delivery") and re-arms the agent's FIM + scoring responder when the
+/// <see cref="PollInterval"/> (10 minutes)
+/// and re-arms the agent's FIM + scoring responder when the
 /// policy content changes. The agent stays alive across policy updates —
 /// no process restart, no service bounce.
 ///

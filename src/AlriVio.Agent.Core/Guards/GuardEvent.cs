@@ -3,7 +3,7 @@ using System;
 namespace AlriVio.Agent.Core.Guards;
 
 /// <summary>
-/// The plan's "common event model" — every anomaly, whether raised by a
+/// The common event model: every anomaly, whether raised by a
 /// filesystem watcher, the scoring detector, or a canary tripwire, is
 /// normalised to this record so the rest of the guard pipeline (scoring,
 /// response, reporting) consumes one stream.

@@ -9,7 +9,7 @@ namespace AlriVio.Agent.Core.Guards;
 
 /// <summary>
 /// In-process bus that decouples detectors from the response pipeline. The
-/// plan's "common event model" tie-in: the FIM watcher, the bulk-change
+/// common event model tie-in: the FIM watcher, the bulk-change
 /// scoring path, the entropy check and the canary all *produce*
 /// <see cref="GuardEvent"/>s; the responder + reporter *consume* from a
 /// single channel so the policy engine never sees a "watcher said X" or

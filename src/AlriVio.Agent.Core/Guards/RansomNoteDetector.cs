@@ -10,9 +10,9 @@ namespace AlriVio.Agent.Core.Guards;
 /// encrypted files commonly carry.
 ///
 /// <para>
-/// This is one of the two file-name signatures in the design (#4 in the
-/// plan). Cheap detection on un-encrypted-but-unmistakable-by-name files;
-/// the entropy check (#2) catches what the name doesn't.
+/// This is one of the two file-name signatures in the design.
+/// Cheap detection on un-encrypted-but-unmistakable-by-name files;
+/// the entropy check catches what the name doesn't.
 /// </para>
 /// </summary>
 public sealed class RansomNoteDetector
