@@ -269,12 +269,11 @@ public sealed class ScoringEngine : IDisposable
         }
 
         // Get or create score entry.
-        var pidLocal = pid; // capture for lambda
         // GetOrAdd may run the factory on more than one thread, but only one entry is stored;
         // fields left null are filled in from later events below.
         var score = _scores.GetOrAdd(pid, _ => new PidScore
         {
-            Pid = pidLocal,
+            Pid = pid,
             ProcessName = evt.ProcessName,
             ProcessPath = evt.ProcessPath,
             IsSigned = evt.IsSigned,

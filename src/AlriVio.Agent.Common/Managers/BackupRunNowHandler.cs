@@ -142,13 +142,11 @@ public sealed class BackupScheduler : IDisposable
         if (parts.Length != 5) return false;
 
         // localNow must already be in plan timezone (caller's responsibility)
-        var checkTime = localNow;
-
-        return MatchesCronField(parts[0], checkTime.Minute) &&
-               MatchesCronField(parts[1], checkTime.Hour) &&
-               MatchesCronField(parts[2], checkTime.Day) &&
-               MatchesCronField(parts[3], checkTime.Month) &&
-               MatchesCronField(parts[4], (int)checkTime.DayOfWeek);
+        return MatchesCronField(parts[0], localNow.Minute) &&
+               MatchesCronField(parts[1], localNow.Hour) &&
+               MatchesCronField(parts[2], localNow.Day) &&
+               MatchesCronField(parts[3], localNow.Month) &&
+               MatchesCronField(parts[4], (int)localNow.DayOfWeek);
     }
 
     private static bool MatchesCronField(string field, int value)

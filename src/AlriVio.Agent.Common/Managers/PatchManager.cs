@@ -721,8 +721,7 @@ public sealed class PatchManager : IDisposable
         // a Local-kind value, and comparing against todayEnd needs matching kinds.
         var localNowUnspec = DateTime.SpecifyKind(localNow, DateTimeKind.Unspecified);
 
-        var endTimeSpan = end;
-        var todayEnd = DateTime.SpecifyKind(localNow.Date + endTimeSpan, DateTimeKind.Unspecified);
+        var todayEnd = DateTime.SpecifyKind(localNow.Date + end, DateTimeKind.Unspecified);
         // End time alone anchors the deadline; start is parsed only so a malformed window yields
         // null. Example: window 22:00–02:00 at local 23:30 gives today's 02:00, which is already
         // past, so tomorrow 02:00 is used. At local 01:00 it gives today 02:00, one hour out.

@@ -116,8 +116,7 @@ public sealed class ProcessOpHandler : ICommandHandler
                     int idprocess = (int)idprocessU;
                     // PercentProcessorTime is a uint64 in WMI; any other type counts as 0 rather
                     // than failing the list.
-                    double rawPercentU = m["PercentProcessorTime"] is ulong pu ? pu : 0;
-                    double rawPercent = rawPercentU;
+                    double rawPercent = m["PercentProcessorTime"] is ulong pu ? pu : 0;
                     uint threadCountU = m["ThreadCount"] is uint tu ? tu : 0u;
                     int threadCount = (int)threadCountU;
                     cpuByPid[idprocess] = (ProcessOps.NormalizeCpu(rawPercent, coreCount), threadCount);
