@@ -137,13 +137,13 @@ public sealed class LocalUsersOpHandler : ICommandHandler
                     // Association rows whose path has no Name="..." part are skipped instead of
                     // being filed under an empty key.
                     if (string.IsNullOrEmpty(groupName) || string.IsNullOrEmpty(memberName)) { continue; }
-                    if (!membersMap.TryGetValue(groupName, out var list2))
+                    if (!membersMap.TryGetValue(groupName, out var groupMembers))
                     {
-                        membersMap[groupName] = list2 = new List<string>();
+                        membersMap[groupName] = groupMembers = new List<string>();
                     }
                     // Each group's member list is capped at 500 names, and further members are
                     // dropped silently.
-                    if (list2.Count < 500) { list2.Add(memberName); }
+                    if (groupMembers.Count < 500) { groupMembers.Add(memberName); }
                 }
             }
         }
