@@ -186,7 +186,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                 && pts.ValueKind == JsonValueKind.Array
                 && _identity is not null)
             {
-                var controlPlaneUrl2 = CredentialStore.GetControlPlaneUrl();
+                var controlPlaneUrl = CredentialStore.GetControlPlaneUrl();
                 foreach (var ts in pts.EnumerateArray())
                 {
                     var sessionId = ts.TryGetProperty("id", out var tsidProp)
@@ -194,7 +194,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                     // Entries without an id are skipped. A failed push is logged and the loop
                     // moves on to the remaining sessions.
                     if (sessionId is null) continue;
-                    try { await _terminal.HandlePushedSession(sessionId, _identity.AgentId, _identity.AccessToken, controlPlaneUrl2); }
+                    try { await _terminal.HandlePushedSession(sessionId, _identity.AgentId, _identity.AccessToken, controlPlaneUrl); }
                     catch (Exception ex) { _log.Error($"Terminal session {sessionId} push failed: {ex.Message}"); }
                 }
             }
@@ -385,19 +385,19 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         var localOverride = LocalPolicyOverride.Load();
         // Local ASK_ALL applies only while the override is active. It also disables the preference
         // auto-allow below, so every session prompts.
-        var localConsentMode = localOverride?.OverrideActive == true && localOverride.Mode == "ASK_ALL";
-        var consentMode2 = consentMode == "REQUIRED";
+        var localAskAll = localOverride?.OverrideActive == true && localOverride.Mode == "ASK_ALL";
+        var serverRequiresConsent = consentMode == "REQUIRED";
 
-        if (!consentMode2 && payload.TryGetProperty("policy", out var polForConsent)
+        if (!serverRequiresConsent && payload.TryGetProperty("policy", out var polForConsent)
             && polForConsent.TryGetProperty("requireConsent", out var rcForConsent)
             && rcForConsent.ValueKind == JsonValueKind.True)
         {
-            consentMode2 = true;
+            serverRequiresConsent = true;
         }
 
         // The session starts with no prompt only when neither the local ASK_ALL override nor the
         // server flag demands consent.
-        if (!localConsentMode && !consentMode2)
+        if (!localAskAll && !serverRequiresConsent)
         {
             // No consent required — start immediately
             _log.Agent($"[ConsentGate] No consent required for {sessionId} — proceeding");
@@ -407,7 +407,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
 
         // Respect per-operator allow-list preferences: if the consent preferences
         // allow this operator for this session type, bypass the consent overlay.
-        if (!localConsentMode)
+        if (!localAskAll)
         {
             var rdOperatorId = payload.TryGetProperty("operatorId", out var rdOpIdProp) ? rdOpIdProp.GetString() : null;
             // The default applies when the property is absent. A present JSON null gives null,
