@@ -15,9 +15,9 @@ public sealed class DiskSpaceChecker
 
     public SpaceEstimate EstimateFromFiles(List<ScannedFile> files)
     {
-        var oksFiles = files.Where(f => f.Status == "ok").ToList();
-        var sourceBytes = oksFiles.Sum(f => f.Size);
-        var largestFile = oksFiles.Count > 0 ? oksFiles.Max(f => f.Size) : 0;
+        var okFiles = files.Where(f => f.Status == "ok").ToList();
+        var sourceBytes = okFiles.Sum(f => f.Size);
+        var largestFile = okFiles.Count > 0 ? okFiles.Max(f => f.Size) : 0;
         // Files stream one at a time, so local scratch needs only the largest file, with 100 MB as
         // the minimum; e.g. a 2 GB largest file needs 2 GB.
         var tempNeeded = Math.Max(largestFile, 100L * 1024 * 1024); // At least 100MB temp per file

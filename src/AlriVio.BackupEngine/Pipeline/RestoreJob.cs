@@ -699,9 +699,9 @@ namespace AlriVio.BackupEngine.Pipeline
                 {
                     // Entries with no recorded flat path are skipped without counting as failures.
                     // These include EFS skips and entries rejected before recording.
-                    if (!FlatWrittenPaths.TryGetValue(entry.Path, out var flatway))
+                    if (!FlatWrittenPaths.TryGetValue(entry.Path, out var flatPath))
                         continue;
-                    restoredPath = flatway;
+                    restoredPath = flatPath;
                 }
                 else
                 {
