@@ -219,7 +219,7 @@ public sealed class TerminalManager : IDisposable
     private sealed class ConPtyTerminal(int cols, int rows) : ITerminal
     {
         private const uint ExtendedStartupInfoPresent = 0x00080000;
-        private static readonly IntPtr PseudoConsoleAttribute = (IntPtr)0x00020016;
+        private static readonly IntPtr PseudoConsoleAttribute = 0x00020016;
         private IntPtr _hpc, _attributes;
         private FileStream? _input;
         private Process? _proc;
@@ -234,7 +234,7 @@ public sealed class TerminalManager : IDisposable
             InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref size);
             _attributes = Marshal.AllocHGlobal(size);
             if (!InitializeProcThreadAttributeList(_attributes, 1, 0, ref size)
-                || !UpdateProcThreadAttribute(_attributes, 0, PseudoConsoleAttribute, _hpc, (IntPtr)IntPtr.Size, IntPtr.Zero, IntPtr.Zero))
+                || !UpdateProcThreadAttribute(_attributes, 0, PseudoConsoleAttribute, _hpc, IntPtr.Size, IntPtr.Zero, IntPtr.Zero))
                 throw new InvalidOperationException($"attribute list failed ({Marshal.GetLastWin32Error()})");
             var si = new StartupInfoEx { lpAttributeList = _attributes };
             si.StartupInfo.cb = Marshal.SizeOf<StartupInfoEx>();
