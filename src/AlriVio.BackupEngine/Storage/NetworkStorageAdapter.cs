@@ -216,8 +216,7 @@ public sealed class NetworkStorageAdapter : IStorageAdapter, IAsyncDisposable
 
         // The whole block is read into memory, so peak memory grows with block size.
         var bytes = await File.ReadAllBytesAsync(localPath, ct);
-        var ms = new MemoryStream(bytes);
-        return ms;
+        return new MemoryStream(bytes);
     }
 
     public async Task<byte[]> DownloadManifestAsync(string jobId, CancellationToken ct)
