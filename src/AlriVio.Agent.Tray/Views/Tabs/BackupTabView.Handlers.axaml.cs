@@ -21,23 +21,20 @@ namespace AlriVio.Agent.Tray.Views.Tabs
         /// <summary>バックアップ状態メッセージを UI スレッドで VM に反映し、状態 pill を更新する。</summary>
         private void OnBackupStatusReceived(IpcMessage msg)
         {
-            // The lambda runs later on the UI thread, so it works from this local reference to the
-            // message.
-            var captured = msg;
             Dispatcher.UIThread.Post(() =>
             {
                 // The VM takes the message before the pill is refreshed, so the pill reads the
                 // updated state.
-                _vm.HandleMessage(captured);
+                _vm.HandleMessage(msg);
                 UpdateStatusPill();
                 // Only a resume message clears the pause countdown. Other status messages leave it
                 // running.
-                if (captured.Type == "BACKUP_RESUMED")
+                if (msg.Type == "BACKUP_RESUMED")
                 {
                     ClearPauseCountdown();
                 }
                 // A finished backup joins the history and becomes the last backup.
-                if (captured.Type == "BACKUP_COMPLETED") RequestSnapshotsList();
+                if (msg.Type == "BACKUP_COMPLETED") RequestSnapshotsList();
             });
         }
 
