@@ -169,7 +169,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
     {
         while (!ct.IsCancellationRequested)
         {
-            try { await Task.Delay(TimeSpan.FromSeconds(30), ct); }
+            try { await Task.Delay(TimeSpan.FromSeconds(NatsHealthCheckIntervalSec), ct); }
             catch (OperationCanceledException) { break; }
 
             try

@@ -453,7 +453,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         {
             // The delay is not cancelled when the user answers first. It simply runs to completion
             // unobserved.
-            var timeoutTask = Task.Delay(TimeSpan.FromSeconds(65));
+            var timeoutTask = Task.Delay(TimeSpan.FromSeconds(Constants.ConsentServiceGateSeconds));
             var first = await Task.WhenAny(tcs.Task, timeoutTask);
             // Allowed only if the decision arrived before the timeout and was true. A timeout
             // always counts as a denial. Example: no answer at 65 s gives allowed=false.
@@ -486,8 +486,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
         }
         else
         {
-            // The interpolated 65 only echoes the delay above. Keep the two values in step.
-            _log.Agent($"[ConsentGate] User denied (or {65}s timeout) session {sessionId}");
+            _log.Agent($"[ConsentGate] User denied (or {Constants.ConsentServiceGateSeconds}s timeout) session {sessionId}");
             BroadcastActiveSessionEnd(sessionId);
             // Best-effort: notify server the session was denied.
             if (_identity is not null)

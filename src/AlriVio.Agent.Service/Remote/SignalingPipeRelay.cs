@@ -100,7 +100,7 @@ namespace AlriVio.Agent.Service.Remote
                 }
             }
 
-            Log("Signaling connection failed after 3 attempts");
+            Log($"Signaling connection failed after {MaxRetries} attempts");
             return false;
         }
 
