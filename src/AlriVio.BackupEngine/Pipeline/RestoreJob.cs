@@ -482,10 +482,9 @@ namespace AlriVio.BackupEngine.Pipeline
                     {
                         // The sparse flag must be set on the open handle before data is written.
                         // Failure is only logged, and the file is written dense.
-                        const uint FSCTL_SET_SPARSE = 0x900C4;
                         NtfsInterop.DeviceIoControl(
                             fileStream.SafeFileHandle.DangerousGetHandle(),
-                            FSCTL_SET_SPARSE,
+                            NtfsInterop.FSCTL_SET_SPARSE,
                             IntPtr.Zero, 0, IntPtr.Zero, 0,
                             out _, IntPtr.Zero);
                     }
