@@ -8,7 +8,7 @@ using AlriVio.Agent.Updater.Models;
 namespace AlriVio.Agent.Updater.Service;
 
 /// <summary>
-/// Orchestrates the full apply sequence — discovery-confirmed §9.2:
+/// Orchestrates the full apply sequence:
 ///   1. downloading → CDN download + SHA verify + Authenticode verify
 ///   2. stopping    → ServiceController.Stop on AlriVioAgent
 ///   3. installing  → silent installer run, atomic junction swap
@@ -76,7 +76,7 @@ public sealed class UpdateOrchestrator
                 progressPercent: null,
                 cancellationToken: ct);
 
-            // ── 1b. Authenticode verification (Decision #12) ───────────────────
+            // ── 1b. Authenticode verification ───────────────────
             var cert = CdnClient.VerifyAuthenticode(installerPath);
             // A rejected signature returns before the agent is stopped, so the running agent is
             // never touched.
@@ -113,7 +113,7 @@ public sealed class UpdateOrchestrator
             }
 
             // ── 4. Atomic junction swap (old → previousTarget; new → versions/<ver>) ──
-            // Only applies to the versioned layout. The Phase 1 install is a flat layout that
+            // Only applies to the versioned layout. The NSIS install is a flat layout that
             // just extracts files into InstallRoot directly — no junction.
             // Same decision: if `versions/<version>` doesn't exist yet, install in-place and
             // the "new content" is whatever the installer just wrote at InstallRoot.
@@ -131,7 +131,7 @@ public sealed class UpdateOrchestrator
                                  "skipping junction swap (Phase 1 install layout)");
             }
 
-            // ── 5. Phase 2.g-probation: write env-var flag + start main service ─
+            // ── 5. Probation: write env-var flag + start main service ─
             // Flag goes in MACHINE scope so the freshly-spawned main agent (running as LocalSystem)
             // inherits it. It is cleared again as soon as probation ends.
             Environment.SetEnvironmentVariable("ALRIVIO_PROBATION", "1",

@@ -9,18 +9,18 @@ namespace AlriVio.Agent.Updater.Service;
 /// <summary>
 /// Updater Windows Service. Runs as LocalSystem, autostart on boot.
 ///
-/// Phase 2.a — scaffold + SQLite state store.
-/// Phase 2.e — manifest poller.
-/// Phase 2.f — staging / verification / atomic swap.
-/// Phase 2.g — health probation + auto-rollback.
-/// Phase 2.h — named-pipe IPC server, Force Update IPC.
+/// SQLite state store.
+/// Manifest poller.
+/// Staging / verification / atomic swap.
+/// Health probation + auto-rollback.
+/// Named-pipe IPC server with Force Update.
 ///
 /// The OS lifetime is enforced by the worker + the [WindowsService] shim in Program.cs.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class UpdaterService : BackgroundService
 {
-    /// <summary>§8.1 — jittered 30-min poll cadence (±5 min). Phase 2.e.</summary>
+    /// <summary>Jittered 30-min poll cadence (±5 min).</summary>
     private const int ManifestPollIntervalSeconds = 1800;
     /// <summary>
     /// The jitter is applied symmetrically. 1800 ± 300 s gives a poll period between 25 and 35
@@ -28,9 +28,9 @@ public sealed class UpdaterService : BackgroundService
     /// </summary>
     private const int ManifestPollJitterSeconds   = 300;
 
-    // Phase 2.h — Force Update IPC flag. Set by the IPC dispatcher's OnTriggerPollNow callback,
+    // Force Update IPC flag. Set by the IPC dispatcher's OnTriggerPollNow callback,
     // consumed by the wait at the end of each ManifestPollLoopAsync iteration. Atomic exchange; no mutex.
-    // Phase 2.h-2: swapped from AutoReset event to TaskCompletionSource so the signal is PERSISTENT.
+    // Swapped from AutoReset event to TaskCompletionSource so the signal is PERSISTENT.
     // AutoReset.Set() before WaitOne() was being lost (Set+Reset both ran while we were in
     // FetchAsync; reset on the next WaitOne, which then fell through to the 30-min Task.Delay).
     // Now: SignalPollWakeup swaps in a fresh TaskCompletionSource on each signal and completes the
@@ -39,7 +39,7 @@ public sealed class UpdaterService : BackgroundService
     private TaskCompletionSource _pollWakeSignal = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>
-    /// Signal the poll loop to wake early. Called from IPCdispatcher.OnTriggerPollNow on the
+    /// Signal the poll loop to wake early. Called from IpcOpDispatcher's onTriggerPollNow callback on the
     /// IPC accept thread. Persistent via TaskCompletionSource — multiple early signals still
     /// land on the latest TCS; the loop snapshot picks them up correctly.
     /// </summary>
@@ -68,9 +68,9 @@ public sealed class UpdaterService : BackgroundService
             stateStore.CreateSchemaIfNeeded();
             FileLogger.Info($"State store ready at {UpdaterConfig.StateDbPath}");
 
-            // 3. Phase 2.h — IPC dispatcher + named-pipe server.
+            // 3. IPC dispatcher + named-pipe server.
             //    Listens on \\.\pipe\AlriVio.Updater with Authenticode caller verification.
-            // Phase 2.h — inject SignalPollWakeup so IPC-triggered polls insta-fire instead of
+            // Inject SignalPollWakeup so IPC-triggered polls insta-fire instead of
             // waiting for the 30-min cadence. The signal lands on the shared
             // _pollWakeSignal field which ManifestPollLoopAsync's wait consumes.
             var dispatcher = new IpcOpDispatcher(stateStore, onTriggerPollNow: SignalPollWakeup);
@@ -86,7 +86,7 @@ public sealed class UpdaterService : BackgroundService
             var pollTask = ManifestPollLoopAsync(stateStore, stoppingToken);
 
             // Await whichever finishes first — normally neither does until service stop.
-            // Phase 2.g-2 hardening: if EITHER loop exits early WITHOUT a shutdown being requested,
+            // If EITHER loop exits early WITHOUT a shutdown being requested,
             // that's a bug and we log it loudly + force the process to exit so SCM's
             // failure-actions policy restarts the service with a clean init log.
             var finished = await Task.WhenAny(pipeTask, pollTask);
@@ -125,8 +125,8 @@ public sealed class UpdaterService : BackgroundService
     }
 
     /// <summary>
-    /// Phase 2.e poll loop. Runs forever (until service stop) with a 30-min cadence + jitter
-    /// per §8.1. Each tick:
+    /// Poll loop. Runs forever (until service stop) with a 30-min cadence + jitter.
+    /// Each tick:
     ///
     /// 1. Call <see cref="ManifestPoller.FetchAsync"/>.
     /// 2. On change: hand to <see cref="UpdateOrchestrator.RunAsync"/>.
@@ -134,7 +134,7 @@ public sealed class UpdaterService : BackgroundService
     /// </summary>
     private async Task ManifestPollLoopAsync(StateStore store, CancellationToken ct)
     {
-        // Phase 4.j — flag the trust gate as permissive. In the field this file MUST NOT exist.
+        // Flag the trust gate as permissive. In the field this file MUST NOT exist.
         var trustStaging = System.IO.File.Exists(
             System.IO.Path.Combine(UpdaterConfig.DataDir, "state", "trust-staging-keys"));
         // This is decided once per loop lifetime. Adding or removing the file takes effect only
@@ -168,7 +168,7 @@ public sealed class UpdaterService : BackgroundService
         await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(60), ct), sig);
         if (ct.IsCancellationRequested) return;
 
-        // B0 §9.3 — Authenticode + Sha256 verification happens at apply time.
+        // Authenticode + Sha256 verification happens at apply time.
         // Constructed per-poll-loop instance; reused across iterations.
         var cdnClient = new CdnClient();
 
@@ -298,11 +298,11 @@ public sealed class UpdaterService : BackgroundService
                 FileLogger.Error($"ManifestPollLoop: unexpected — {ex.Message}");
             }
 
-            // Jitter on EVERY cadence (§8.1 — ±5 min).
+            // Jitter on EVERY cadence (±5 min).
             var jitterSeconds = rng.Next(-ManifestPollJitterSeconds, ManifestPollJitterSeconds + 1);
             var pollPeriod = TimeSpan.FromSeconds(ManifestPollIntervalSeconds + jitterSeconds);
             FileLogger.Info($"ManifestPollLoop: next poll in {pollPeriod.TotalMinutes:F1} min (interruptible by Force Update)");
-            // Phase 2.h-2: the TCS snapshot taken at the top of this iteration is awaited here.
+            // The TCS snapshot taken at the top of this iteration is awaited here.
             // Any SignalPollWakeup() call since then completes it → instant wake. SignalPollWakeup
             // itself installs a FRESH TCS for the next iteration (Interlocked.Exchange).
             try
@@ -325,7 +325,7 @@ public sealed class UpdaterService : BackgroundService
     }
 
     /// <summary>
-    /// Walk the Program Files family for an AlriVio install root (Phase 1 NSIS or Phase 2.g-2 SFX).
+    /// Walk the Program Files family for an AlriVio install root (NSIS layout or versioned SFX layout).
     /// Detects via the presence of <c>current</c> junction or <c>versions/</c> dir — both signal
     /// the versioned layout — or falls back to the NSIS layout dir. Returns null if nothing is found.
     /// </summary>
@@ -354,11 +354,11 @@ public sealed class UpdaterService : BackgroundService
     }
 
     /// <summary>
-    /// Phase 2.g-2 fix: resolve agent identity from the canonical sources the rest of the
+    /// Resolve agent identity from the canonical sources the rest of the
     /// codebase already uses, so cohort eligibility and the state store see real values.
     ///
     /// Sources:
-    /// • agent-id   → data dir 'state/agent-id.txt' (Phase 1 identity store)
+    /// • agent-id   → data dir 'state/agent-id.txt'
     /// • channel    → data dir 'state/channel.txt' (defaults to 'stable')
     /// • runningVer → install-root 'version.json' (gets re-read after every apply, so we
     ///                don't need to thread an in-memory copy through the orchestrator)
@@ -407,7 +407,7 @@ public sealed class UpdaterService : BackgroundService
                     break;
                 }
             }
-            // Registry fallback (Phase 1 still writes HKLM\Software\AlriVio\Version).
+            // Registry fallback (the NSIS install writes HKLM\Software\AlriVio\Version).
             if (runningVersion == "0.0.0" && OperatingSystem.IsWindows())
             {
                 using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\AlriVio");
@@ -422,7 +422,7 @@ public sealed class UpdaterService : BackgroundService
 
     private static string? ResolveManifestUrl()
     {
-        // Phase 2.e: env-var override, else derive from control-plane-url.txt; neither → no poll.
+        // Env-var override, else derive from control-plane-url.txt; neither → no poll.
         var envOverride = Environment.GetEnvironmentVariable("ALRIVIO_UPDATER_MANIFEST_URL");
         // When a non-blank override is set, it is used exclusively and the state file is never
         // read.

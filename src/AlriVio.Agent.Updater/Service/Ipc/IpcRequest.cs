@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace AlriVio.Agent.Updater.Service.Ipc;
 
 /// <summary>
-/// Wire shape per §8.2 (Request line of the protocol). Each request is its own
+/// Wire shape of one request line. Each request is its own
 /// connection — service reads one line, writes one response, closes.
 /// </summary>
 public sealed record IpcRequest(
