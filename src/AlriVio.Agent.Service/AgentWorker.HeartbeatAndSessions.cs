@@ -198,7 +198,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
                     catch (Exception ex) { _log.Error($"Terminal session {sessionId} push failed: {ex.Message}"); }
                 }
             }
-            // SEC-013: "Request Support" enforcement — server returns the
+            // "Request Support" enforcement — server returns the
             // current UNRESOLVED request for this agent (or null if none/ended).
             // Drives the sticky PENDING popup + TAKEN notification delivery.
             if (payload.TryGetProperty("supportRequest", out var srq) && srq.ValueKind == JsonValueKind.Object)

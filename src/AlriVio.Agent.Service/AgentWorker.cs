@@ -81,7 +81,7 @@ public sealed partial class AgentWorker : BackgroundService, IAgentCommandCallba
     // C12: Track active emergency override
     private EmergencyOverrideInfo? _currentEmergencyOverride;
 
-    // ── NATS transport — canonical ops command path (v0.8.4 cutover) ──
+    // ── NATS transport — canonical ops command path ──
     private NatsCommandTransport? _natsTransport;
 
     // ── NATS heartbeat ──
