@@ -1,6 +1,6 @@
 // Stand-in for DPAPI (System.Security.Cryptography.ProtectedData), which exists only on Windows.
 // The Linux build of src/AlriVio.Agent.Common references this project instead of the package (see
-// PLAN §2 and the README). It keeps the package's API for the members the agent calls and encrypts
+// the README). It keeps the package's API for the members the agent calls and encrypts
 // with AES-256-GCM under a machine key file it creates, readable by root only, in the agent's data
 // folder (CommonApplicationData/AlriVio/dpapi-machine.key). It is not DPAPI and not meant to be.
 
