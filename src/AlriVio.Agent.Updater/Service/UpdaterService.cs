@@ -174,7 +174,7 @@ public sealed class UpdaterService : BackgroundService
 
         // Resolve the install root once per loop lifetime. If we can't find a member of the
         // Program Files family that contains a `current` junction or a versions/ dir, treat
-        // as Phase-1-only install and skip the orchestrator (just log + move on).
+        // as a flat NSIS install and skip the orchestrator (just log + move on).
         var installRoot = ResolveInstallRoot();
         UpdateOrchestrator? orchestrator = null;
         // A null orchestrator keeps polling and logging but never applies anything.
