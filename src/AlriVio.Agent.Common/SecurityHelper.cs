@@ -36,6 +36,13 @@ public static class SecurityHelper
         }
     }
 
+    /// <summary>
+    /// The local name of BUILTIN\Administrators (translated on a non-English Windows), found by its
+    /// well-known SID. Throws where the SID cannot be translated, e.g. off Windows.
+    /// </summary>
+    public static string AdministratorsGroupName() =>
+        new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value.Split('\\')[^1];
+
     /// <summary>True when the process token is in BUILTIN\Administrators; false when it is not or cannot be read.</summary>
     public static bool IsRunningAsAdmin()
     {

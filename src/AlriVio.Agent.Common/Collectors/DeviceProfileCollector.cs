@@ -3,7 +3,6 @@ using AlriVio.Agent.Core.Models;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 
 namespace AlriVio.Agent.Common.Collectors;
 
@@ -239,7 +238,7 @@ public static class DeviceProfileCollector
         try
         {
             var domain = Environment.MachineName;
-            var groupName = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value.Split('\\')[^1];
+            var groupName = SecurityHelper.AdministratorsGroupName();
             var query = $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{domain}',Name='{groupName}'\"";
             using var searcher = new ManagementObjectSearcher(query);
             foreach (var obj in searcher.Get())

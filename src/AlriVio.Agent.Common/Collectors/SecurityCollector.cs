@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Management;
-using System.Security.Principal;
 using Microsoft.Win32;
 
 namespace AlriVio.Agent.Common.Collectors;
@@ -360,7 +359,7 @@ public static class SecurityCollector
     {
         try
         {
-            var groupName = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value.Split('\\')[^1];
+            var groupName = SecurityHelper.AdministratorsGroupName();
             using var searcher = new ManagementObjectSearcher(
                 $"SELECT * FROM Win32_GroupUser WHERE GroupComponent=\"Win32_Group.Domain='{Environment.MachineName}',Name='{groupName}'\"");
             int count = 0;
