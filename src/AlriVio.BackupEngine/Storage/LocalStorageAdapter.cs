@@ -46,14 +46,22 @@ public sealed class LocalStorageAdapter : IStorageAdapter
     {
         var localPath = StoragePathBuilder.ToLocalPath(_root, _paths.BlockKey(blockHash));
         Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
-        // Written to a temporary file and then moved over the block, so a failed copy never leaves a
-        // cut-off block under its name.
-        var tmpPath = localPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        await WriteBlockFileAsync(localPath, data, ct);
+    }
+
+    /// <summary>
+    /// Copies data from its current position to a temporary file beside path, then moves it over
+    /// path (and any existing block with the same hash), so a failed copy never leaves a cut-off
+    /// block under its name. FileShare.None blocks concurrent readers of the temporary file.
+    /// </summary>
+    internal static async Task WriteBlockFileAsync(string path, Stream data, CancellationToken ct)
+    {
+        var tmpPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             await using (var fs = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 await data.CopyToAsync(fs, 81920, ct);
-            File.Move(tmpPath, localPath, overwrite: true);
+            File.Move(tmpPath, path, overwrite: true);
         }
         catch
         {

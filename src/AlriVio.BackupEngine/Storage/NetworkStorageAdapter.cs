@@ -164,24 +164,9 @@ public sealed class NetworkStorageAdapter : IStorageAdapter, IAsyncDisposable
         // created first.
         Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
 
-        // The block is written to a temporary file and then moved over any existing block with the
-        // same hash; FileShare.None blocks concurrent readers of the temporary file during the write.
-        var tmpPath = localPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            await using (var fs = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
-            {
-                // Copies from the stream's current position; unlike the S3 path it does not rewind, and
-                // the length argument is not used.
-                await data.CopyToAsync(fs, 81920, ct);
-            }
-            File.Move(tmpPath, localPath, overwrite: true);
-        }
-        catch
-        {
-            try { File.Delete(tmpPath); } catch { }
-            throw;
-        }
+        // Copies from the stream's current position; unlike the S3 path it does not rewind, and
+        // the length argument is not used.
+        await LocalStorageAdapter.WriteBlockFileAsync(localPath, data, ct);
     }
 
     public Task<bool> BlockExistsAsync(string blockHash, CancellationToken ct)
