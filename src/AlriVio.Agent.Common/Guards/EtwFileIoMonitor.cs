@@ -95,8 +95,9 @@ namespace AlriVio.Agent.Common.Guards
                 var kernel = _session.Source.Kernel;
                 kernel.FileIOWrite += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Modify, null);
                 kernel.FileIOCreate += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Create, null);
-                kernel.FileIORename += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Rename,
-                    Path.GetExtension(d.FileName ?? string.Empty));
+                // The rename event names the file as it was before the rename, so the new extension
+                // is unknown here; BulkChangeDetector's watcher records it with both names.
+                kernel.FileIORename += d => OnEvent(d.ProcessID, d.FileName, FileActivityType.Rename, null);
                 kernel.TcpIpSend += d => OnTcpSend?.Invoke(d.ProcessID, d.daddr.ToString(), d.size, d.dport);
                 kernel.TcpIpSendIPV6 += d => OnTcpSend?.Invoke(d.ProcessID, d.daddr.ToString(), d.size, d.dport);
                 kernel.ProcessStart += d => _pidCache.TryRemove(d.ProcessID, out _);
